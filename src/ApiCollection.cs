@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using GALREVAN.Framework.Common.Responses;
+
+namespace GALREVAN.Identity.Business
+{
+    /// <summary>
+    /// Singleton cache of API endpoints and their role links, loaded once at construction.
+    /// </summary>
+    public class ApiCollection
+    {
+        public static ApiCollection Instance { get; } = new ApiCollection();
+        private readonly IApiHandler _handler;
+        public HashSet<BaseApiModel> Collection;        
+        public HashSet<ApiRoleModel> ApiRoleCollection;        
+
+        protected ApiCollection()
+        {
+            _handler = new ApiHandler();
+            LoadToHashSet();
+        }
+
+        public void LoadToHashSet()
+        {
+            Collection = new HashSet<BaseApiModel>();
+            var response = _handler.GetAll();
+
+            if (response.Code == 200)
+            {
+                // Normal.
+                if (response is ResponseList<ApiModel> resposneObject)
+                {
+                    foreach (var item in resposneObject.Data)
+                    {
+                        // Name, URL and HTTP method are lower-cased on load, so callers must pass
+                        // lower-case text to the string lookups; a null in any of these throws
+                        // during load.
+                        Collection.Add(new BaseApiModel
+                        {
+                            Id = item.Id,
+                            Name = item.Name.ToLower(),
+                            ApiUrl = item.ApiUrl.ToLower(),
+                            HttpMethod = item.HttpMethod.ToLower(),
+                            AllowAllUser = item.AllowAllUser,
+                            Status = item.Status
+                        });
+                    }
+                }
+            }
+            
+            
+            #region load
+
+            // Role links load independently, so an endpoint failure still leaves this set filled
+            // and the reverse holds too.
+            ApiRoleCollection = new HashSet<ApiRoleModel>();
+
+            var responseApiRole = _handler.GetAllApiRole();
+
+            if (responseApiRole.Code == 200)
+            {
+                // Normal.
+                if (responseApiRole is ResponseList<ApiRoleModel> resposneObject)
+                {
+                    foreach (var item in resposneObject.Data)
+                    {
+                        ApiRoleCollection.Add(item);
+                    }
+                }
+            }
+
+            #endregion
+        }
+        public string GetName(Guid id)
+        {
+            return Collection.FirstOrDefault(u => u.Id == id)?.Name;
+        }
+        public BaseApiModel GetModel(Guid id)
+        {
+            return Collection.FirstOrDefault(u => u.Id == id);
+        }
+        public BaseApiModel GetModel(string userName)
+        {
+            // Matches against the lower-cased endpoint name, not a user name.
+            return Collection.FirstOrDefault(u => u.Name == userName);
+        }
+        public List<BaseApiModel> GetModel(Expression<Func<BaseApiModel, bool>> predicate)
+        {
+            // The expression is compiled and run in memory over the cached set, not sent to the
+            // database.
+            return Collection.AsQueryable().Where(predicate).ToList();
+        }
+    }
+}

@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GALREVAN.Identity.Business.Models;
+using GALREVAN.Framework.Common.Responses;
+
+namespace GALREVAN.Identity.Business
+{
+    /// <summary>
+    /// Singleton cache of applications, loaded once at construction; a non-200 or differently
+    /// shaped response leaves it empty.
+    /// </summary>
+    public class ApplicationCollection
+    {
+        public static ApplicationCollection Instance { get; } = new ApplicationCollection();
+        private readonly ApplicationHandler _handler;
+        public HashSet<ApplicationModel> Collection;
+
+        protected ApplicationCollection()
+        {
+            _handler = new ApplicationHandler();
+            LoadToHashSet();
+        }
+
+        public void LoadToHashSet()
+        {
+            Collection = new HashSet<ApplicationModel>();
+            var response = _handler.GetAll();
+
+            if (response.Code == 200)
+            {
+                // Normal.
+                if (response is ResponseObject<List<ApplicationModel>> resposneObject)
+                {
+                    foreach (var item in resposneObject.Data)
+                    {
+                        Collection.Add(item);
+                    }
+                }
+            }
+        }
+        public string GetName(Guid id)
+        {
+            return Collection.FirstOrDefault(u => u.Id == id)?.Name;
+        }
+        public BaseApplicationModel GetModel(Guid id)
+        {
+            return Collection.FirstOrDefault(u => u.Id == id);
+        }
+    }
+}

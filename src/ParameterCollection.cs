@@ -1,0 +1,90 @@
+using GALREVAN.Framework.Business;
+using GALREVAN.Framework.ApiUtils;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace GALREVAN.Identity.Business
+{
+    /// <summary>
+    /// Singleton cache of system parameters, filled once when the instance is created and refreshed
+    /// only by calling LoadToHashSet again.
+    /// </summary>
+    public class ParameterCollection
+    {
+        public static ParameterCollection Instance { get; } = new ParameterCollection();
+        private readonly ISystemParameterHandler _handler;
+        public HashSet<ParameterModel> Collection;        
+
+        protected ParameterCollection()
+        {
+            _handler = new SystemParameterHandler();
+
+            // Collection is always null here, so the load always runs on construction.
+            if (Collection == null || Collection.Count() == 0)
+            {
+                LoadToHashSet();
+            }
+        }
+
+        public void LoadToHashSet()
+        {
+            // A fresh set replaces the old one, so a failed or non-200 reload leaves the cache
+            // empty and every lookup falls back to app configuration.
+            Collection = new HashSet<ParameterModel>();
+            var response = _handler.GetAll();
+
+            if (response.Code == 200)
+            {
+                // Normal.
+                if (response is Framework.Common.Responses.ResponseList<ParameterModel> resposneObject)
+                {
+                    foreach (var item in resposneObject.Data)
+                    {
+                        Collection.Add(item);
+                    }
+                }
+            }
+            
+          }
+        public string GetValue(string name)
+        {
+            var temp = Collection.FirstOrDefault(u => u.Name == name);
+            if (temp != null)
+                return temp.Value;
+
+            // Falls back to the "AppSettings:" configuration section under the same name when no
+            // cached parameter matches.
+            return ConfigUtils.GetConfig("AppSettings:" + name);
+        }
+        public ParameterModel GetByCode(Guid applicationId, string code)
+        {
+            var temp = Collection.FirstOrDefault(x => x.ApplicationId == applicationId && x.Code == code);
+            if (temp == null)
+            {
+                return null;
+            }
+            if (temp.Value == null)
+            {
+                // A null cached value is filled from configuration by code and written back onto
+                // the cached object, so later callers see it too.
+                temp.Value = ConfigUtils.GetConfig("AppSettings:" + code);
+            }
+            return temp;
+        }
+        public string GetConfig(string name)
+        {
+            var temp = Collection.FirstOrDefault(u => u.Name == name);
+            if (temp != null)
+            {
+                return temp.Value;
+            }
+
+            return ConfigUtils.GetConfig("AppSettings:" + name);
+        }
+        public BaseParameterModel GetModel(Guid id)
+        {
+            return Collection.FirstOrDefault(u => u.Id == id);
+        }
+    }
+}

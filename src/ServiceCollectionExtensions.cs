@@ -1,0 +1,78 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using GALREVAN.Framework.ApiUtils.Authentication.AuthConfigs;
+using GALREVAN.Framework.ApiUtils.Authentication.Providers;
+using GALREVAN.Framework.Common.Configs;
+using GALREVAN.Identity.Business;
+using GALREVAN.Identity.Constants;
+using GALREVAN.Identity.Configs;
+using GALREVAN.Identity.DB;
+using GALREVAN.Identity.DB.Configs;
+using Scrutor;
+using System;
+
+namespace GALREVAN.Identity.Business
+{
+    public static class ServiceCollectionExtensions
+    {
+        /// <summary>
+        /// Reads settings, registers them as singletons, and picks the EF Core provider for
+        /// UsersManagementDataContext from DbType.
+        /// </summary>
+        public static IServiceCollection RegisterUserManagementDbServices(this IServiceCollection services, IConfiguration configuration)
+        {
+            var dbSettings = configuration.GetSection("UserDbSettings").Get<UserDbSettings>(); // getting Option object
+            // A missing section or a blank connection string falls back to the shared DbSettings
+            // section.
+            if (dbSettings == null || string.IsNullOrWhiteSpace(dbSettings.ConnectionString))
+            {
+                dbSettings = configuration.GetSection("DbSettings").Get<UserDbSettings>();
+            }
+            services.AddSingleton(typeof(UserDbSettings), dbSettings);
+
+
+            var appSettings = configuration.GetSection("AppSettings").Get<AppSettings>();
+            services.AddSingleton(typeof(AppSettings), appSettings);
+
+            var authenticationSettings = configuration.GetSection("Authentication").Get<AuthenticationSettings>();
+            services.AddSingleton(typeof(AuthenticationSettings), authenticationSettings);
+
+            // Exact, case-sensitive match on these enum member names; any other DbType, null
+            // included, selects SQL Server.
+            if (dbSettings.DbType == nameof(DatabaseType.PostgreDatabase) || 
+                dbSettings.DbType == nameof(DatabaseType.PostgresDatabase) || 
+                dbSettings.DbType == nameof(DatabaseType.Postgre) || 
+                dbSettings.DbType == nameof(DatabaseType.Postgresql) || 
+                dbSettings.DbType == nameof(DatabaseType.Postgres))
+            {
+                // Pool holds up to 1024 context instances; migrations come from the
+                // provider-specific assembly.
+                services.AddDbContextPool<UsersManagementDataContext>(x => x.UseNpgsql(dbSettings.ConnectionString, b => b.MigrationsAssembly("GALREVAN.Identity.DB.Postgresql")), 1024);
+            }
+            else
+            {
+
+                services.AddDbContextPool<UsersManagementDataContext>(x => x.UseSqlServer(dbSettings.ConnectionString, b => b.MigrationsAssembly("GALREVAN.Identity.DB.SqlServer")), 1024);
+            }
+
+            services.AddSingleton<JwtAuthProvider, JwtAuthProvider>();
+
+            return services;
+        }
+        /// <summary>
+        /// Registers every class assignable to type, from assemblies loaded at call time, as
+        /// transient under all its interfaces.
+        /// </summary>
+        private static IServiceCollection ScanType(IServiceCollection services, Type type)
+        {
+            services.Scan(s => s
+                .FromAssemblies(AppDomain.CurrentDomain.GetAssemblies())
+                .AddClasses(c => c.AssignableTo(type))
+                .AsImplementedInterfaces()
+                .WithTransientLifetime());
+            return services;
+        }
+    }
+}
