@@ -13,6 +13,7 @@ using GALREVAN.Framework.DB;
 using GALREVAN.Identity.Business.Models;
 using GALREVAN.Identity.DB.Entities;
 using AutoMapperUtils = GALREVAN.Framework.Common.AutoMapperUtils;
+using PredicateBuilder = LinqKit.PredicateBuilder;
 using ILogger = Serilog.ILogger;
 
 namespace GALREVAN.Identity.Business

@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using GALREVAN.Identity.DB.Entities;
 using Serilog;
 using GALREVAN.Framework.Common.Constants;
-using GALREVAN.Framework.Common.Utils;
+using GALREVAN.Framework.Common;
 using GALREVAN.Framework.DB;
 
 namespace GALREVAN.Identity.Business

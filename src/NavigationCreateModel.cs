@@ -16,5 +16,6 @@ namespace GALREVAN.Identity.Business
         }
 
         public string SubUrl { get; set; }
+        public BaseNavigationModel ParentModel { set; get; }
     }
 }

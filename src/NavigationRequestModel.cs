@@ -25,6 +25,7 @@ namespace GALREVAN.Identity.Business
         public bool IsActive { get; set; }
         public string IconClass { get; set; }
         public List<String> RightCodeObj { set; get; }
+        public List<Guid> RoleList { get; set; }
 
     }
 }

@@ -4,7 +4,10 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using GALREVAN.Framework.ApiUtils.Authentication.AuthConfigs;
 using GALREVAN.Framework.ApiUtils.Authentication.Providers;
+using GALREVAN.Framework.Cache;
 using GALREVAN.Framework.Common.Configs;
+using GALREVAN.Framework.DB;
+using GALREVAN.Framework.DB.Repositories;
 using GALREVAN.Identity.Business;
 using GALREVAN.Identity.Constants;
 using GALREVAN.Identity.Configs;
@@ -50,14 +53,24 @@ namespace GALREVAN.Identity.Business
                 // Pool holds up to 1024 context instances; migrations come from the
                 // provider-specific assembly.
                 services.AddDbContextPool<UsersManagementDataContext>(x => x.UseNpgsql(dbSettings.ConnectionString, b => b.MigrationsAssembly("GALREVAN.Identity.DB.Postgresql")), 1024);
+                DatabaseFactory.ContextFactory = () => new UsersManagementDataContext(new DbContextOptionsBuilder<UsersManagementDataContext>().UseNpgsql(dbSettings.ConnectionString).Options);
             }
             else
             {
 
                 services.AddDbContextPool<UsersManagementDataContext>(x => x.UseSqlServer(dbSettings.ConnectionString, b => b.MigrationsAssembly("GALREVAN.Identity.DB.SqlServer")), 1024);
+                DatabaseFactory.ContextFactory = () => new UsersManagementDataContext(new DbContextOptionsBuilder<UsersManagementDataContext>().UseSqlServer(dbSettings.ConnectionString).Options);
             }
 
             services.AddSingleton<JwtAuthProvider, JwtAuthProvider>();
+
+            // The framework's data access and cache that the handlers and repositories take.
+            services.AddMemoryCache();
+            services.AddSingleton<ICacheService, MemoryCacheService>();
+            services.AddScoped<DatabaseFactory>();
+            services.AddScoped<UnitOfWork>();
+            services.AddScoped<IUnitOfWork>(sp => sp.GetRequiredService<UnitOfWork>());
+            services.AddScoped<ILegacyUnitOfWork>(sp => sp.GetRequiredService<UnitOfWork>());
 
             return services;
         }

@@ -1,7 +1,7 @@
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
-using GALREVAN.ApplicationMng.Business.Models;
-using GALREVAN.ApplicationMng.Business.Services;
+using GALREVAN.Identity.Business.Models;
+using GALREVAN.Identity.Business.Services;
 using GALREVAN.Framework.ApiUtils.Responses;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.DB.Repositories;

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Security.Claims;
 using System.Threading.Tasks;
-using GALREVAN.ApplicationMng.Business.Models;
+using GALREVAN.Identity.Business.Models;
 using GALREVAN.Framework.Business;
 using GALREVAN.Identity.DB.Entities;
 using GALREVAN.Identity.Models;

@@ -1,5 +1,5 @@
-using GALREVAN.ApplicationMng.Business;
-using GALREVAN.ApplicationMng.Business.Models;
+using GALREVAN.Identity.Business;
+using GALREVAN.Identity.Business.Models;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
 using GALREVAN.Identity.Business.Services;
@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using GALREVAN.Identity.DB.Entities;
 using GALREVAN.Identity.Models.Models;
 using GALREVAN.Identity.Models.UserModels.UserInfo;
+using GALREVAN.Identity.Business.Interfaces;
 
 namespace GALREVAN.Identity.Business.Authentication;
 

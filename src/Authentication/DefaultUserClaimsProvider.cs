@@ -1,9 +1,9 @@
 using System.Security.Claims;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
-using GALREVAN.ApplicationMng.Business.Models;
+using GALREVAN.Identity.Business.Models;
 using GALREVAN.Framework.Business;
-using GALREVAN.Framework.Constants.Constants;
+using static GALREVAN.Framework.Constants.Constants;
 using GALREVAN.Identity.DB.Entities;
 using GALREVAN.Identity.Models.Models;
 

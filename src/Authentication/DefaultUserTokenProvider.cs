@@ -1,13 +1,13 @@
-using GALREVAN.ApplicationMng.Business;
-using GALREVAN.ApplicationMng.Business.Models;
-using GALREVAN.ApplicationMng.Entities;
+using GALREVAN.Identity.Business;
+using GALREVAN.Identity.Business.Models;
+using GALREVAN.Identity.DB.Entities;
 using GALREVAN.EmailService.Configuration.Models.EmailModels;
 using GALREVAN.Framework.ApiUtils.Authentication.AuthConfigs;
 using GALREVAN.Framework.ApiUtils.Authentication.Models;
 using GALREVAN.Framework.ApiUtils.Authentication.Providers;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
-using GALREVAN.Framework.Constants.Constants;
+using static GALREVAN.Framework.Constants.Constants;
 using GALREVAN.Identity.Business.Services;
 using GALREVAN.Identity.Common;
 using GALREVAN.Identity.DB.Entities;

@@ -19,8 +19,8 @@ public interface IUserTokenProvider
     Task<string> CreateToken(
         IdmUser currentUser, 
         bool isRememberMe, 
-        IEnumerable<GALREVAN.ApplicationMng.Business.Models.ApplicationModel> applications, 
-        IEnumerable<GALREVAN.Identity.Models.Models.RoleModel> roles, 
+        IEnumerable<GALREVAN.Identity.Business.ApplicationModel> applications, 
+        IEnumerable<GALREVAN.Identity.Business.RoleModel> roles, 
         IEnumerable<GALREVAN.Identity.Models.Models.RightModel> rights, 
         Dictionary<string, string> extraClaims = null);
 }

@@ -1,8 +1,9 @@
-using GALREVAN.ApplicationMng.Business.Models;
+using GALREVAN.Identity.Business.Models;
 using GALREVAN.Framework.Business;
 using GALREVAN.Identity.Business.Services;
 using GALREVAN.Identity.Models;
 using Microsoft.Extensions.Logging;
+using GALREVAN.Identity.Business.Interfaces;
 
 namespace GALREVAN.Identity.Business.Authentication;
 

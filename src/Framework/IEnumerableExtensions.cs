@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace GALREVAN.Identity.Business.Framework
+namespace GALREVAN.Framework.Common.Extensions
 {
     public static class IEnumerableExtensions
     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 
-namespace GALREVAN.Identity.Business.Framework
+namespace GALREVAN.Framework.Common.Extensions
 {
     /// <summary>
     /// This class is used for the dynamic linq queries and callback queries

@@ -22,7 +22,7 @@ namespace GALREVAN.Identity.Business.Helpers
                 Name = "internalsystem"
             };
 
-            var token = await userTokenProvider.CreateToken(internalUserModel, true);
+            var token = await TokenUtils.CreateInternalSystemToken(userTokenProvider);
             return token;
         }
     }

@@ -23,13 +23,13 @@ namespace GALREVAN.Identity.Business.Helpers
             // A null IsSuperUser counts as not super. Super users get every application.
             if (user.IsSuperUser.HasValue && user.IsSuperUser.Value == true)
             {
-                return await applicationHandler.GetAllAsync();
+                return await applicationHandler.ListAllAsync();
             }
 
             // Other users get only the applications mapped to them within their current
             // application. These are mapped from SystemApplication entities. ApplicationId must be
             // non-null here too.
-            return (await userManageAppService.GetApplicationByUserAsync(user.ApplicationId.Value, user.Id)).ToList().AutoMap<SystemApplication, ApplicationModel>();
+            return (await userManageAppService.GetApplicationByUserAsync(user.ApplicationId.Value, RequestUserUtils.CreateRequestUser(user.ApplicationId.Value, user.Id))).ToList();
         }
 
 

@@ -1,4 +1,4 @@
-using GALREVAN.Framework.ApiUtils;
+using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Common.Responses;
 using System;
 using System.Collections.Generic;

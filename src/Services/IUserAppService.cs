@@ -1,4 +1,4 @@
-using GALREVAN.ApplicationMng.Business.Models;
+using GALREVAN.Identity.Business.Models;
 using GALREVAN.Framework.Business;
 using GALREVAN.Identity.DB.Entities;
 using System;

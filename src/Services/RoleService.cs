@@ -15,7 +15,7 @@ using GALREVAN.Framework.Entities.Repositories;
 
 namespace GALREVAN.Identity.Business.Services
 {
-    public class RoleService : IRoleService {
+    public class RoleService : Business.IRoleService {
 
 		public const string ErrorMessage_RoleNotExist = "RoleNotExist";
 		public const string ErrorMessage_RightsNotExist = "RightsNotExist";

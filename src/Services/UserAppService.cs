@@ -4,9 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using GALREVAN.ApplicationMng.Business;
-using GALREVAN.ApplicationMng.Business.Models;
-using GALREVAN.ApplicationMng.Entities;
+using GALREVAN.Identity.Business;
+using GALREVAN.Identity.Business.Models;
+using GALREVAN.Identity.DB.Entities;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Common.Exceptions;
@@ -20,12 +20,12 @@ namespace GALREVAN.Identity.Business.Services
     {
         private readonly UsersManagementDataContext _dbContext;
         private readonly IUserRepository _userRepository;
-        private readonly IApplicationRepository _applicationRepository;
+        private readonly Business.IApplicationRepository _applicationRepository;
         private readonly IEnumerable<IUserManageAppAfterDeletedInterceptor> _userManageAppAfterSavedInterceptors;
         private readonly IEnumerable<IUserManageAppAfterSavedInterceptor> _userManageAppAfterDeletedInterceptors;
 
         public UserAppService(UsersManagementDataContext dbContext,
-            IApplicationRepository applicationRepository,
+            Business.IApplicationRepository applicationRepository,
             IUserRepository userRepository,
             IEnumerable<IUserManageAppAfterDeletedInterceptor> userManageAppAfterSavedInterceptors,
             IEnumerable<IUserManageAppAfterSavedInterceptor> userManageAppAfterDeletedInterceptors)
@@ -40,7 +40,7 @@ namespace GALREVAN.Identity.Business.Services
         public virtual async Task<IEnumerable<ApplicationModel>> GetApplicationByUserAsync(Guid applicationId, RequestUser user)
         {
             // Super users get every application, not just their linked ones.
-            if (user.IsSuperUser) return (await _applicationRepository.ListAllAsync()).ToList().AutoMap<SystemApplication, ApplicationModel>();
+            if (user.IsSuperUser) return (await _applicationRepository.ListAsync(null)).ToList().AutoMap<SystemApplication, ApplicationModel>();
 
             var apps = (await _dbContext.UserApplications.Where(u => u.UserId.Equals(user.UserId)).ToListAsync())
                 .Select(x => x.AppId).ToList();

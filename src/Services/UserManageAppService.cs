@@ -19,11 +19,11 @@ namespace GALREVAN.Identity.Business.Services
     {
         private readonly UsersManagementDataContext _dbContext;
         private readonly IUserRepository _userRepository;
-        private readonly IApplicationRepository _applicationRepository;
+        private readonly Business.IApplicationRepository _applicationRepository;
 
         public UserManageAppService(
             UsersManagementDataContext dbContext,
-            IApplicationRepository applicationRepository,
+            Business.IApplicationRepository applicationRepository,
             IUserRepository userRepository)
         {
             _dbContext = dbContext;
@@ -36,7 +36,7 @@ namespace GALREVAN.Identity.Business.Services
             // A super user gets every application, so applicationId is not used on this path.
             if (user.IsSuperUser)
             {
-                var entities = await _applicationRepository.ListAsync();
+                var entities = await _applicationRepository.ListAsync(null);
                 return entities.ToList().AutoMap<SystemApplication, ApplicationModel>();
             }
             var appIds = (await _dbContext.UserManageApp

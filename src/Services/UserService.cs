@@ -41,7 +41,7 @@ namespace GALREVAN.Identity.Business.Services
         private readonly ITwoFactorAuthenticationResolver _twoFactorAuthenticationResolver;
         private readonly IConfiguration _configuration;
         private readonly ILogger<UserService> _logger;
-        private readonly Identity.Business.Services.IApplicationService _applicationService;
+        private readonly Identity.Business.IApplicationService _applicationService;
 
         public UserService(IUserRepository userRepository,
             IUserMapRoleService userMapRoleRepository,
@@ -53,7 +53,7 @@ namespace GALREVAN.Identity.Business.Services
             IEnumerable<IUserAfterSavedInterceptor> userAfterSavedInterceptors,
             IConfiguration configuration,
             ILogger<UserService> logger,
-            Identity.Business.Services.IApplicationService applicationService = null)
+            Identity.Business.IApplicationService applicationService = null)
         {
             _userRepository = userRepository;
             _userMapRoleRepository = userMapRoleRepository;
@@ -200,7 +200,7 @@ namespace GALREVAN.Identity.Business.Services
             var userLogin = await _aspNetUserLoginRepository.FindByLoginProviderAndUserIdAsync(loginProvider, user.Id);
             if (userLogin == null)
             {
-                await _aspNetUserLoginRepository.SaveAsync(new()
+                await _aspNetUserLoginRepository.SaveAsync(new AspNetUserLogin()
                 {
                     LoginProvider = loginProvider,
                     ProviderKey = providerKey,

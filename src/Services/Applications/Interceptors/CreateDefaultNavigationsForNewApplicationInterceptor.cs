@@ -2,10 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
-using GALREVAN.ApplicationMng.Business.Interceptors;
-using GALREVAN.ApplicationMng.Entities;
+using GALREVAN.Identity.Business.Services.Applications.Interceptors;
+using GALREVAN.Identity.DB.Entities;
 using GALREVAN.Framework.Business;
 using GALREVAN.Identity.Business.Constants;
+using NavigationsContants = GALREVAN.Identity.Business.Constants.NavigationsContants;
 using GALREVAN.Identity.Constants.Models;
 using GALREVAN.Identity.DB;
 

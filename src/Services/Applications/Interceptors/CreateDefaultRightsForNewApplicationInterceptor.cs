@@ -1,8 +1,8 @@
 using System.ComponentModel.DataAnnotations;
 using System.Reflection;
 using Microsoft.Extensions.Logging;
-using GALREVAN.ApplicationMng.Business.Interceptors;
-using GALREVAN.ApplicationMng.Entities;
+using GALREVAN.Identity.Business.Services.Applications.Interceptors;
+using GALREVAN.Identity.DB.Entities;
 using GALREVAN.Framework.Business;
 using GALREVAN.Identity.Constants.RightEnums;
 using GALREVAN.Identity.DB;

@@ -1,5 +1,5 @@
-using GALREVAN.ApplicationMng.Business.Interceptors;
-using GALREVAN.ApplicationMng.Entities;
+using GALREVAN.Identity.Business.Services.Applications.Interceptors;
+using GALREVAN.Identity.DB.Entities;
 using GALREVAN.Framework.Business;
 using GALREVAN.Identity.DB;
 using GALREVAN.Identity.DB.Entities;
@@ -13,11 +13,11 @@ namespace GALREVAN.Identity.Business.Services.Applications.Interceptors
     /// </summary>
     public class CreateDefaultRolesForNewApplicationInterceptor : IApplicationAfterSavedInterceptor
     {
-        private readonly IRoleService _roleService;
+        private readonly Business.IRoleService _roleService;
         private readonly IRightRepository _rightRepository;
         public int Order { get; } = 92;
 
-        public CreateDefaultRolesForNewApplicationInterceptor(IRightRepository rightRepository, IRoleService roleService)
+        public CreateDefaultRolesForNewApplicationInterceptor(IRightRepository rightRepository, Business.IRoleService roleService)
         {
             _rightRepository = rightRepository;
             _roleService = roleService;
