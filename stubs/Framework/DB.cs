@@ -150,13 +150,21 @@ namespace GALREVAN.Framework.DB.Extensions
             };
         }
 
-        /// <summary>Runs a SQL Server stored procedure (a name from code) with the given DbParameters (e.g. SqlParameter).</summary>
+        /// <summary>
+        /// Runs a stored procedure (a name from code) with the given DbParameters (e.g. SqlParameter):
+        /// EXEC on SQL Server, CALL with the parameters' values in order elsewhere (PostgreSQL).
+        /// </summary>
         public static Task ExecuteCommand(this DbContext context, string storedProcedure, IEnumerable<object> parameters = null)
         {
             var values = parameters?.ToArray() ?? [];
-            var names = string.Join(", ", values.Cast<DbParameter>().Select(p => p.ParameterName));
-            var sql = "EXEC " + storedProcedure + " " + names;
-            return context.Database.ExecuteSqlRawAsync(sql, values);
+            if (context.Database.ProviderName?.Contains("SqlServer") == true)
+            {
+                var names = string.Join(", ", values.Cast<DbParameter>().Select(p => p.ParameterName));
+                return context.Database.ExecuteSqlRawAsync("EXEC " + storedProcedure + " " + names, values);
+            }
+            var args = values.Cast<DbParameter>().Select(p => p.Value).ToArray();
+            var placeholders = string.Join(", ", args.Select((_, i) => "{" + i + "}"));
+            return context.Database.ExecuteSqlRawAsync("CALL " + storedProcedure + "(" + placeholders + ")", args);
         }
     }
 
