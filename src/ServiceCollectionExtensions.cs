@@ -1,7 +1,11 @@
+using Convey.MessageBrokers;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using GALREVAN.EmailService.Business;
+using GALREVAN.EmailService.Client;
+using GALREVAN.EmailService.Configuration.Models.EmailModels;
 using GALREVAN.Framework.ApiUtils.Authentication.AuthConfigs;
 using GALREVAN.Framework.ApiUtils.Authentication.Providers;
 using GALREVAN.Framework.Cache;
@@ -71,6 +75,15 @@ namespace GALREVAN.Identity.Business
             services.AddScoped<UnitOfWork>();
             services.AddScoped<IUnitOfWork>(sp => sp.GetRequiredService<UnitOfWork>());
             services.AddScoped<ILegacyUnitOfWork>(sp => sp.GetRequiredService<UnitOfWork>());
+
+            // Account e-mails: the e-mail service and bus they send through, the builder, the sender, recovery tokens.
+            services.AddSingleton(configuration.GetSection("EmailSettings").Get<EmailSettings>() ?? new EmailSettings());
+            services.AddScoped<IEmailServiceClient, SmtpEmailServiceClient>();
+            services.AddScoped<IEmailService, SmtpEmailService>();
+            services.AddSingleton<IBusPublisher, InProcessBusPublisher>();
+            services.AddScoped<IIdentityEmailBuilder, DefaultIdentityEmailBuilder>();
+            services.AddScoped<IIdentityEmail, IdentityClientServerSendingEmail>();
+            services.AddScoped<IPasswordRecoveryTokenProvider, PasswordRecoveryTokenProvider>();
 
             return services;
         }

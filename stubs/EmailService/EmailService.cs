@@ -10,7 +10,10 @@ using GALREVAN.Framework.Models;
 
 namespace GALREVAN.EmailService.Configuration.Models.EmailModels
 {
-    /// <summary>Where mail goes: into PickupDirectory (one .eml file per message) when it is set, else to the SMTP Host.</summary>
+    /// <summary>
+    /// Where mail goes: into PickupDirectory (one .eml file per message; a relative path is under the app folder,
+    /// created when missing) when it is set, else to the SMTP Host. Bound from the "EmailSettings" section.
+    /// </summary>
     public class EmailSettings
     {
         public string Host { get; set; } = "127.0.0.1";
@@ -35,7 +38,7 @@ namespace GALREVAN.EmailService.Configuration.Models.EmailModels
                     EnableSsl = settings.EnableSsl,
                     Credentials = settings.UserName == null ? null : new NetworkCredential(settings.UserName, settings.Password)
                 }
-                : new SmtpClient { DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory, PickupDirectoryLocation = settings.PickupDirectory };
+                : new SmtpClient { DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory, PickupDirectoryLocation = Directory.CreateDirectory(Path.GetFullPath(settings.PickupDirectory, AppContext.BaseDirectory)).FullName };
             await client.SendMailAsync(message);
         }
     }

@@ -176,5 +176,31 @@ namespace GALREVAN.Framework.Common.Token
                 signingCredentials: credentials);
             return new JwtSecurityTokenHandler().WriteToken(token);
         }
+
+        /// <summary>The TokenInfo of a token that CreateToken made with this key and that has not expired; null otherwise.</summary>
+        public static TokenInfo ValidateToken(string token, string key)
+        {
+            try
+            {
+                var parameters = new TokenValidationParameters
+                {
+                    IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(key)),
+                    ValidateIssuer = false,
+                    ValidateAudience = false,
+                    ClockSkew = TimeSpan.Zero
+                };
+                var principal = new JwtSecurityTokenHandler().ValidateToken(token, parameters, out var validated);
+                return new TokenInfo
+                {
+                    ObjectId = Guid.Parse(principal.FindFirst("objectId").Value),
+                    Level = int.Parse(principal.FindFirst("level").Value),
+                    DateTimeExpired = validated.ValidTo.ToLocalTime()
+                };
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
     }
 }
