@@ -18,7 +18,7 @@ namespace GALREVAN.Identity.Business
 
         protected ApiCollection()
         {
-            _handler = new ApiHandler();
+            _handler = new ApiHandler(new Framework.DB.UnitOfWork(new Framework.DB.DatabaseFactory()));
             LoadToHashSet();
         }
 

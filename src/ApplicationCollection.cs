@@ -18,7 +18,7 @@ namespace GALREVAN.Identity.Business
 
         protected ApplicationCollection()
         {
-            _handler = new ApplicationHandler();
+            _handler = new ApplicationHandler(new Framework.DB.UnitOfWork(new Framework.DB.DatabaseFactory()));
             LoadToHashSet();
         }
 

@@ -426,7 +426,7 @@ namespace GALREVAN.Identity.Business
 
             // The existing users are read once, before any user is added. Users queued during this
             // call are not in this list.
-            var dataUserOfApp = await uow.GetRepository<IdmUsers>().GetListAsync(x => x.ApplicationId == applicationId);
+            var dataUserOfApp = await uow.GetRepository<IdmUsers>().GetListAsync(x => x.ApplicationId == (applicationId ?? AppConstants.RootAppId));
 
             //SuperAdministrator
             await CreateUserAsync(new IdmUsers

@@ -18,7 +18,7 @@ namespace GALREVAN.Identity.Business
 
         protected ParameterCollection()
         {
-            _handler = new SystemParameterHandler();
+            _handler = new SystemParameterHandler(new Framework.DB.UnitOfWork(new Framework.DB.DatabaseFactory()));
 
             // Collection is always null here, so the load always runs on construction.
             if (Collection == null || Collection.Count() == 0)

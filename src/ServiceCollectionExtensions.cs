@@ -72,6 +72,14 @@ namespace GALREVAN.Identity.Business
             services.AddScoped<IUnitOfWork>(sp => sp.GetRequiredService<UnitOfWork>());
             services.AddScoped<ILegacyUnitOfWork>(sp => sp.GetRequiredService<UnitOfWork>());
 
+            // Handlers on the framework's data access: parameters, API catalogue, logs, applications, seed data.
+            services.AddScoped<ISystemParameterHandler, SystemParameterHandler>();
+            services.AddScoped<IParameterHandler, SystemParameterHandler>();
+            services.AddScoped<IApiHandler, ApiHandler>();
+            services.AddScoped<ILogHandler, LogHandler>();
+            services.AddScoped<IApplicationHandler, ApplicationHandler>();
+            services.AddScoped<ISeedDataHandler, SeedDataHandler>();
+
             return services;
         }
         /// <summary>

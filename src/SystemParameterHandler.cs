@@ -17,7 +17,7 @@ namespace GALREVAN.Identity.Business
 /// Handles system parameters per application. Generic create, update, delete, filtering and paging
 /// all go through one DbHandler.
 /// </summary>
-public class SystemParameterHandler : ISystemParameterHandler
+public class SystemParameterHandler : ISystemParameterHandler, IParameterHandler
     {
         private readonly IUnitOfWork _unitOfWork;
         private readonly DbHandler<SysParameter, ParameterModel, ParameterQueryModel> _dbHandler;

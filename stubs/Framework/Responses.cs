@@ -95,8 +95,20 @@ namespace GALREVAN.Framework.ApiUtils.Responses
         public ResponseList(List<T> data) : base(data) { }
     }
 
-    /// <summary>Earlier response shape; only named as a return type.</summary>
-    public class OldResponse<T> { }
+    /// <summary>Earlier response shape: status code, message and a value.</summary>
+    public class OldResponse<T>
+    {
+        public Code Code { get; set; }
+        public string Message { get; set; }
+        public T Data { get; set; }
+
+        public OldResponse(Code code, string message, T data)
+        {
+            Code = code;
+            Message = message;
+            Data = data;
+        }
+    }
 }
 
 namespace GALREVAN.Framework.ApiUtils.Utils
