@@ -497,7 +497,7 @@ namespace GALREVAN.Identity.Business
 
                 foreach (var oItem in listRole)
                     foreach (var item in unitOfWork.GetRepository<BsdNavigationMapRole>()
-                        .Get(g => g.NavigationId == navigationId && g.RoleId == oItem))
+                        .Get(g => g.NavigationId == navigationId && g.RoleId == oItem).ToList())
                         if(!string.IsNullOrEmpty(item.FromSubNavigation+""))
                             unitOfWork.GetRepository<BsdNavigationMapRole>().Delete(rr => (rr.FromSubNavigation == item.NavigationId && rr.RoleId == item.RoleId) 
                                                                                                 || (rr.NavigationId == item.FromSubNavigation && rr.RoleId == item.RoleId)
@@ -566,7 +566,7 @@ namespace GALREVAN.Identity.Business
             {
                 var parentNavId = parentNav.Id;
                 var childs =
-                    navRepo.GetAll().Where(navs => navs.ParentId == parentNavId);
+                    navRepo.GetAll().Where(navs => navs.ParentId == parentNavId).ToList();
 
                 foreach (var item in childs)
                 {

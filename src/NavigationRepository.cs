@@ -185,8 +185,8 @@ namespace GALREVAN.Identity.Business
                 throw new Exception("Navigations updated failed.");
             }
 
-            // c_left and c_right are only rebuilt by the stored procedure, which runs only on SQL
-            // Server. On other providers only the cache is cleared and the old numbers stay.
+            // c_left, c_right and c_level are rebuilt by the NavigationReorder stored procedure
+            // (SQL Server and PostgreSQL).
             await ReorderNavigations(applicationId);
             // The cache is cleared again after the reorder so the next read sees both the saved
             // rows and the new numbering.
@@ -231,7 +231,7 @@ namespace GALREVAN.Identity.Business
 
         public virtual async Task ReorderNavigations(Guid applicationId)
         {
-            if (_dbContext.Database.IsSqlServer())
+            if (_dbContext.Database.IsSqlServer() || _dbContext.Database.IsNpgsql())
             {
                 var parameter = new List<Microsoft.Data.SqlClient.SqlParameter>
                     { new Microsoft.Data.SqlClient.SqlParameter { ParameterName = "@ApplicationId", Value = applicationId } };

@@ -72,6 +72,11 @@ namespace GALREVAN.Identity.Business
             services.AddScoped<IUnitOfWork>(sp => sp.GetRequiredService<UnitOfWork>());
             services.AddScoped<ILegacyUnitOfWork>(sp => sp.GetRequiredService<UnitOfWork>());
 
+            // Navigation menus: repository, service and the older handler.
+            services.AddScoped<INavigationRepository, NavigationRepository>();
+            services.AddScoped<Interfaces.INavigationService, NavigationService>();
+            services.AddScoped<INavigationHanlder, DbNavigationHandler>();
+
             return services;
         }
         /// <summary>
