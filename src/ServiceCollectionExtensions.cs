@@ -93,6 +93,11 @@ namespace GALREVAN.Identity.Business
             services.AddScoped<IApplicationHandler, ApplicationHandler>();
             services.AddScoped<ISeedDataHandler, SeedDataHandler>();
 
+            // Navigation menus: repository, service and the older handler.
+            services.AddScoped<INavigationRepository, NavigationRepository>();
+            services.AddScoped<Interfaces.INavigationService, NavigationService>();
+            services.AddScoped<INavigationHanlder, DbNavigationHandler>();
+
             return services;
         }
         /// <summary>
