@@ -72,6 +72,9 @@ namespace GALREVAN.Identity.Business
             services.AddScoped<IUnitOfWork>(sp => sp.GetRequiredService<UnitOfWork>());
             services.AddScoped<ILegacyUnitOfWork>(sp => sp.GetRequiredService<UnitOfWork>());
 
+            // Users' store.
+            services.AddScoped<Services.IUserRepository, Services.UserRepository>();
+
             return services;
         }
         /// <summary>
