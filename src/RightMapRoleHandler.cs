@@ -30,10 +30,10 @@ namespace GALREVAN.Identity.Business
         public const string ErrorMessage_RoleNotExist = "RoleNotExist";
         public const string ErrorMessage_RightsNotExist = "RightsNotExist";
         private readonly ILegacyUnitOfWork _unitOfWork;
-        private readonly INavigationRepository _rightRepository;
+        private readonly IRightRepository _rightRepository;
         private readonly IRoleRepository _roleRepository;
 
-        public RightMapRoleHandler(ILegacyUnitOfWork unitOfWork, INavigationRepository rightRepository, IRoleRepository roleRepository)
+        public RightMapRoleHandler(ILegacyUnitOfWork unitOfWork, IRightRepository rightRepository, IRoleRepository roleRepository)
         {
             _unitOfWork = unitOfWork;
             _rightRepository = rightRepository;
@@ -566,7 +566,7 @@ namespace GALREVAN.Identity.Business
         /// <summary>
         /// Grants one permission to several groups. The early return happens only when the number
         /// of existing mappings equals the number of listed groups. The permission is looked up
-        /// through the navigation repository, and the groups through the role repository.
+        /// through the right repository, and the groups through the role repository.
         /// </summary>
         public virtual async Task<Response> AddRightMapRoleAsync(List<Guid> listRoleId, Guid rightId, Guid applicationId,
             Guid? appId, Guid? actorId)
@@ -581,7 +581,7 @@ namespace GALREVAN.Identity.Business
                     return new ResponseError(Code.BadRequest, "Các nhóm người dùng đều có quyền");
                 }
 
-                BsdNavigation rightModel = await _rightRepository.FindAsync(applicationId,rightId);
+                IdmRight rightModel = await _rightRepository.FindAsync(applicationId,rightId);
                 if (rightModel == null)
                 {
                     return new ResponseError(Code.BadRequest, "Quyền không tồn tại");

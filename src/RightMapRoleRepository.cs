@@ -172,7 +172,7 @@ namespace GALREVAN.Identity.Business
         {
             // A stored row is removed when its role and right pair matches any entry, and only
             // within applicationId. The ApplicationId on each input entry is ignored.
-            var listToRemove = await _dbContext.RightMapRole.Where(x => x.ApplicationId == applicationId && rightMapRoles.Any(e => e.RightId == x.RightId && e.RoleId == x.RoleId)).ToListAsync();
+            var listToRemove = (await _dbContext.RightMapRole.Where(x => x.ApplicationId == applicationId).ToListAsync()).Where(x => rightMapRoles.Any(e => e.RightId == x.RightId && e.RoleId == x.RoleId)).ToList();
             _dbContext.RightMapRole.RemoveRange(listToRemove);
             await _dbContext.SaveChangesAsync();
             return listToRemove;

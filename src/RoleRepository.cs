@@ -192,6 +192,8 @@ namespace GALREVAN.Identity.Business
             {
                 throw new Exception("Roles updated failed.");
             }
+            // Detached, so later writes in this scope can attach the fresh cached copies.
+            foreach (var entity in updates) _dbContext.Entry(entity).State = EntityState.Detached;
             
             // The tree bounds are recomputed only after the new rows are committed, so the reorder
             // sees the saved parents. It also clears the cache, and the call below clears it again
@@ -238,7 +240,7 @@ namespace GALREVAN.Identity.Business
         public virtual async Task ReorderRoles(Guid applicationId)
         {
             // execute on database for speed performance if possible
-            if (_dbContext.Database.IsSqlServer())
+            if (_dbContext.Database.IsSqlServer() || _dbContext.Database.IsNpgsql())
             {
                 var parameters = new List<SqlParameter>(){
                     new SqlParameter("@ApplicationId", applicationId),

@@ -75,6 +75,21 @@ namespace GALREVAN.Identity.Business
             // Users' store.
             services.AddScoped<Services.IUserRepository, Services.UserRepository>();
 
+            // Applications, rights, roles and the right-to-role and user-to-role mappings.
+            services.AddScoped<IApplicationRepository, ApplicationRepository>();
+            services.AddScoped<Services.IApplicationRepository, Services.ApplicationRepository>();
+            services.AddScoped<IApplicationService, ApplicationService>();
+            services.AddScoped<IRightRepository, Services.RightRepository>();
+            services.AddScoped<IRightService, RightService>();
+            services.AddScoped<IRoleRepository, RoleRepository>();
+            services.AddScoped<IRoleService, Services.RoleService>();
+            services.AddScoped<IRoleHandler, RoleHandler>();
+            services.AddScoped<IRightMapRoleRepository, RightMapRoleRepository>();
+            services.AddScoped<IRightMapRoleService, Services.RightMapRoleService>();
+            services.AddScoped<IRightMapRoleHandler, RightMapRoleHandler>();
+            services.AddScoped<IUserMapRoleRepository, UserMapRoleRepository>();
+            services.AddScoped<IUserMapRoleService, UserMapRoleService>();
+
             return services;
         }
         /// <summary>

@@ -46,8 +46,8 @@ namespace GALREVAN.Identity.Business.Services
         }
 
         /// <summary>
-        /// Caches the whole list under one key per application. SaveAsync clears it through
-        /// InvalidCache once a save succeeds.
+        /// Caches the whole list under one key per application. SaveAsync and DeleteAsync clear it
+        /// through InvalidCache once they succeed.
         /// </summary>
         public virtual async Task<IEnumerable<IdmRight>> ListAllAsync(Guid applicationId)
         {
@@ -164,6 +164,8 @@ namespace GALREVAN.Identity.Business.Services
             {
                 throw new Exception("Rights update failed.");
             }
+            // Detached, so later writes in this scope can attach the fresh cached copies.
+            foreach (var entity in updatedRights) _dbContext.Entry(entity).State = EntityState.Detached;
 
             // The cache is cleared only after a successful save, so the next read reloads from the
             // database.
@@ -193,6 +195,7 @@ namespace GALREVAN.Identity.Business.Services
                 _dbContext.Rights.Remove(existed);
             }
             await _dbContext.SaveChangesAsync();
+            InvalidCache(applicationId);
             return deletdRights;
         }
 
