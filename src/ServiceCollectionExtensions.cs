@@ -72,6 +72,22 @@ namespace GALREVAN.Identity.Business
             services.AddScoped<IUnitOfWork>(sp => sp.GetRequiredService<UnitOfWork>());
             services.AddScoped<ILegacyUnitOfWork>(sp => sp.GetRequiredService<UnitOfWork>());
 
+            // Users: accounts, 2FA, external logins, user-to-role and right-to-user mappings, users' applications, login checks.
+            services.AddScoped<IUserService, Services.UserService>();
+            services.AddScoped<IUserHandler, UserHandler>();
+            services.AddScoped<IUserMapRoleRepository, UserMapRoleRepository>();
+            services.AddScoped<IUserMapRoleService, UserMapRoleService>();
+            services.AddScoped<IUserMapRoleHandler, UserMapRoleHandler>();
+            services.AddScoped<IRightMapUserHandler, RightMapUserHandler>();
+            services.AddScoped<Services.IUserAppService, Services.UserAppService>();
+            services.AddScoped<Services.IUserManageAppService, Services.UserManageAppService>();
+            services.AddScoped<AspNetUserLogins.IAspNetUserLoginRepository, AspNetUserLogins.AspNetUserLoginRepository>();
+            services.AddSingleton<Identity._2FA.ITwoFactorAuthenticationResolver, Identity._2FA.TwoFactorAuthenticationResolver>();
+            ScanType(services, typeof(Services.UserPrivilegeCheck.IUserPrivilegeCheck));
+            foreach (var interceptor in new[] { typeof(Services.IUserBeforeSaveInterceptor), typeof(Services.IUserAfterSavedInterceptor), typeof(Services.IUserAfterDeletedInterceptor),
+                typeof(Services.IUserRoleAfterSavedInterceptor), typeof(Services.IUserRoleAfterDeletedInterceptor), typeof(Services.IUserManageAppAfterSavedInterceptor), typeof(Services.IUserManageAppAfterDeletedInterceptor) })
+                ScanType(services, interceptor);
+
             return services;
         }
         /// <summary>

@@ -122,7 +122,7 @@ public class UserHandler : IUserHandler
       if (listRightResponse.Code == Code.OK && listRoleResponse.Code == Code.OK)
       {
         var listRight = listRightResponse as ResponseObject<List<BaseRightModelOfUser>>;
-        var listRole = listRoleResponse as ResponseObject<List<BaseRoleModel>>;
+        var listRole = listRoleResponse as ResponseObject<List<RoleModel>>;
 
         if (listRight != null)
         {
@@ -130,7 +130,7 @@ public class UserHandler : IUserHandler
         }
         if (listRole != null)
         {
-          result.ListRole = listRole.Data;
+          result.ListRole = listRole.Data.Cast<BaseRoleModel>().ToList();
         }
 
         return new ResponseObject<UserRoleDetailModel>(result);
@@ -309,15 +309,6 @@ public class UserHandler : IUserHandler
           }
         }
 
-        // Assignment of Rights
-        if (model.ListRoleIds!=null && model.ListRoleIds.Any())
-        {
-          var rightMapUserResult = await _rightMapUserHandler.AddRightMapUserAsync(resquest.Id, model.ListRoleIds, applicationId, applicationId, resquest.Id);
-          if (rightMapUserResult.Code != Code.OK)
-          {
-            throw new( rightMapUserResult.Message);
-          }
-        }
       }
 
       return result;

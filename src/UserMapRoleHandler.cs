@@ -421,7 +421,7 @@ public class UserMapRoleHandler : IUserMapRoleHandler
             }
 
             List<IdmUserMapRole> listEntityToAdd = new List<IdmUserMapRole>();
-            foreach (var id in listRoleId)
+            foreach (var id in listRoleId.Except(listEntityExisted.Select(x => x.RoleId)))
             {
                 listEntityToAdd.Add(new IdmUserMapRole { UserId = userId, RoleId = id, ApplicationId = applicationId });
             }

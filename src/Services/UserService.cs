@@ -76,9 +76,16 @@ namespace GALREVAN.Identity.Business.Services
         {
             return await _userRepository.ListAsync(applicationId, query);
         }
-        public virtual Task<IEnumerable<IdmUser>> ListAllIncludeParentAppAsync(Guid applicationId)
+        public virtual async Task<IEnumerable<IdmUser>> ListAllIncludeParentAppAsync(Guid applicationId)
         {
-            throw new NotImplementedException("Not implemented");
+            // The application's users, then those of its parent application when it has one.
+            var users = (await _userRepository.ListAllAsync(applicationId)).ToList();
+            var parentApp = _applicationService == null ? null : await _applicationService.FindParentByChildIdAsync(applicationId);
+            if (parentApp != null)
+            {
+                users.AddRange(await _userRepository.ListAllAsync(parentApp.Id));
+            }
+            return users.DistinctBy(x => x.Id);
         }
         public virtual async Task<Pagination<IdmUser>> GetPageAsync(Guid applicationId, UserQueryModel query)
         {
@@ -728,7 +735,7 @@ namespace GALREVAN.Identity.Business.Services
 
         public Task<bool> IsLockedOutAsync(IdmUser user)
         {
-            return Task.FromResult(user.IsActive ?? true);
+            return Task.FromResult(!(user.IsActive ?? true));
         }
 
         public virtual async Task<bool> IsEmailConfirmedAsync(Guid applicationId, Guid userId)
