@@ -72,6 +72,9 @@ namespace GALREVAN.Identity.Business
             services.AddScoped<IUnitOfWork>(sp => sp.GetRequiredService<UnitOfWork>());
             services.AddScoped<ILegacyUnitOfWork>(sp => sp.GetRequiredService<UnitOfWork>());
 
+            // Users' store.
+            services.AddScoped<Services.IUserRepository, Services.UserRepository>();
+
             // Users: accounts, 2FA, external logins, user-to-role and right-to-user mappings, users' applications, login checks.
             services.AddScoped<IUserService, Services.UserService>();
             services.AddScoped<IUserHandler, UserHandler>();
