@@ -204,7 +204,7 @@ public class UserHandler : IUserHandler
       }
 
       entity.IsActive = isActive;
-
+      _unitOfWork.GetRepository<IdmUser>().Update(entity);
       // The cache is cleared only after the save, so the next read loads the persisted state.
       await _unitOfWork.SaveAsync();
 

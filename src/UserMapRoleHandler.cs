@@ -337,7 +337,7 @@ public class UserMapRoleHandler : IUserMapRoleHandler
             }
 
             List<IdmUserMapRole> listEntityToAdd = new List<IdmUserMapRole>();
-            foreach (var user in listUserExisted)
+            foreach (var user in listUserExisted.Where(u => listEntityExisted.All(e => e.UserId != u.Id)))
             {
                 listEntityToAdd.Add(new IdmUserMapRole { UserId = user.Id, RoleId = roleId, ApplicationId = applicationId });
             }
@@ -364,9 +364,9 @@ public class UserMapRoleHandler : IUserMapRoleHandler
             List<IdmRightMapUser> listRmuToAdd = new List<IdmRightMapUser>();
             foreach (var rightId in childRights)
             {
-                if (listRmuExisted.All(s => s.RightId != rightId))
+                if (listUserId.Any(u => !listRmuExisted.Any(s => s.RightId == rightId && s.UserId == u)))
                 {
-                    foreach (var userId in listUserId)
+                    foreach (var userId in listUserId.Where(u => !listRmuExisted.Any(s => s.RightId == rightId && s.UserId == u)))
                     {
                         listRmuToAdd.Add(new IdmRightMapUser
                         {

@@ -341,10 +341,10 @@ namespace GALREVAN.Identity.Business
             IEnumerable<IdmUserMapRole> userMapRoles, RequestUser actor)
         {
             // Add new
-            var existMap = await _dbContext.UserMapRole.Where(x =>
+            var existMap = (await _dbContext.UserMapRole.Where(x => x.ApplicationId == applicationId).ToListAsync()).Where(x =>
                 x.ApplicationId == applicationId
                 && userMapRoles.Any(e => e.RoleId == x.RoleId && e.UserId == x.UserId))
-                .ToListAsync();
+                .ToList();
 
             // Pairs are matched on RoleId and UserId; ApplicationId on the input is overwritten
             // below.
@@ -431,9 +431,9 @@ namespace GALREVAN.Identity.Business
         public virtual async Task<IEnumerable<IdmUserMapRole>> DeleteUserMapRoleAsync(Guid applicationId,
             IEnumerable<IdmUserMapRole> userMapRoles, RequestUser actor)
         {
-            // The pair filter is evaluated against the database; pairs with no stored link are
-            // ignored.
-            var listToRemove = await _dbContext.UserMapRole.Where(x => x.ApplicationId == applicationId && userMapRoles.Any(e => e.UserId == x.UserId && e.RoleId == x.RoleId)).ToListAsync();
+            // The pair filter runs in memory over the application's links; pairs with no stored
+            // link are ignored.
+            var listToRemove = (await _dbContext.UserMapRole.Where(x => x.ApplicationId == applicationId).ToListAsync()).Where(x => userMapRoles.Any(e => e.UserId == x.UserId && e.RoleId == x.RoleId)).ToList();
 
             _dbContext.UserMapRole.RemoveRange(listToRemove);
 

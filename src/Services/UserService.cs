@@ -320,7 +320,7 @@ namespace GALREVAN.Identity.Business.Services
             }
             if (!string.IsNullOrEmpty(model.PhoneNumber))
             {
-                if (!await IsPhoneNumberAvailability(applicationId, model.PhoneNumber, model.Id))
+                if (!await IsPhoneNumberAvailability(applicationId, model.PhoneNumber, userId))
                     throw new ArgumentException("PhoneNumberUsed");
             }
 
