@@ -254,6 +254,15 @@ namespace GALREVAN.Identity.Business
                 {
                     predicate = predicate.And(s => s.DomainsList.Contains(query.Domain));
                 }
+
+                // A metadata filter matches applications whose Metadata text holds its "fieldName" and "fieldValues" quoted; any one filter is enough.
+                if (query.MetadataObj != null && query.MetadataObj.Count > 0)
+                {
+                    var pm = PredicateBuilder.New<SystemApplication>(false);
+                    foreach (var (field, value) in query.MetadataObj.Select(m => ($"\"{m["fieldName"]}\"", $"\"{m["fieldValues"]}\"")))
+                        pm = pm.Or(s => s.Metadata.Contains(field) && s.Metadata.Contains(value));
+                    predicate = predicate.And(pm);
+                }
             }
 
             return predicate;

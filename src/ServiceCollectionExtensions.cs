@@ -9,6 +9,7 @@ using GALREVAN.EmailService.Configuration.Models.EmailModels;
 using GALREVAN.Framework.ApiUtils.Authentication.AuthConfigs;
 using GALREVAN.Framework.ApiUtils.Authentication.Providers;
 using GALREVAN.Framework.Cache;
+using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Common.Configs;
 using GALREVAN.Framework.DB;
 using GALREVAN.Framework.DB.Repositories;
@@ -117,7 +118,8 @@ namespace GALREVAN.Identity.Business
             services.AddScoped<IUserMapRoleService, UserMapRoleService>();
 
             // Users: accounts, 2FA, external logins, user-to-role and right-to-user mappings, users' applications, login checks.
-            services.AddScoped<IUserService, Services.UserService>();
+            // UserService only reads applications: it gets an ApplicationService without the new-application setup, whose admin-user step needs IUserService.
+            services.AddScoped<IUserService>(sp => ActivatorUtilities.CreateInstance<Services.UserService>(sp, new ApplicationService(sp.GetRequiredService<IApplicationRepository>(), [])));
             services.AddScoped<IUserHandler, UserHandler>();
             services.AddScoped<IUserMapRoleHandler, UserMapRoleHandler>();
             services.AddScoped<IRightMapUserHandler, RightMapUserHandler>();
@@ -129,6 +131,15 @@ namespace GALREVAN.Identity.Business
             foreach (var interceptor in new[] { typeof(Services.IUserBeforeSaveInterceptor), typeof(Services.IUserAfterSavedInterceptor), typeof(Services.IUserAfterDeletedInterceptor),
                 typeof(Services.IUserRoleAfterSavedInterceptor), typeof(Services.IUserRoleAfterDeletedInterceptor), typeof(Services.IUserManageAppAfterSavedInterceptor), typeof(Services.IUserManageAppAfterDeletedInterceptor) })
                 ScanType(services, interceptor);
+
+            // Login: claims, signed tokens, the login response (MultipleTenantsAuthenticationResponseService may be registered instead), the refresh token's key.
+            services.AddScoped<Authentication.IUserClaimsProvider, Authentication.DefaultUserClaimsProvider>();
+            services.AddScoped<Authentication.IUserTokenProvider, Authentication.DefaultUserTokenProvider>();
+            services.AddScoped<Authentication.IAuthenticationResponseService, Authentication.DefaultAuthenticationResponseService>();
+            SecureQueryString.Key = authenticationSettings?.Jwt?.Key ?? SecureQueryString.Key;
+
+            // New application setup: default rights, roles, menus and admin user, run in their Order by ApplicationService.
+            ScanType(services, typeof(Services.Applications.Interceptors.IApplicationAfterSavedInterceptor));
 
             return services;
         }

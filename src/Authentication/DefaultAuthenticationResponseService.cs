@@ -104,9 +104,8 @@ public class DefaultAuthenticationResponseService : IAuthenticationResponseServi
             res.UserProfile2 = JsonConvert.DeserializeObject<UserProfile2>(user.UserProfile2!);
         }
 
-        // This runs even when ForceChangePassword is true, so the limited Token and RefreshToken
-        // set above are overwritten by the full ones.
-        res = await AddUserInformation(user, res, isRememberMe, extraClaims);
+        // A user who must change password keeps the limited Token and RefreshToken set above.
+        if (!user.ForceChangePassword) res = await AddUserInformation(user, res, isRememberMe, extraClaims);
 
         return res;
     }

@@ -36,6 +36,8 @@ namespace GALREVAN.Identity.Business.Helpers
         private static readonly HttpClient _client = new HttpClient();
         private static string? _secretKey;
         private static readonly string _expectedAction = "login";
+        /// <summary>The verify address; the caller may point it elsewhere.</summary>
+        public static string VerifyUrl { get; set; } = "https://www.google.com/recaptcha/api/siteverify";
 
         public static void Initialize(string secretKey)
         {
@@ -50,7 +52,7 @@ namespace GALREVAN.Identity.Business.Helpers
                 new KeyValuePair<string, string>("response", token)
             };
 
-            var response = await _client.PostAsync("https://www.google.com/recaptcha/api/siteverify", new FormUrlEncodedContent(values));
+            var response = await _client.PostAsync(VerifyUrl, new FormUrlEncodedContent(values));
             if (!response.IsSuccessStatusCode) return false;
 
             var responseString = await response.Content.ReadAsStringAsync();

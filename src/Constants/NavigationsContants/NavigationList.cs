@@ -31,7 +31,7 @@ public class NavigationList
             UrlRewrite = "",
             HasChild = true,
             c_level = 1,
-            Order = 999,
+            Order = 999, IsActive = true,
             RightCodeObj = new List<string>
             {
                 Consts.ADMIN_USER.ToString("X"),
@@ -75,7 +75,7 @@ public class NavigationList
             LanguageCode = "menu.admin-management.users",
             UrlRewrite = "admin-management/users",
             HasChild = false,
-            Order = 9,
+            Order = 9, IsActive = true,
             RightCodeObj = new List<string>
             {
                 Consts.ADMIN_USER.ToString("X")
@@ -94,7 +94,7 @@ public class NavigationList
             LanguageCode = "menu.admin-management.roles",
             UrlRewrite = "admin-management/role",
             HasChild = false,
-            Order = 20,
+            Order = 20, IsActive = true,
             RightCodeObj = new List<string>
             {
                 Consts.ADMIN_ROLE.ToString("X")
@@ -110,7 +110,7 @@ public class NavigationList
             LanguageCode = "menu.admin-management.navigations",
             UrlRewrite = "admin-management/navigations",
             HasChild = false,
-            Order = 35,
+            Order = 35, IsActive = true,
             RightCodeObj = new List<string>
             {
                 Consts.ADMIN_NAV.ToString("X")
