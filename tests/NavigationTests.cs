@@ -13,34 +13,18 @@ using GALREVAN.Identity.DB.Entities;
 using GALREVAN.Identity.Entities.Enums;
 using GALREVAN.Identity.Models.Models;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Xunit;
 
 namespace GALREVAN.Identity.Business.Tests;
 
 public class NavigationTests
 {
-    // NavigationService takes IRightService and IRightMapRoleRepository, which issue 4 registers.
-    // Until that lands, the rights chain is added here only where the registration lacks it.
-    private static readonly Lazy<IServiceProvider> _provider = new(() =>
-    {
-        _ = TestServices.Provider;
-        var services = new ServiceCollection().AddLogging().AddSingleton(TestServices.Configuration)
-            .RegisterUserManagementDbServices(TestServices.Configuration);
-        services.TryAddScoped<IRightService, RightService>();
-        services.TryAddScoped<IRightRepository, RightRepository>();
-        services.TryAddScoped<IRoleRepository, RoleRepository>();
-        services.TryAddScoped<IRightMapRoleRepository, RightMapRoleRepository>();
-        services.TryAddScoped<IUserMapRoleService, UserMapRoleService>();
-        return services.BuildServiceProvider();
-    });
-
     private static readonly Guid Actor = Guid.NewGuid();
 
     /// <summary>Runs one request: a fresh scope, as a web request would have.</summary>
     private static async Task<T> In<S, T>(Func<S, Task<T>> job)
     {
-        using var scope = _provider.Value.CreateScope();
+        using var scope = TestServices.Scope();
         return await job(scope.Get<S>());
     }
 
@@ -104,7 +88,7 @@ public class NavigationTests
         await In<INavigationService, IEnumerable<NavigationModel>>(s => s.CreateAsync(app,
             [Nav(c[0], null, 0, a), Nav(c[1], c[0], 2, a), Nav(c[2], c[0], 1, b), Nav(c[3], null, 1, "other")], Actor));
 
-        using var scope = _provider.Value.CreateScope();
+        using var scope = TestServices.Scope();
         var service = scope.Get<INavigationService>();
         Assert.Equal(4, (await service.ListAllAsync(app)).Count());
         Assert.Equal([c[2]], (await service.ListAllAsync(app, new NavigationQueryModel { Code = c[2] })).Select(x => x.Code));
@@ -123,7 +107,7 @@ public class NavigationTests
         Guid user = Guid.NewGuid(), rightA = Guid.NewGuid(), rightB = Guid.NewGuid(), roleX = Guid.NewGuid(), roleY = Guid.NewGuid();
         string a = TestServices.Unique("R"), b = TestServices.Unique("R");
         var c = Enumerable.Range(0, 5).Select(i => TestServices.Unique("n")).ToArray();
-        using (var scope = _provider.Value.CreateScope())
+        using (var scope = TestServices.Scope())
         {
             var context = scope.Get<UsersManagementDataContext>();
             context.Rights.AddRange(new IdmRight { Id = rightA, Code = a, ApplicationId = app }, new IdmRight { Id = rightB, Code = b, ApplicationId = app });
@@ -139,7 +123,7 @@ public class NavigationTests
             await scope.Get<INavigationService>().CreateAsync(app, [Nav(c[0], null, 0, a), Nav(c[1], c[0], 1, a), Nav(c[2], c[0], 2, b), inactive, right], Actor);
         }
 
-        using var next = _provider.Value.CreateScope();
+        using var next = TestServices.Scope();
         var service = next.Get<INavigationService>();
         var member = new RequestUser { UserId = user, ApplicationId = app };
         Assert.Equal(new[] { c[0], c[1], c[4] }.Order(), (await service.ListNavigationOfAnUserAsync(app, null, member)).Select(x => x.Code).Order());
@@ -163,7 +147,7 @@ public class NavigationTests
             new() { Code = code, Name = name, UrlRewrite = "/" + code, ParentModel = parent };
         static T Data<T>(Response response) => Assert.IsAssignableFrom<ResponseObject<T>>(response).Data;
 
-        using var scope = _provider.Value.CreateScope();
+        using var scope = TestServices.Scope();
         var handler = scope.Get<INavigationHanlder>();
         Response r;
         async Task<NavigationModel> Get(Guid id) => Data<NavigationModel>(await handler.GetAsync(app, id));
@@ -214,7 +198,7 @@ public class NavigationTests
     public async Task Default_menus_are_saved_for_a_new_application()
     {
         var app = Guid.NewGuid();
-        using (var scope = _provider.Value.CreateScope())
+        using (var scope = TestServices.Scope())
             await new CreateDefaultNavigationsForNewApplicationInterceptor(scope.Get<INavigationRepository>())
                 .Intercept(null, new SystemApplication { Id = app }, new RequestUser());
         var admin = new[] { Consts.ADMIN_USER, Consts.ADMIN_ROLE, Consts.ADMIN_NAV }.Select(r => r.ToString("X")).ToList();
