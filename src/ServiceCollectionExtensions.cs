@@ -75,11 +75,24 @@ namespace GALREVAN.Identity.Business
             // Users' store.
             services.AddScoped<Services.IUserRepository, Services.UserRepository>();
 
+            // Applications, rights, roles and the right-to-role and user-to-role mappings.
+            services.AddScoped<IApplicationRepository, ApplicationRepository>();
+            services.AddScoped<Services.IApplicationRepository, Services.ApplicationRepository>();
+            services.AddScoped<IApplicationService, ApplicationService>();
+            services.AddScoped<IRightRepository, Services.RightRepository>();
+            services.AddScoped<IRightService, RightService>();
+            services.AddScoped<IRoleRepository, RoleRepository>();
+            services.AddScoped<IRoleService, Services.RoleService>();
+            services.AddScoped<IRoleHandler, RoleHandler>();
+            services.AddScoped<IRightMapRoleRepository, RightMapRoleRepository>();
+            services.AddScoped<IRightMapRoleService, Services.RightMapRoleService>();
+            services.AddScoped<IRightMapRoleHandler, RightMapRoleHandler>();
+            services.AddScoped<IUserMapRoleRepository, UserMapRoleRepository>();
+            services.AddScoped<IUserMapRoleService, UserMapRoleService>();
+
             // Users: accounts, 2FA, external logins, user-to-role and right-to-user mappings, users' applications, login checks.
             services.AddScoped<IUserService, Services.UserService>();
             services.AddScoped<IUserHandler, UserHandler>();
-            services.AddScoped<IUserMapRoleRepository, UserMapRoleRepository>();
-            services.AddScoped<IUserMapRoleService, UserMapRoleService>();
             services.AddScoped<IUserMapRoleHandler, UserMapRoleHandler>();
             services.AddScoped<IRightMapUserHandler, RightMapUserHandler>();
             services.AddScoped<Services.IUserAppService, Services.UserAppService>();
