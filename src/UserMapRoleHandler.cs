@@ -328,8 +328,8 @@ public class UserMapRoleHandler : IUserMapRoleHandler
                 return new ResponseError(Framework.Models.Code.BadRequest, "Tất cả người dùng đã tồn tại trong nhóm !");
             }
 
-            // Only users that ListUsersAsync finds in this application get membership rows. Ids it
-            // does not return are skipped without an error.
+            // Only users that ListUsersAsync finds in this application and that are not members yet
+            // get membership rows. Ids it does not return are skipped without an error.
             var listUserExisted = await _userRepository.ListUsersAsync(applicationId, listUserId);
             if (listUserExisted is null || !listUserExisted.Any())
             {

@@ -194,7 +194,8 @@ public class UsersTests
         Assert.Equal(VerifyPasswordStatusEnum.IncorrectPassword, (await service.VerifyPasswordAsync(app, user.Id, "wrong")).Status);
         Assert.Equal(VerifyPasswordStatusEnum.UserNotFound, (await service.VerifyPasswordAsync(app, "nobody", UserData.Password)).Status);
         Assert.Equal(200, (int)(await handler.AuthenticateAsync(app, user.UserName, UserData.Password)).Code);
-        Assert.Equal((401, "IncorrectPassword"), ((int)(await handler.AuthenticateAsync(app, user.UserName, "wrong")).Code, (await handler.AuthenticateAsync(app, user.UserName, "wrong")).Message));
+        var wrong = await handler.AuthenticateAsync(app, user.UserName, "wrong");
+        Assert.Equal((401, "IncorrectPassword"), ((int)wrong.Code, wrong.Message));
         Assert.Equal(404, (int)(await handler.AuthenticateAsync(app, "nobody", UserData.Password)).Code);
 
         var locked = await service.UpdateUserActiveAsync(app, user.Id, false, UserData.Actor(app));
