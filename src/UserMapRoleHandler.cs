@@ -328,8 +328,8 @@ public class UserMapRoleHandler : IUserMapRoleHandler
                 return new ResponseError(Framework.Models.Code.BadRequest, "Tất cả người dùng đã tồn tại trong nhóm !");
             }
 
-            // Only users that ListUsersAsync finds in this application get membership rows. Ids it
-            // does not return are skipped without an error.
+            // Only users that ListUsersAsync finds in this application and that are not members yet
+            // get membership rows. Ids it does not return are skipped without an error.
             var listUserExisted = await _userRepository.ListUsersAsync(applicationId, listUserId);
             if (listUserExisted is null || !listUserExisted.Any())
             {
@@ -337,7 +337,7 @@ public class UserMapRoleHandler : IUserMapRoleHandler
             }
 
             List<IdmUserMapRole> listEntityToAdd = new List<IdmUserMapRole>();
-            foreach (var user in listUserExisted)
+            foreach (var user in listUserExisted.Where(u => listEntityExisted.All(e => e.UserId != u.Id)))
             {
                 listEntityToAdd.Add(new IdmUserMapRole { UserId = user.Id, RoleId = roleId, ApplicationId = applicationId });
             }
@@ -364,9 +364,9 @@ public class UserMapRoleHandler : IUserMapRoleHandler
             List<IdmRightMapUser> listRmuToAdd = new List<IdmRightMapUser>();
             foreach (var rightId in childRights)
             {
-                if (listRmuExisted.All(s => s.RightId != rightId))
+                if (listUserId.Any(u => !listRmuExisted.Any(s => s.RightId == rightId && s.UserId == u)))
                 {
-                    foreach (var userId in listUserId)
+                    foreach (var userId in listUserId.Where(u => !listRmuExisted.Any(s => s.RightId == rightId && s.UserId == u)))
                     {
                         listRmuToAdd.Add(new IdmRightMapUser
                         {
@@ -421,7 +421,7 @@ public class UserMapRoleHandler : IUserMapRoleHandler
             }
 
             List<IdmUserMapRole> listEntityToAdd = new List<IdmUserMapRole>();
-            foreach (var id in listRoleId)
+            foreach (var id in listRoleId.Except(listEntityExisted.Select(x => x.RoleId)))
             {
                 listEntityToAdd.Add(new IdmUserMapRole { UserId = userId, RoleId = id, ApplicationId = applicationId });
             }
