@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using Convey.MessageBrokers;
@@ -9,7 +8,6 @@ using GALREVAN.Identity.DB.Entities;
 using GALREVAN.Identity.Models.UserModels;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.IdentityModel.Tokens;
 using Xunit;
 
@@ -21,22 +19,10 @@ public class EmailTests
     private static readonly Guid App = Guid.NewGuid();
     private static readonly Guid A1 = Guid.Parse("a1a1a1a1-0000-0000-0000-000000000001");
     private static readonly string Key = TestServices.Configuration["Authentication:Jwt:Key"];
-    private static readonly IServiceProvider Provider = BuildProvider();
-
-    private static IServiceProvider BuildProvider()
-    {
-        _ = TestServices.Provider; // the test database
-        var services = new ServiceCollection().AddLogging().AddSingleton(TestServices.Configuration)
-            .RegisterUserManagementDbServices(TestServices.Configuration);
-        // The registration has no IUserService yet (issues 4 and 5): the senders' one lookup, over the data context.
-        services.TryAddScoped(UsersByEmail.For);
-        return services.BuildServiceProvider();
-    }
-
     [Fact]
     public async Task Create_account_mail_has_the_language_texts_the_template_and_a_link_token()
     {
-        using var scope = Provider.CreateScope();
+        using var scope = TestServices.Scope();
         var user = NewUser();
         Assert.True(await scope.Get<IIdentityEmail>().SendCreateAccountEmail(App, user));
 
@@ -55,7 +41,7 @@ public class EmailTests
     [Fact]
     public async Task New_password_and_recovery_mails_for_a_user_a_language_and_a_forgot_password_request()
     {
-        using var scope = Provider.CreateScope();
+        using var scope = TestServices.Scope();
         var sender = scope.Get<IIdentityEmail>();
         var user = await SavedUser(scope);
         Assert.True(await sender.SendCreateNewPasswordEmail(App, user, "en"));
@@ -81,7 +67,7 @@ public class EmailTests
     [Fact]
     public async Task In_process_senders_mail_it_and_the_queue_sender_publishes_it()
     {
-        using var scope = Provider.CreateScope();
+        using var scope = TestServices.Scope();
         var user = NewUser();
         foreach (var type in new[] { typeof(IdentityDirectSendingEmail), typeof(IdentityDirectEmailSender), typeof(IdentityEmail) })
         {
@@ -104,7 +90,7 @@ public class EmailTests
     [Fact]
     public async Task Vn_texts_and_the_per_application_template_and_link()
     {
-        using var scope = Provider.CreateScope();
+        using var scope = TestServices.Scope();
         var user = NewUser();
         Assert.True(await scope.Get<IIdentityEmail>().SendCreateAccountEmail(App, user, "vn"));
         var (subject, body) = Assert.Single(MailsTo(user.Email));
@@ -123,7 +109,7 @@ public class EmailTests
     [Fact]
     public async Task Recovery_token_checks_only_while_unaltered_and_unexpired()
     {
-        using var scope = Provider.CreateScope();
+        using var scope = TestServices.Scope();
         var tokens = scope.Get<IPasswordRecoveryTokenProvider>();
         var user = new IdmUser { Id = Guid.NewGuid() };
         var token = await tokens.GenerateRecoverPasswordToken(user);
@@ -169,24 +155,4 @@ public class EmailTests
                     : Regex.Replace(body.Replace("=\r\n", ""), "=([0-9A-F]{2})", h => ((char)Convert.ToByte(h.Groups[1].Value, 16)).ToString());
                 return (subject, body);
             }).ToList();
-
-    /// <summary>IUserService answering FindUserByEmailAsync from the users table; nothing else is called here.</summary>
-    public class UsersByEmail : DispatchProxy
-    {
-        private IServiceProvider _services;
-
-        public static IUserService For(IServiceProvider services)
-        {
-            var proxy = Create<IUserService, UsersByEmail>();
-            ((UsersByEmail)(object)proxy)._services = services;
-            return proxy;
-        }
-
-        protected override object Invoke(MethodInfo method, object[] args)
-        {
-            if (method.Name != nameof(IUserService.FindUserByEmailAsync)) throw new NotSupportedException(method.Name);
-            var (applicationId, email) = ((Guid)args[0], (string)args[1]);
-            return _services.GetRequiredService<UsersManagementDataContext>().Users.FirstOrDefaultAsync(u => u.ApplicationId == applicationId && u.Email == email);
-        }
-    }
 }
