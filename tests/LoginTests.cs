@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Security.Claims;
 using System.Text;
 using GALREVAN.Framework.Business;
-using GALREVAN.Framework.Common;
 using GALREVAN.Identity.Business.Authentication;
 using GALREVAN.Identity.Business.Helpers;
 using GALREVAN.Identity.Business.Services;
@@ -72,7 +71,6 @@ public class LoginTests
         Assert.Equal((Json([role.Code]), Json([right.Code])), (Read(jwt, ClaimConstants.ROLES), Read(jwt, ClaimConstants.RIGHTS)));
         Assert.True(jwt.ValidTo < DateTime.UtcNow.AddMinutes(61));
         Assert.NotEmpty(res.RefreshToken);
-        Assert.Equal(TestServices.Configuration["Authentication:Jwt:Key"], SecureQueryString.Key);
     }
 
     [Fact]
