@@ -70,32 +70,3 @@ namespace GALREVAN.Identity.Models
         public string RefreshToken { get; set; }
     }
 }
-
-namespace GALREVAN.Identity.Business.Authentication
-{
-    /// <summary>
-    /// Sign-in reply of the older response service: the user, the applications, roles, rights and
-    /// navigation codes, and the token.
-    /// </summary>
-    public class AccountResponseModel
-    {
-        public Guid Id { get; set; }
-        public Guid ApplicationId { get; set; }
-        public string Username { get; set; }
-        public string Name { get; set; }
-        public string Email { get; set; }
-        public string PhoneNumber { get; set; }
-        public string AvatarUrl { get; set; }
-        public bool ForceChangePassword { get; set; }
-        public bool? IsSuperUser { get; set; }
-        public Settings Settings { get; set; }
-        public UserDetail UserDetail { get; set; }
-        public UserProfile UserProfile { get; set; }
-        public UserProfile2 UserProfile2 { get; set; }
-        public List<ApplicationModel> Applications { get; set; }
-        public List<string> Roles { get; set; }
-        public List<string> Rights { get; set; }
-        public List<string> Navigations { get; set; }
-        public string Token { get; set; }
-    }
-}
