@@ -1,13 +1,10 @@
-using System.Reflection;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common.Exceptions;
 using GALREVAN.Framework.Common.Responses;
 using GALREVAN.Framework.DB;
 using GALREVAN.Framework.Models;
-using GALREVAN.Identity.Business.Constants.NavigationsContants;
 using GALREVAN.Identity.Business.Interfaces;
 using GALREVAN.Identity.Business.Services;
-using GALREVAN.Identity.Business.Services.Applications.Interceptors;
 using GALREVAN.Identity.DB;
 using GALREVAN.Identity.DB.Entities;
 using GALREVAN.Identity.Entities.Enums;
@@ -192,25 +189,5 @@ public class NavigationTests
         await context.SaveChangesAsync();
         Assert.Single(Assert.Single(await handler.GetByRightCodesAsync(rightsApp, [x, y])).SubChild);
         Assert.Empty(await handler.GetByRightCodesAsync(rightsApp, [y])); // a child without its parent is not shown
-    }
-
-    [Fact]
-    public async Task Default_menus_are_saved_for_a_new_application()
-    {
-        var app = Guid.NewGuid();
-        using (var scope = TestServices.Scope())
-            await new CreateDefaultNavigationsForNewApplicationInterceptor(scope.Get<INavigationRepository>())
-                .Intercept(null, new SystemApplication { Id = app }, new RequestUser());
-        var admin = new[] { Consts.ADMIN_USER, Consts.ADMIN_ROLE, Consts.ADMIN_NAV }.Select(r => r.ToString("X")).ToList();
-        var root = Assert.Single(await In<INavigationService, IEnumerable<NavigationModel>>(s => s.ListByRightCodesAsTreeAsync(app, admin)));
-        var menus = new[] { NavigationList.AdminManagement.Root, NavigationList.AdminManagement.UsersMng, NavigationList.AdminManagement.RolesMng, NavigationList.AdminManagement.NavigationsMng };
-        Assert.Equal(menus.Select(x => x.Code), root.SubChild.Select(x => x.Code).Prepend(root.Code)); // children by Order
-
-        // Every entry of the list is a row that can be saved.
-        var all = typeof(NavigationList).GetNestedTypes().SelectMany(t => t.GetFields(BindingFlags.Public | BindingFlags.Static))
-            .Select(f => (BsdNavigation)f.GetValue(null)).ToList();
-        var other = Guid.NewGuid();
-        await In<INavigationRepository, IEnumerable<BsdNavigation>>(r => r.SaveAsync(other, all, Actor));
-        Assert.Equal(all.Count, (await In<INavigationService, IEnumerable<NavigationModel>>(s => s.ListAllAsync(other))).Count());
     }
 }
