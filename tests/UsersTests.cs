@@ -117,12 +117,33 @@ public class UsersTests
         Assert.Equal([role.Id], await scope.Get<IUserMapRoleService>().GetRolesByUserAsync(app, other.Id));
         Assert.True((await scope.Get<IRightMapUserHandler>().CheckRightMapUserAsync(other.Id, right.Id, app)).Data<bool>());
 
+        // A blank user name finds nobody, not a user without a phone number.
+        var noPhone = UserData.Model();
+        noPhone.PhoneNumber = null;
+        var noPhoneUser = await UserData.Create(scope, app, noPhone);
+        var handlerEmail = TestServices.Unique("handler") + "@example.test";
+        Assert.Equal(200, (int)(await handler.UpdateAsync(user.Id, new UserUpdateRequestModel { Email = handlerEmail }, app)).Code);
+        Assert.Equal(handlerEmail, (await service.FindAsync(app, user.Id)).Email);
+
+        // Deleting a user removes its role links and external logins.
+        var linked = UserData.Model();
+        linked.ListRoleIds = [role.Id];
+        linked.UserExternalLogin = new UserExternalLoginModel { LoginProvider = "google", ProviderKey = TestServices.Unique("key") };
+        var linkedUser = await UserData.Create(scope, app, linked);
+        await service.DeleteAsync(app, linkedUser.Id, actor);
+        Assert.DoesNotContain(linkedUser.Id, await scope.Get<IUserMapRoleService>().GetUserIdsByRoleAsync(app, role.Id));
+        var again = UserData.Model();
+        again.UserExternalLogin = linked.UserExternalLogin;
+        var relinked = await UserData.Create(scope, app, again);
+        Assert.Equal(relinked.Id, (await service.FindUserByLoginProviderAndKeyAsync(app, "google", linked.UserExternalLogin.ProviderKey)).Id);
+
         var more = new[] { await UserData.Create(scope, app), await UserData.Create(scope, app), await UserData.Create(scope, app), await UserData.Create(scope, app) };
         Assert.Equal(user.Id, (await service.DeleteAsync(app, user.Id, actor)).Id);
         Assert.Equal(more[0].Id, (await service.DeleteAsync(app, more[0].UserName, actor)).Id);
         Assert.Equal(2, (await service.DeleteAsync(app, [more[1].Id, more[2].Id], actor)).Count());
         Assert.Equal(200, (int)(await handler.DeleteAsync(app, other.Id)).Code);
         Assert.Equal(200, (int)(await handler.DeleteRangeAsync(app, [more[3].Id])).Code);
+        await service.DeleteAsync(app, [noPhoneUser.Id, relinked.Id], actor);
         Assert.Empty(await service.ListAllAsync(app));
         Assert.Empty(await scope.Get<IUserMapRoleService>().GetRolesByUserAsync(app, other.Id));
     }

@@ -90,6 +90,7 @@ namespace GALREVAN.Identity.Business.Services
         /// </summary>
         public virtual async Task<IdmUser> FindUserByUsernameAsync(Guid applicationId, string username, bool ignoreCache)
         {
+            if (string.IsNullOrWhiteSpace(username)) return null;
             var name = username?.ToLower();
             var users = UsersOf(applicationId).Where(x => x.UserName.ToLower() == name || x.Email.ToLower() == name || x.PhoneNumber == username);
             if (ignoreCache)
@@ -102,12 +103,14 @@ namespace GALREVAN.Identity.Business.Services
 
         public virtual async Task<IdmUser> FindUserByEmailAsync(Guid applicationId, string email)
         {
+            if (string.IsNullOrWhiteSpace(email)) return null;
             var lowerEmail = email?.ToLower();
             return await UsersOf(applicationId).FirstOrDefaultAsync(x => x.Email.ToLower() == lowerEmail);
         }
 
         public virtual async Task<IdmUser> FindUserByPhoneNumberAsync(Guid applicationId, string phoneNumber)
         {
+            if (string.IsNullOrWhiteSpace(phoneNumber)) return null;
             return await UsersOf(applicationId).FirstOrDefaultAsync(x => x.PhoneNumber == phoneNumber);
         }
 
@@ -180,12 +183,18 @@ namespace GALREVAN.Identity.Business.Services
         }
 
         /// <summary>
-        /// Deletes only the application's own users; linked users of other applications and unknown
-        /// ids are skipped.
+        /// Deletes only the application's own users, with their role links, direct rights, external
+        /// logins and application links; linked users of other applications and unknown ids are skipped.
         /// </summary>
         public virtual async Task<IEnumerable<IdmUser>> DeleteAsync(Guid applicationId, IEnumerable<Guid> userIds)
         {
             var users = await _dbContext.Users.Where(x => x.ApplicationId == applicationId && userIds.Contains(x.Id)).ToListAsync();
+            var ids = users.Select(x => x.Id).ToList();
+            _dbContext.UserMapRole.RemoveRange(_dbContext.UserMapRole.Where(x => ids.Contains(x.UserId)));
+            _dbContext.RightMapUser.RemoveRange(_dbContext.RightMapUser.Where(x => ids.Contains(x.UserId)));
+            _dbContext.AspNetUserLogins.RemoveRange(_dbContext.AspNetUserLogins.Where(x => ids.Contains(x.UserId)));
+            _dbContext.UserApplications.RemoveRange(_dbContext.UserApplications.Where(x => ids.Contains(x.UserId)));
+            _dbContext.UserManageApp.RemoveRange(_dbContext.UserManageApp.Where(x => ids.Contains(x.UserId)));
             _dbContext.Users.RemoveRange(users);
             await _dbContext.SaveChangesAsync();
 
