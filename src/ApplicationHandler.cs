@@ -132,20 +132,16 @@ namespace GALREVAN.Identity.Business
                             IdmRightMapRole idmRightMap = new IdmRightMapRole();
                             idmRightMap.RightId = i.RightId;
                             idmRightMap.RoleId = i.RoleId;
-                            // InitCreate is passed the template's id, not the new application's
-                            // id.
-                            var e = idmRightMap.InitCreate(model.TemplateApp.Value);
+                            var e = idmRightMap.InitCreate(model1.Id);
                             m.Add(e);
                         }
 
                         _unitOfWork.GetRepository<IdmRightMapRole>().AddRange(m);
 
                         // This saves the right mappings in a separate unit-of-work call after the
-                        // application has been created. When it writes rows, the caller gets
-                        // ResponseUpdate(Guid.Empty) and not the result of the create, so the new
-                        // id is not returned.
+                        // application has been created, and answers with the new application's id.
                         if (await _unitOfWork.SaveAsync() > 0)
-                            return new ResponseUpdate(Guid.Empty);
+                            return new ResponseUpdate(model1.Id);
                         Serilog.Log.Error("The sql statement is not executed!");
                         return new ResponseError(
                             Code.BadRequest,

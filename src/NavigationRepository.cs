@@ -184,6 +184,8 @@ namespace GALREVAN.Identity.Business
             {
                 throw new Exception("Navigations updated failed.");
             }
+            // Detached, so later writes in this scope can attach the fresh cached copies.
+            foreach (var entity in updates) _dbContext.Entry(entity).State = EntityState.Detached;
 
             // c_left, c_right and c_level are rebuilt by the NavigationReorder stored procedure
             // (SQL Server and PostgreSQL).
@@ -294,10 +296,10 @@ namespace GALREVAN.Identity.Business
                 var queryText = PredicateBuilder.False<BsdNavigation>();
                 foreach (var item in query.ListTextSearch)
                 {
-                    queryText = queryText.Or(x => x.Code.ToLower().Contains(query.FullTextSearch.ToLower()) || x.Name.ToLower().Contains(query.FullTextSearch.ToLower())
-                    || x.UrlRewrite.ToLower().Contains(query.FullTextSearch.ToLower()));
+                    queryText = queryText.Or(x => x.Code.ToLower().Contains(item.ToLower()) || x.Name.ToLower().Contains(item.ToLower())
+                    || x.UrlRewrite.ToLower().Contains(item.ToLower()));
                 }
-                where.And(queryText);
+                where = where.And(queryText);
             }
 
             if (!string.IsNullOrEmpty(query.FullTextSearch))

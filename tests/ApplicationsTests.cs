@@ -15,6 +15,11 @@ public class ApplicationsTests
         var code = TestServices.Unique("app");
         var parent = await apps.CreateAsync(new ApplicationCreateModel { Name = "Parent", Code = code, Domains = code + ".example.org", ImageUrl = "p.png" }, Actor);
         var child = await apps.CreateAsync(Guid.Empty, new ApplicationCreateModel { Name = "Child", Code = code + "c", ParentId = parent.Id }, Actor);
+        var rights = scope.Get<IRightService>();
+        var right = await rights.FindByCodeAsync(parent.Id, "1001");
+        right.Name = "Renamed";
+        Assert.Equal("Renamed", (await rights.SaveAsync(parent.Id, right, Actor)).Name);
+        Assert.Equal("admin", Assert.Single(await rights.ListRolesByRightsAsync(parent.Id, [right.Id])).Code);
 
         Assert.Equal("Parent", (await apps.FindAsync(parent.Id)).Name);
         Assert.Equal("p.png", (await apps.FindByCodeAsync(code)).ImageUrl);

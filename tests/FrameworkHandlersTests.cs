@@ -140,8 +140,13 @@ public class FrameworkHandlersTests
         Assert.Equal(new[] { first, second }.Order(), Data<List<ApplicationModel>>(await handler.GetAllByUserIdAsync(user)).Select(x => x.Id).Order());
         Assert.Equal(first, Data<ApplicationModel>(await handler.GetDefautByUserIdAsync(user)).Id);
 
+        context.RightMapRole.Add(new IdmRightMapRole { RightId = Guid.NewGuid(), RoleId = Guid.NewGuid(), ApplicationId = first });
+        await context.SaveChangesAsync();
+        var copy = Assert.IsType<ResponseUpdate>(await handler.CreateAsync(new ApplicationCreateModel { Name = name + "-copy", TemplateApp = first })).Id;
+        Assert.Equal((1, 1), (await context.RightMapRole.CountAsync(x => x.ApplicationId == first), await context.RightMapRole.CountAsync(x => x.ApplicationId == copy)));
+
         Assert.Equal(200, (await handler.DeleteAsync(first)).Code);
-        Assert.Equal(200, (await handler.DeleteRangeAsync([second])).Code);
+        Assert.Equal(200, (await handler.DeleteRangeAsync([second, copy])).Code);
         Assert.Empty(Data<List<ApplicationModel>>(await handler.GetAllAsync(new ApplicationQueryModel { FullTextSearch = name })));
     }
 

@@ -91,10 +91,15 @@ public class NavigationTests
         Assert.Equal([c[2]], (await service.ListAllAsync(app, new NavigationQueryModel { Code = c[2] })).Select(x => x.Code));
         var page = await service.GetAllAsync(app, new NavigationQueryModel { FullTextSearch = "NAV", PageSize = 3, Sort = "-Order" });
         Assert.Equal((4, 3), (page.TotalRecords, page.Content.Count));
+        Assert.Equal((c[1], c[0]), (page.Content[0].Code, Assert.Single((await service.GetAllAsync(app, new NavigationQueryModel { PageSize = 1, Sort = "Order" })).Content).Code));
+        Assert.Equal(new[] { c[2], c[3] }.Order(), (await service.ListAllAsync(app, new NavigationQueryModel { ListTextSearch = [c[3], c[2]] })).Select(x => x.Code).Order());
         Assert.Equal(new[] { c[0], c[1] }.Order(), (await service.ListByRightCodesAsync(app, [a])).Select(x => x.Code).Order());
 
         var root = Assert.Single(await service.ListByRightCodesAsTreeAsync(app, [a, b]));
         Assert.Equal([c[0], c[2], c[1]], root.SubChild.Select(x => x.Code).Prepend(root.Code)); // children by Order
+
+        var saved = await service.CreateAsync(app, Nav(TestServices.Unique("nav")), Actor); // saved twice in one scope
+        Assert.Equal("Again", (await service.UpdateAsync(app, saved.Id, Upd(saved.Code, null, "Again"), Actor)).Name);
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using GALREVAN.Framework.DB.Extensions;
 
 namespace GALREVAN.Framework.Common.Extensions
 {
@@ -9,7 +10,8 @@ namespace GALREVAN.Framework.Common.Extensions
     {
         /// <summary>
         /// Counts and pages the sequence in memory. currentPage is 1-based. A page size of 0 gives
-        /// an infinite page count, which casts to an undefined int. The sort argument is not used.
+        /// an infinite page count, which casts to an undefined int. The rows are sorted first, as
+        /// Sorting.ApplySort reads the sort text.
         /// </summary>
         public static GALREVAN.Framework.Common.Pagination<T> GetPaged<T>(this IEnumerable<T> source, int currentPage, int pageSize, string sort)
         {
@@ -23,7 +25,7 @@ namespace GALREVAN.Framework.Common.Extensions
             var pageCount = (double)result.TotalRecords / pageSize;
             result.TotalPages = (int)Math.Ceiling(pageCount);
             int num = (currentPage - 1) * pageSize;
-            result.Content = source.Skip(num).Take(pageSize).ToList();
+            result.Content = source.AsQueryable().ApplySort(sort).Skip(num).Take(pageSize).ToList();
             return result;
         }
 

@@ -168,7 +168,7 @@ namespace GALREVAN.Framework.DB.Extensions
         }
     }
 
-    internal static class Sorting
+    public static class Sorting
     {
         /// <summary>
         /// Orders by the sort text: property names separated by commas, each descending when written "-Name"

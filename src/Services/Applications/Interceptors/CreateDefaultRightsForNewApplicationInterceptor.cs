@@ -82,7 +82,6 @@ namespace GALREVAN.Identity.Business.Services.Applications.Interceptors
 
                     rights.Add(new IdmRight()
                     {
-                        Id = Guid.NewGuid(),
                         ApplicationId = applicationId,
                         Code = code,
                         GroupCode = displayAttribute.GroupName,
