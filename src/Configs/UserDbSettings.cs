@@ -16,7 +16,6 @@ namespace GALREVAN.Identity.DB.Configs
     /// </summary>
     public enum DatabaseType
     {
-        SqlServer,
         PostgreDatabase,
         PostgresDatabase,
         Postgre,

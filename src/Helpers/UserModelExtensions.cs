@@ -27,8 +27,7 @@ namespace GALREVAN.Identity.Business.Helpers
             }
 
             // Other users get only the applications mapped to them within their current
-            // application. These are mapped from SystemApplication entities. ApplicationId must be
-            // non-null here too.
+            // application. ApplicationId must be non-null here too.
             return (await userManageAppService.GetApplicationByUserAsync(user.ApplicationId.Value, RequestUserUtils.CreateRequestUser(user.ApplicationId.Value, user.Id))).ToList();
         }
 

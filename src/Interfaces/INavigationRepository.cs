@@ -12,8 +12,6 @@ public interface INavigationRepository
     Task<BsdNavigation> FindAsync(Guid applicationId, Guid navigationId);
     Task<BsdNavigation> FindByCodeAsync(Guid applicationId, string code);
     Task<BsdNavigation> FindByUrlRewriteAsync(Guid applicationId, string urlRewrite);
-    Task<IEnumerable<BsdNavigation>> ListByIdsAsync(Guid applicationId, IEnumerable<Guid> navIds);
-    Task<IEnumerable<BsdNavigation>> ListByCodesAsync(Guid applicationId, IEnumerable<string> navigationCodes);
     Task<IEnumerable<BsdNavigation>> ListByRightCodesAsync(Guid applicationId, IEnumerable<string> rightCodes);
     Task<IEnumerable<BsdNavigation>> ListAllAsync(Guid applicationId, NavigationQueryModel query);
     Task<IEnumerable<BsdNavigation>> ListAllAsync(Guid applicationId);
@@ -24,6 +22,4 @@ public interface INavigationRepository
     Task<Guid> DeleteAsync(Guid applicationId, Guid navId);
     Task<IEnumerable<Guid>> DeleteAsync(Guid applicationId, IEnumerable<Guid> navIds);
     Task<IEnumerable<Guid>> DeleteAsync(Guid applicationId, IEnumerable<string> navCodes);
-    Task ReorderNavigations(Guid applicationId);
-    void InvalidCache(Guid applicationId);
 }
