@@ -91,7 +91,7 @@ namespace GALREVAN.Identity.Business.Services
         public virtual async Task<IdmUser> FindUserByUsernameAsync(Guid applicationId, string username, bool ignoreCache)
         {
             if (string.IsNullOrWhiteSpace(username)) return null;
-            var name = username?.ToLower();
+            var name = username.ToLower();
             var users = UsersOf(applicationId).Where(x => x.UserName.ToLower() == name || x.Email.ToLower() == name || x.PhoneNumber == username);
             if (ignoreCache)
             {
@@ -104,7 +104,7 @@ namespace GALREVAN.Identity.Business.Services
         public virtual async Task<IdmUser> FindUserByEmailAsync(Guid applicationId, string email)
         {
             if (string.IsNullOrWhiteSpace(email)) return null;
-            var lowerEmail = email?.ToLower();
+            var lowerEmail = email.ToLower();
             return await UsersOf(applicationId).FirstOrDefaultAsync(x => x.Email.ToLower() == lowerEmail);
         }
 
