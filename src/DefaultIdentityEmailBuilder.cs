@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
@@ -39,9 +40,8 @@ namespace GALREVAN.Identity.Business
         }
 
         /// <summary>
-        /// If the language file or its "CreateAccount" section cannot be read, GetLanguageKeyValue
-        /// returns null and the TryGetValue call throws a NullReferenceException; the fallback
-        /// subject applies only when the section exists but has no "subject" key.
+        /// If the language file or its "CreateAccount" section cannot be read, or it has no
+        /// "subject" key, the fallback subject applies.
         /// </summary>
         public virtual string BuildCreateAccountEmailSubject(Guid applicationId, UserBaseModel user, string language)
         {
@@ -63,8 +63,7 @@ namespace GALREVAN.Identity.Business
             // server time; set-password and reset tokens are level 1 and expire after one day.
             string token = TokenHelpers.CreateToken(new Framework.Common.Token.TokenInfo { ObjectId = user.Id, Level = 3, DateTimeExpired = DateTime.Now.AddDays(3) }, _authenticationSettings.Jwt.Key);
 
-            // A null dictionary from GetLanguageKeyValue makes the loop in GetEmailContent throw,
-            // so a missing language file fails the body build.
+            // A missing language file gives no texts, so the template keeps its placeholders.
             string template = GetEmailContent(applicationId, languages);
 
             template = ReplaceEmailContent(applicationId, template, user, token);
@@ -125,7 +124,7 @@ namespace GALREVAN.Identity.Business
         /// <summary>
         /// The language picks an embedded resource by name, so "en" loads
         /// GALREVAN.Identity.Business.langs.en.json; an unknown name gives a null stream and an
-        /// exception that GetLanguageKeyValue catches.
+        /// exception that GetLanguageKeyValue turns into no texts.
         /// </summary>
         protected virtual JsonDocument GetLanguageContent(string language)
         {
@@ -152,9 +151,9 @@ namespace GALREVAN.Identity.Business
             }
 
             StringBuilder template = new(htmlBody);
-            template.Replace("{{username}}", user.UserName);
-            template.Replace("{{name}}", user.Name);
-            template.Replace("{{avatar}}", user.AvatarUrl);
+            template.Replace("{{username}}", WebUtility.HtmlEncode(user.UserName));
+            template.Replace("{{name}}", WebUtility.HtmlEncode(user.Name));
+            template.Replace("{{avatar}}", WebUtility.HtmlEncode(user.AvatarUrl));
             // StringBuilder.Replace with a null value removes the placeholder, so a user without a
             // name or avatar leaves an empty spot.
             template.Replace("{{callbackUrl}}", $"{resetPasswordLink}{token}");
@@ -224,17 +223,18 @@ namespace GALREVAN.Identity.Business
         {
             try
             {
-                JsonElement languageElement = GetLanguageContent(language).RootElement;
+                using JsonDocument languageContent = GetLanguageContent(language);
+                JsonElement languageElement = languageContent.RootElement;
                 JsonElement emailContent = languageElement.GetProperty("Email");
                 emailContent = emailContent.GetProperty(emailType);
 
                 // Every value in the section must be a JSON string; numbers or nested objects make
-                // deserialization throw, which the catch turns into null.
+                // deserialization throw, which the catch turns into no texts.
                 return JsonSerializer.Deserialize<Dictionary<string, string>>(emailContent.ToString());
             }
             catch (Exception)
             {
-                return null;
+                return new Dictionary<string, string>();
             }
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -183,9 +184,9 @@ namespace GALREVAN.Identity.Business
             }
 
             return htmlBody
-                .Replace("{{username}}", user.UserName)
-                .Replace("{{name}}", user.Name)
-                .Replace("{{avatar}}", user.AvatarUrl)
+                .Replace("{{username}}", WebUtility.HtmlEncode(user.UserName))
+                .Replace("{{name}}", WebUtility.HtmlEncode(user.Name))
+                .Replace("{{avatar}}", WebUtility.HtmlEncode(user.AvatarUrl))
                 .Replace("{{callbackUrl}}", recoverPassworkLink + token);
         }
 

@@ -18,7 +18,8 @@ namespace GALREVAN.Identity.Business
 
         protected UserCollection()
         {
-            // The handler field is never assigned, so GetAll here runs on a null reference.
+            // GetAll needs only the unit of work, so the handler's other services are left out.
+            _handler = new UserHandler(new Framework.DB.UnitOfWork(new Framework.DB.DatabaseFactory()), null, null, null, null, null);
             LoadToHashSet();
         }
 

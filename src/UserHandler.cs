@@ -359,6 +359,7 @@ public class UserHandler : IUserHandler
 
     // The update is recorded as made by the administrator id.
     var result = await _dbHandler.UpdateAsync(id, userEntity, applicationId, UserConstants.AdministratorId);
+    if (result.Code != Code.OK) return result;
     if (result != null)
     {
       // Invalid cache
@@ -576,7 +577,7 @@ public class UserHandler : IUserHandler
       expression.And(s => s.Type != null && query.UserTypes.Select(x => (int)x).Contains(s.Type.Value));
     }
 
-    if (query.ApplicationId != null)
+    if (query.ApplicationId != null && !query.SearchAllApp)
     {
       expression.And(s => s.ApplicationId == (Guid)query.ApplicationId);
     }

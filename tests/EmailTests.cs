@@ -104,6 +104,11 @@ public class EmailTests
         Assert.StartsWith($"A1 Forgot your password? {user.UserName} https://a1.example.test/reset?token=ey",
             builder.BuildRecoverPasswordEmailBody(A1, user, "en"));
         Assert.Contains("<a href=\"https://accounts.example.test/recover?token=ey", builder.BuildRecoverPasswordEmailBody(App, user, "en"));
+
+        // A name is written into the mail as text; a language with no file gives the fallback subject.
+        user.Name = "<b>Ann</b>";
+        Assert.Contains("Hi &lt;b&gt;Ann&lt;/b&gt;,", scope.Get<IIdentityEmailBuilder>().BuildCreateAccountEmailBody(App, user, "en"));
+        Assert.Equal("S-ERP - reset your password", scope.Get<IIdentityEmailBuilder>().BuildRecoverPasswordEmailSubject(App, user, "fr"));
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using GALREVAN.Framework.Business;
 using GALREVAN.Identity.Business.Services;
 using GALREVAN.Identity.DB;
 using GALREVAN.Identity.DB.Entities;
@@ -6,6 +8,25 @@ using Microsoft.EntityFrameworkCore;
 using Xunit;
 
 namespace GALREVAN.Identity.Business.Tests;
+
+/// <summary>Records which hook family each change of a user's applications reaches.</summary>
+public class AppLinkHook : IUserManageAppAfterSavedInterceptor, IUserManageAppAfterDeletedInterceptor
+{
+    public static readonly ConcurrentQueue<string> Calls = new();
+    public int Order => 0;
+
+    Task IUserManageAppAfterSavedInterceptor.Intercept(Guid applicationId, IEnumerable<Guid> userIds, string message, RequestUser actor)
+    {
+        Calls.Enqueue("saved " + message);
+        return Task.CompletedTask;
+    }
+
+    Task IUserManageAppAfterDeletedInterceptor.Intercept(Guid applicationId, IEnumerable<Guid> userIds, string message, RequestUser actor)
+    {
+        Calls.Enqueue("deleted " + message);
+        return Task.CompletedTask;
+    }
+}
 
 public class UserMappingsTests
 {
@@ -163,7 +184,12 @@ public class UserMappingsTests
 
         await userApps.RemoveApplicationFromUserAsync(parent, user.Id, c1, actor);
         Assert.Empty(await userApps.GetApplicationUsersAsync(c1));
+        Assert.Contains($"saved AddApplicationsToUser[appIds:{parent},{c1},{c2}][username:{user.UserName}]", AppLinkHook.Calls);
+        Assert.Contains($"deleted RemoveApplicationFromUser[appId:{c1}][userId:{user.Id}]", AppLinkHook.Calls);
         Assert.Equal([c1], await userApps.UpdateUserApplicationsAsync(parent, user.Id, [c1], actor));
+        // A rejected id leaves the links as they were.
+        await Assert.ThrowsAsync<ArgumentException>(() => userApps.UpdateUserApplicationsAsync(parent, user.Id, [c2, stranger], actor));
+        Assert.Equal([user.Id], (await userApps.GetApplicationUsersAsync(c1)).Select(x => x.Id));
         Assert.Equal([c2], await userApps.UpdateApplicationUsersAsync(parent, c2, [user.Id], actor));
         Assert.Single(await userApps.RemoveApplicationUserAsync(c2, [user.Id], actor));
         Assert.Single(await userApps.RemoveAllApplicationsFromUserAsync(parent, user.Id, actor));

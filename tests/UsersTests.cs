@@ -1,4 +1,6 @@
+using System.Collections.Concurrent;
 using GALREVAN.Framework.Business;
+using GALREVAN.Identity.Business.Services;
 using GALREVAN.Identity.Business.Helpers;
 using GALREVAN.Identity.Business.Services.Results;
 using GALREVAN.Identity.Business.Services.UserPrivilegeCheck;
@@ -6,6 +8,7 @@ using GALREVAN.Identity.DB;
 using GALREVAN.Identity.DB.Entities;
 using GALREVAN.Identity.Models;
 using GALREVAN.Identity.Models.UserModels;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using OtpNet;
 using Xunit;
@@ -51,6 +54,20 @@ internal static class UserData
 
     public static T Data<T>(this Responses.Response response) =>
         Assert.IsAssignableFrom<Responses.ResponseObject<T>>(response).Data;
+}
+
+/// <summary>Records, per user, the name a user-saved hook saw before and after the change.</summary>
+public class UserSavedHook : IUserAfterSavedInterceptor
+{
+    public static readonly ConcurrentDictionary<Guid, (string Old, string New)> Names = new();
+    public int Order => 0;
+    public Task Intercept(Guid applicationId, IdmUser updatedUser, string message, RequestUser actor) => Task.CompletedTask;
+
+    public Task Intercept(Guid applicationId, IdmUser oldUser, IdmUser updatedUser, RequestUser actor)
+    {
+        Names[updatedUser.Id] = (oldUser?.Name, updatedUser.Name);
+        return Task.CompletedTask;
+    }
 }
 
 public class UsersTests
@@ -106,6 +123,7 @@ public class UsersTests
         await service.PatchUpdateAsync(app, user.Id, new UserPatchUpdateRequestModel { Name = "Renamed", UserDetail = new UserDetail { City = "Hue" } }, actor);
         var saved = await service.FindAsync(app, user.Id);
         Assert.Equal((email, "Renamed", "Hue", user.PhoneNumber), (saved.Email, saved.Name, saved.UserDetail.City, saved.PhoneNumber));
+        Assert.Equal(("User", "Renamed"), UserSavedHook.Names[user.Id]);
         var used = await Assert.ThrowsAsync<ArgumentException>(() => service.UpdateAsync(app, user.Id, new UserUpdateRequestModel { Email = other.Email }, actor));
         Assert.Equal("EmailUsed", used.Message);
 
@@ -185,6 +203,19 @@ public class UsersTests
         Assert.Equal([role.Id], detail.ListRole.Select(x => x.Id));
         Assert.Equal(2, (await handler.GetAllAsync(new UserQueryModel { ApplicationId = app })).Data<List<UserPasswordModel>>().Count);
         Assert.Equal(2, (await handler.GetPageAsync(new UserQueryModel { ApplicationId = app, PageSize = 1 })).Data<GALREVAN.Framework.Common.Pagination<UserPasswordModel>>().TotalRecords);
+        var allApps = new UserQueryModel { ApplicationId = app, SearchAllApp = true, UserName = parentUser.UserName };
+        Assert.Equal(parentUser.Id, (await handler.GetAllAsync(allApps)).Data<List<UserPasswordModel>>().Single().Id);
+        UserCollection.Instance.LoadToHashSet();
+        Assert.True(UserCollection.Instance.CheckName(model.UserName));
+
+        // With only EnableSplitAppCode set, "code.name" is looked up in the application of that code.
+        var splitApp = await UserData.Add(scope, new SystemApplication { Id = Guid.NewGuid(), Code = TestServices.Unique("app"), Name = "App" });
+        var splitModel = UserData.Model();
+        splitModel.UserName = splitApp.Code + ".ann";
+        var splitUser = await UserData.Create(scope, splitApp.Id, splitModel);
+        using var splitScope = TestServices.Build(new ConfigurationBuilder().AddConfiguration(TestServices.Configuration)
+            .AddInMemoryCollection(new Dictionary<string, string> { ["EnableSplitAppCode"] = "true" }).Build()).CreateScope();
+        Assert.Equal(splitUser.Id, (await splitScope.Get<IUserService>().FindByUsernameAsync(Guid.Empty, splitModel.UserName)).Id);
     }
 
     [Fact]

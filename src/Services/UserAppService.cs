@@ -21,14 +21,14 @@ namespace GALREVAN.Identity.Business.Services
         private readonly UsersManagementDataContext _dbContext;
         private readonly IUserRepository _userRepository;
         private readonly Business.IApplicationRepository _applicationRepository;
-        private readonly IEnumerable<IUserManageAppAfterDeletedInterceptor> _userManageAppAfterSavedInterceptors;
-        private readonly IEnumerable<IUserManageAppAfterSavedInterceptor> _userManageAppAfterDeletedInterceptors;
+        private readonly IEnumerable<IUserManageAppAfterSavedInterceptor> _userManageAppAfterSavedInterceptors;
+        private readonly IEnumerable<IUserManageAppAfterDeletedInterceptor> _userManageAppAfterDeletedInterceptors;
 
         public UserAppService(UsersManagementDataContext dbContext,
             Business.IApplicationRepository applicationRepository,
             IUserRepository userRepository,
-            IEnumerable<IUserManageAppAfterDeletedInterceptor> userManageAppAfterSavedInterceptors,
-            IEnumerable<IUserManageAppAfterSavedInterceptor> userManageAppAfterDeletedInterceptors)
+            IEnumerable<IUserManageAppAfterSavedInterceptor> userManageAppAfterSavedInterceptors,
+            IEnumerable<IUserManageAppAfterDeletedInterceptor> userManageAppAfterDeletedInterceptors)
         {
             _dbContext = dbContext;
             _applicationRepository = applicationRepository;
@@ -59,6 +59,7 @@ namespace GALREVAN.Identity.Business.Services
         {
             var userApps = new List<UserApplication>();
             var user = await _userRepository.FindAsync(applicationId, userId);
+            if (user == null) throw new NotFoundException("UserNotFound");
             foreach (var item in appIds)
             {
                 // The parent application itself is never stored as a link, so it is skipped and
@@ -97,9 +98,11 @@ namespace GALREVAN.Identity.Business.Services
         {
             var userApp = await _dbContext.UserApplications.AsQueryable().Where(x =>
                 x.ApplicationId.Equals(applicationId) && x.UserId.Equals(userId) && x.AppId.Equals(appId)).FirstOrDefaultAsync();
+            if (userApp == null) throw new NotFoundException("UserApplicationNotFound");
             _dbContext.UserApplications.Remove(userApp);
             await _dbContext.SaveChangesAsync();
-            await InterceptAfterUserMapRoleSaved(applicationId, new Guid[1] { userId }, $"RemoveApplicationFromUser[appId:{appId}][userId:{userId}]", actor);
+            _userRepository.InvalidCache(appId, userId);
+            await InterceptAfterUserMapRoleDeleted(applicationId, new Guid[1] { userId }, $"RemoveApplicationFromUser[appId:{appId}][userId:{userId}]", actor);
             return userApp.Id;
         }
 
@@ -111,17 +114,18 @@ namespace GALREVAN.Identity.Business.Services
             await _dbContext.SaveChangesAsync();
             _userRepository.InvalidCache(applicationId, userApps.Select(x => x.UserId));
 
-            await InterceptAfterUserMapRoleSaved(applicationId, new Guid[1] { userId }, $"RemoveAllApplicationsFromUser[userId:{userId}]", actor);
+            await InterceptAfterUserMapRoleDeleted(applicationId, new Guid[1] { userId }, $"RemoveAllApplicationsFromUser[userId:{userId}]", actor);
             return userApps.Select(x => x.Id);
         }
 
         public virtual async Task<IEnumerable<Guid>> UpdateUserApplicationsAsync(Guid applicationId, Guid userId, IEnumerable<Guid> appIds, RequestUser actor)
         {
-            // Removal is committed by its own save before any add runs, so if an add throws, the
-            // user is left with no links. For example, ids {A, B} where B is not a child remove
-            // all links, then throw on B without adding A.
+            // Removal and adds share one transaction, so if an add throws (for example, ids {A, B}
+            // where B is not a child), the user keeps the links it had.
+            using var transaction = await _dbContext.Database.BeginTransactionAsync();
             await RemoveAllApplicationsFromUserAsync(applicationId, userId, actor);
             var result = await AddApplicationsToUserAsync(applicationId, userId, appIds, actor);
+            await transaction.CommitAsync();
             // The add step clears caches only under the child ids, so the parent-scoped cache is
             // cleared here too.
             _userRepository.InvalidCache(applicationId, userId);
@@ -224,10 +228,12 @@ namespace GALREVAN.Identity.Business.Services
 
         public virtual async Task<IEnumerable<Guid>> UpdateApplicationUsersAsync(Guid applicationId, Guid appId, IEnumerable<Guid> userIds, RequestUser actor)
         {
-            // Removal is committed before the adds are validated, so an unknown user leaves the
-            // application with no users.
+            // Removal and adds share one transaction, so an unknown user leaves the application's
+            // users as they were.
+            using var transaction = await _dbContext.Database.BeginTransactionAsync();
             await RemoveAllUsersFromApplicationAsync(applicationId, appId, actor);
             var result = await AddApplicationUsersAsync(applicationId, appId, userIds, actor);
+            await transaction.CommitAsync();
             _userRepository.InvalidCache(applicationId, userIds);
             await InterceptAfterUserMapRoleSaved(applicationId, userIds, $"UpdateApplicationUsers[appId:{appId}]", actor);
             return result;
@@ -251,7 +257,7 @@ namespace GALREVAN.Identity.Business.Services
         /// </summary>
         private async Task InterceptAfterUserMapRoleSaved(Guid applicationId, IEnumerable<Guid> userIds, string message, RequestUser actor)
         {
-            foreach (IUserManageAppAfterDeletedInterceptor interceptor in _userManageAppAfterSavedInterceptors.OrderBy(x => x.Order))
+            foreach (IUserManageAppAfterSavedInterceptor interceptor in _userManageAppAfterSavedInterceptors.OrderBy(x => x.Order))
             {
                 await interceptor.Intercept(applicationId, userIds, message, actor);
             }
@@ -259,7 +265,7 @@ namespace GALREVAN.Identity.Business.Services
 
         private async Task InterceptAfterUserMapRoleDeleted(Guid applicationId, IEnumerable<Guid> userIds, string message, RequestUser actor)
         {
-            foreach (IUserManageAppAfterSavedInterceptor interceptor in _userManageAppAfterDeletedInterceptors.OrderBy(x => x.Order))
+            foreach (IUserManageAppAfterDeletedInterceptor interceptor in _userManageAppAfterDeletedInterceptors.OrderBy(x => x.Order))
             {
                 await interceptor.Intercept(applicationId, userIds, message, actor);
             }

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using GALREVAN.Framework.ApiUtils;
 using GALREVAN.Framework.Common;
+using GALREVAN.Framework.Common.Exceptions;
 using GALREVAN.Identity.Business;
 using GALREVAN.Identity.DB;
 using GALREVAN.Identity.DB.Entities;
@@ -96,6 +97,7 @@ namespace GALREVAN.Identity.Business.Services
             var userApp = await _dbContext.UserManageApp.Where(x =>
                     x.ApplicationId.Equals(applicationId) && x.UserId.Equals(userId)
                                                           && x.AppId.Equals(appId)).FirstOrDefaultAsync();
+            if (userApp == null) throw new NotFoundException("UserApplicationNotFound");
             _dbContext.UserManageApp.Remove(userApp);
             await _dbContext.SaveChangesAsync();
             // Returns the id of the link row that was removed, not the sub-application id.

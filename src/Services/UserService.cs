@@ -101,7 +101,7 @@ namespace GALREVAN.Identity.Business.Services
         }        
         public virtual async Task<IdmUser> FindByUsernameAsync(Guid applicationId, string username)
         {
-            if (_configuration?.GetValue<bool>("EnableSplitAppCodeFromUsername") ?? _configuration?.GetValue<bool>("EnableSplitAppCode") ?? false)
+            if (_configuration?.GetValue<bool?>("EnableSplitAppCodeFromUsername") ?? _configuration?.GetValue<bool?>("EnableSplitAppCode") ?? false)
             {
                 if (applicationId == Guid.Empty || applicationId == GALREVAN.Framework.Constants.Constants.AppConstants.RootAppId)
                 {
@@ -349,6 +349,7 @@ namespace GALREVAN.Identity.Business.Services
             {
                 throw new NotFoundException("UserNotFound");
             }
+            var oldUser = exist.Clone();
 
             if (model.Email != null && !string.IsNullOrWhiteSpace(model.Email))
             {
@@ -490,7 +491,7 @@ namespace GALREVAN.Identity.Business.Services
                 exist.LabelsObjs = model.LabelsObjs;
             }
             var res = await _userRepository.SaveAsync(applicationId, exist, actor.UserId);
-            await InterceptAfterUserSaved(applicationId, exist, res, actor);
+            await InterceptAfterUserSaved(applicationId, oldUser, res, actor);
             await InterceptAfterUserSaved(applicationId, res, messageLog, actor);
             return res;
         }
