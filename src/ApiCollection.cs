@@ -24,7 +24,9 @@ namespace GALREVAN.Identity.Business
 
         public void LoadToHashSet()
         {
-            Collection = new HashSet<BaseApiModel>();
+            // Each set is filled aside and then swapped in whole, so readers never see it half
+            // filled.
+            var collection = new HashSet<BaseApiModel>();
             var response = _handler.GetAll();
 
             if (response.Code == 200)
@@ -37,7 +39,7 @@ namespace GALREVAN.Identity.Business
                         // Name, URL and HTTP method are lower-cased on load, so callers must pass
                         // lower-case text to the string lookups; a null in any of these throws
                         // during load.
-                        Collection.Add(new BaseApiModel
+                        collection.Add(new BaseApiModel
                         {
                             Id = item.Id,
                             Name = item.Name.ToLower(),
@@ -49,13 +51,13 @@ namespace GALREVAN.Identity.Business
                     }
                 }
             }
-            
+            Collection = collection;
             
             #region load
 
             // Role links load independently, so an endpoint failure still leaves this set filled
             // and the reverse holds too.
-            ApiRoleCollection = new HashSet<ApiRoleModel>();
+            var apiRoleCollection = new HashSet<ApiRoleModel>();
 
             var responseApiRole = _handler.GetAllApiRole();
 
@@ -66,10 +68,11 @@ namespace GALREVAN.Identity.Business
                 {
                     foreach (var item in resposneObject.Data)
                     {
-                        ApiRoleCollection.Add(item);
+                        apiRoleCollection.Add(item);
                     }
                 }
             }
+            ApiRoleCollection = apiRoleCollection;
 
             #endregion
         }

@@ -116,7 +116,7 @@ namespace GALREVAN.Identity.Business
             request.Id = Guid.NewGuid();
             // The string names the field the create call is given, here the URL.
             var result = await _dbHandler.CreateAsync(request, "ApiUrl");
-            if (result.Code == Code.Success && model.ListRoleId != null)
+            if (result.Code == Code.Success && model.ListRoleId?.Count > 0)
             {
                 try
                 {
@@ -133,16 +133,18 @@ namespace GALREVAN.Identity.Business
                         });
                     }
 
-                    // The endpoint row is already saved at this point, so a failure while saving
-                    // role links is only logged and the caller still gets the create result.
+                    // The endpoint row is already saved at this point; a failure while saving role
+                    // links is logged and answered as an error.
                     if (await _unitOfWork.SaveAsync() <= 0)
                     {
                         Log.Error("Lưu dữ liệu không thành công!!!");
+                        return new ResponseError(Code.BadRequest, "Câu lệnh sql không thể thực thi");
                     }
                 }
                 catch (Exception e)
                 {
                     Log.Error(e, "Có lỗi xảy ra");
+                    return new ResponseError(Code.InternalServerError, "Có lỗi trong quá trình xử lý: " + e.Message);
                 }
             }
 
@@ -233,15 +235,15 @@ namespace GALREVAN.Identity.Business
         /// <param name="listId">List UUID</param>
         public virtual async Task<Response> DeleteRangeAsync(IList<Guid> listId)
         {
-            // The result is built from the requested ids, so each id is reported as deleted
-            // whatever DeleteAsync returned for it.
+            // Only the ids that DeleteAsync reports as deleted are in the result; unknown ids and
+            // failed deletes are left out.
             var resultData = new List<ResponseDelete>();
             foreach (var id in listId)
             {
                 var ex = (await DeleteAsync(id)) as ResponseDelete;
-                resultData.Add(ex!);
+                if (ex != null) resultData.Add(ex);
             }
-            return new ResponseDeleteMulti(listId.Select(x=>new ResponseDeleteModel(x)).ToList());
+            return new ResponseDeleteMulti(resultData.Select(x=>new ResponseDeleteModel(x.Id)).ToList());
         }
         
         public Task<Response> FindAsync(Guid id)

@@ -24,7 +24,8 @@ namespace GALREVAN.Identity.Business
 
         public void LoadToHashSet()
         {
-            Collection = new HashSet<ApplicationModel>();
+            // The set is filled aside and then swapped in whole, so readers never see it half filled.
+            var collection = new HashSet<ApplicationModel>();
             var response = _handler.GetAll();
 
             if (response.Code == 200)
@@ -34,10 +35,11 @@ namespace GALREVAN.Identity.Business
                 {
                     foreach (var item in resposneObject.Data)
                     {
-                        Collection.Add(item);
+                        collection.Add(item);
                     }
                 }
             }
+            Collection = collection;
         }
         public string GetName(Guid id)
         {

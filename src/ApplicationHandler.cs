@@ -60,9 +60,8 @@ namespace GALREVAN.Identity.Business
             var f = PredicateBuilder.New<SystemApplication>(true);
 
 
-            // Each text term is ORed into a predicate that starts as true, so when terms are
-            // present they have no filtering effect. The AND filters below still narrow the
-            // result.
+            // The predicate is not started yet, so the first term starts it and the others are
+            // ORed on: a row must match one term. The AND filters below narrow the result further.
             if (query.ListTextSearch != null && query.ListTextSearch.Count > 0)
                 foreach (var ts in query.ListTextSearch)
                     f.Or(s => (s.Code.ToLower().Contains(ts.ToLower())

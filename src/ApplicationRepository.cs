@@ -71,7 +71,7 @@ namespace GALREVAN.Identity.Business
                 sort = QueryUtils.FormatSortInput(q.Sort);
             }
 
-            return await queryable.ToListAsync();
+            return await queryable.ApplySort(sort).ToListAsync();
         }
 
         public virtual async Task<Pagination<SystemApplication>> GetPageAsync(ApplicationQueryModel q)

@@ -128,8 +128,9 @@ namespace GALREVAN.Identity.Business
 
         public virtual async Task<ApplicationModel> UpdateAsync(Guid id, ApplicationUpdateModel model, RequestUser actor)
         {
-            // The check uses the code as sent. The fallback code computed below is not checked.
-            if (!await IsCodeAvailableAsync(id, model.Code))
+            // A missing code falls back to one built from the name, and that is the code checked.
+            var code = model.Code ?? model.Name.ToUniqueName();
+            if (!await IsCodeAvailableAsync(id, code))
             {
                 throw new ArgumentException("ApplicationCodeUsed");
             }
@@ -144,7 +145,7 @@ namespace GALREVAN.Identity.Business
             {
                 Id = id,
                 Name = model.Name,
-                Code = model.Code ?? model.Name.ToUniqueName(),
+                Code = code,
                 Description = model.Description,
                 ImageUrl = model.ImageUrl,
                 ParentId = model.ParentId,

@@ -162,14 +162,14 @@ namespace GALREVAN.Identity.Business
                 },
 
                  new SystemApplication(){
-                    Id=AppConstants.RootAppId,
+                    Id=GuidUtils.GenerateGuidFromString("S-IoT"),
                     Name="S-IoT",
                     Code=Utils.GenerateGuid("S-IoT"),
                     Description="S-IoT"
                 },
 
                   new SystemApplication(){
-                    Id=AppConstants.RootAppId,
+                    Id=GuidUtils.GenerateGuidFromString("S-filenet"),
                     Name = "S-filenet",
                     Code=Utils.GenerateGuid("S-filenet"),
                     Description="S-filenet"
@@ -510,7 +510,7 @@ namespace GALREVAN.Identity.Business
                 Email = "noreply@corp.example",
                 PhoneNumber = "",
                 Type = UserConstants.IsUser,
-                Password = "",
+                Password = Utils.PasswordRandomString(10),
                 UserDetail = new UserDetail
                 {
                     Birthdate = new DateTime(1980, 10, 20)

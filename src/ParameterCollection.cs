@@ -29,9 +29,10 @@ namespace GALREVAN.Identity.Business
 
         public void LoadToHashSet()
         {
-            // A fresh set replaces the old one, so a failed or non-200 reload leaves the cache
-            // empty and every lookup falls back to app configuration.
-            Collection = new HashSet<ParameterModel>();
+            // A fresh set is filled aside and then replaces the old one whole, so readers never see
+            // it half filled; a failed or non-200 reload leaves the cache empty and every lookup
+            // falls back to app configuration.
+            var collection = new HashSet<ParameterModel>();
             var response = _handler.GetAll();
 
             if (response.Code == 200)
@@ -41,10 +42,11 @@ namespace GALREVAN.Identity.Business
                 {
                     foreach (var item in resposneObject.Data)
                     {
-                        Collection.Add(item);
+                        collection.Add(item);
                     }
                 }
             }
+            Collection = collection;
             
           }
         public string GetValue(string name)

@@ -28,6 +28,8 @@ public class ApplicationsTests
         Assert.Contains(await apps.ListAllAsync(), a => a.Id == child.Id);
         Assert.Equal(child.Id, Assert.Single(await apps.ListByParentAsync(parent.Id)).Id);
         Assert.Equal(2, (await apps.ListAsync(new ApplicationQueryModel { ListTextSearch = [code] })).Count);
+        Assert.Equal(["Child", "Parent"], (await apps.ListAsync(new ApplicationQueryModel { ListTextSearch = [code], Sort = "Name" })).Select(a => a.Name));
+        Assert.Equal(["Parent", "Child"], (await apps.ListAsync(new ApplicationQueryModel { ListTextSearch = [code], Sort = "-Name" })).Select(a => a.Name));
         var page = await apps.GetPageAsync(new ApplicationQueryModel { FullTextSearch = code, PageSize = 1 });
         Assert.Equal((2, "Child"), (page.TotalRecords, Assert.Single(page.Content).Name));
         Assert.False(await apps.IsCodeAvailableAsync(null, code));
@@ -55,7 +57,9 @@ public class ApplicationsTests
 
         var created = await Assert.ThrowsAsync<ArgumentException>(() => apps.CreateAsync(new ApplicationCreateModel { Name = "Again", Code = code }, Actor));
         var updated = await Assert.ThrowsAsync<ArgumentException>(() => apps.UpdateAsync(second.Id, new ApplicationUpdateModel { Name = "Second", Code = code }, Actor));
-        Assert.All(new[] { created, updated }, e => Assert.Equal(IApplicationService.Message_ApplicationCodeUsed, e.Message));
+        // Without a code, the code built from the name is the one checked.
+        var renamed = await Assert.ThrowsAsync<ArgumentException>(() => apps.UpdateAsync(second.Id, new ApplicationUpdateModel { Name = code }, Actor));
+        Assert.All(new[] { created, updated, renamed }, e => Assert.Equal(IApplicationService.Message_ApplicationCodeUsed, e.Message));
         Assert.Equal(code + "b", (await apps.FindAsync(second.Id)).Code);
     }
 }

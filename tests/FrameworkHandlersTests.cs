@@ -75,7 +75,9 @@ public class FrameworkHandlersTests
         Assert.Single(Data<List<string>>(handler.GetAllGroupApi()), group);
 
         Assert.Equal("Read", Assert.IsType<ResponseDelete>(await handler.DeleteAsync(id)).Name);
-        Assert.Equal(200, (await handler.DeleteRangeAsync([apis[0].Id])).Code);
+        var deleted = await handler.DeleteRangeAsync([apis[0].Id, Guid.NewGuid()]);
+        Assert.Equal(200, (int)deleted.Code);
+        Assert.Equal([apis[0].Id], Assert.IsType<ResponseDeleteMulti>(deleted).Data.Select(x => x.Id));
         Assert.Empty(Data<List<ApiModel>>(await handler.GetAllAsync(new ApiQueryModel { ApiUrl = url })));
     }
 
@@ -175,6 +177,13 @@ public class FrameworkHandlersTests
         var bootstrap = await context.Users.SingleAsync(u => u.UserName == "bootstrap");
         Assert.Equal(AppConstants.RootAppId, bootstrap.ApplicationId);
         Assert.True(await context.UserMapRole.AnyAsync(m => m.UserId == bootstrap.Id && m.RoleId == RoleConstants.SuperAdminRole.Id));
+        Assert.Equal(401, (int)(await scope.Get<IUserHandler>().AuthenticateAsync(AppConstants.RootAppId, "admin1", "")).Code);
+        using (var uow = new UnitOfWork(new DatabaseFactory()))
+        {
+            new IdmSeedDataHandler().Seed(uow);
+            await uow.SaveAsync();
+        }
+        Assert.Equal(3, await context.Applications.CountAsync(a => new[] { "S-MRP", "S-IoT", "S-filenet" }.Contains(a.Name)));
     }
 
     [Fact]
@@ -193,6 +202,11 @@ public class FrameworkHandlersTests
         Assert.Equal("mail.test", ParameterCollection.Instance.GetByCode(app, "HOST").Value);
         Assert.Equal(url.ToLower(), ApiCollection.Instance.GetModel("cached").ApiUrl);
         Assert.NotNull(ApplicationCollection.Instance.GetModel(appId));
+        // A reload keeps what readers see whole until the new data is in.
+        var reload = Task.Run(() => { for (var i = 0; i < 20; i++) { ParameterCollection.Instance.LoadToHashSet(); ApiCollection.Instance.LoadToHashSet(); ApplicationCollection.Instance.LoadToHashSet(); } });
+        while (!reload.IsCompleted)
+            Assert.True(ParameterCollection.Instance.GetByCode(app, "HOST") != null && ApiCollection.Instance.GetModel("cached") != null && ApplicationCollection.Instance.GetModel(appId) != null);
+        await reload;
     }
 
     [Fact]

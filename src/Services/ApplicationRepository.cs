@@ -11,7 +11,7 @@ namespace GALREVAN.Identity.Business.Services
     /// Application lookups against the database through a unit of work created per repository
     /// instance.
     /// </summary>
-    public class ApplicationRepository : IApplicationRepository
+    public class ApplicationRepository : IApplicationRepository, IDisposable
     {
         private readonly UnitOfWork _unitOfWork;
 
@@ -19,6 +19,8 @@ namespace GALREVAN.Identity.Business.Services
         {
             _unitOfWork = new UnitOfWork(new DatabaseFactory());
         }
+
+        public void Dispose() => _unitOfWork.Dispose();
 
         public async Task<SystemApplication> FindByCodeAsync(string code)
         {
