@@ -208,8 +208,12 @@ namespace GALREVAN.Identity.Business
         {
             var role = await FindAsync(applicationId, roleId);
 
-            // A missing id leaves role null here. This overload does not reorder the tree, and
-            // neither does the batch overload below.
+            // A missing id is reported as RoleNotExist. This overload does not reorder the tree,
+            // and neither does the batch overload below.
+            if (role == null)
+            {
+                throw new ArgumentException(Services.RoleService.ErrorMessage_RoleNotExist);
+            }
             _dbContext.Roles.Remove(role);
             await _dbContext.SaveChangesAsync();
 

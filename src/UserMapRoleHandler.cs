@@ -364,9 +364,9 @@ public class UserMapRoleHandler : IUserMapRoleHandler
             List<IdmRightMapUser> listRmuToAdd = new List<IdmRightMapUser>();
             foreach (var rightId in childRights)
             {
-                if (listUserId.Any(u => !listRmuExisted.Any(s => s.RightId == rightId && s.UserId == u)))
+                if (listUserExisted.Any(u => !listRmuExisted.Any(s => s.RightId == rightId && s.UserId == u.Id)))
                 {
-                    foreach (var userId in listUserId.Where(u => !listRmuExisted.Any(s => s.RightId == rightId && s.UserId == u)))
+                    foreach (var userId in listUserExisted.Select(u => u.Id).Where(u => !listRmuExisted.Any(s => s.RightId == rightId && s.UserId == u)))
                     {
                         listRmuToAdd.Add(new IdmRightMapUser
                         {
@@ -604,7 +604,7 @@ public class UserMapRoleHandler : IUserMapRoleHandler
                 var list = _unitOfWork.GetRepository<IdmUserMapRole>();
                 if (listDeleteRoleId.Count > 0)
                 {
-                    list.DeleteRange(x => x.UserId == userId && listDeleteRoleId.Contains(x.RoleId));
+                    list.DeleteRange(x => x.UserId == userId && x.ApplicationId == applicationId && listDeleteRoleId.Contains(x.RoleId));
                 }
 
                 if (listRoleAdd.Count > 0)

@@ -218,7 +218,7 @@ namespace GALREVAN.Identity.Business
             {
                 throw (new Exception("UserRolesCannotBeDeleted"));
             }
-            return exists.Select(x => x.RoleId);
+            return exists.Select(x => x.UserId);
         }
 
         /// <summary>
@@ -227,8 +227,8 @@ namespace GALREVAN.Identity.Business
         public virtual async Task<IEnumerable<IdmUserMapRole>> AddUserMapRoleAsync(Guid applicationId, IEnumerable<IdmUserMapRole> userMapRoles, Guid? actorId)
         {
             // Matches on the (RoleId, UserId) pair, not on either id alone, to find pairs already
-            // stored.
-            var existMap = await _dbContext.UserMapRole.Where(x => x.ApplicationId == applicationId && userMapRoles.Any(e => e.RoleId == x.RoleId && e.UserId == x.UserId)).ToListAsync();
+            // stored; the pair filter runs in memory over the application's links.
+            var existMap = (await _dbContext.UserMapRole.Where(x => x.ApplicationId == applicationId).ToListAsync()).Where(x => userMapRoles.Any(e => e.RoleId == x.RoleId && e.UserId == x.UserId)).ToList();
             //Add
             var listToAdd = userMapRoles.Where(x => !existMap.Any(e => e.RoleId == x.RoleId && e.UserId == x.UserId));
             // The caller's own entity objects are tracked and stamped here, so they are changed in
@@ -285,6 +285,10 @@ namespace GALREVAN.Identity.Business
         public virtual async Task<IdmUserMapRole> DeleteUserMapRoleAsync(Guid applicationId, Guid roleId, Guid userId)
         {
             var listToRemove = await _dbContext.UserMapRole.Where(x => x.ApplicationId == applicationId && x.RoleId == roleId && x.UserId == userId).FirstOrDefaultAsync();
+            if (listToRemove == null)
+            {
+                throw (new Exception("UserRolesCannotBeDeleted"));
+            }
             _dbContext.UserMapRole.Remove(listToRemove);
             await _dbContext.SaveChangesAsync();
             return listToRemove;
@@ -295,9 +299,9 @@ namespace GALREVAN.Identity.Business
         /// </summary>
         public virtual async Task<IEnumerable<IdmUserMapRole>> DeleteUserMapRoleAsync(Guid applicationId, IEnumerable<IdmUserMapRole> userMapRoles)
         {
-            // Deletes by (UserId, RoleId) pair; input pairs with no stored row are skipped without
-            // error.
-            var listToRemove = await _dbContext.UserMapRole.Where(x => x.ApplicationId == applicationId && userMapRoles.Any(e => e.UserId == x.UserId && e.RoleId == x.RoleId)).ToListAsync();
+            // Deletes by (UserId, RoleId) pair, matched in memory over the application's links;
+            // input pairs with no stored row are skipped without error.
+            var listToRemove = (await _dbContext.UserMapRole.Where(x => x.ApplicationId == applicationId).ToListAsync()).Where(x => userMapRoles.Any(e => e.UserId == x.UserId && e.RoleId == x.RoleId)).ToList();
             _dbContext.UserMapRole.RemoveRange(listToRemove);
             await _dbContext.SaveChangesAsync();
             return listToRemove;

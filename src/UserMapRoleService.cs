@@ -326,8 +326,8 @@ namespace GALREVAN.Identity.Business
             // Handlers receive all requested user ids, including those that had no link.
             await InterceptAfterUserMapRoleDeleted(applicationId, userIds, $"DeleteRolesOfUser[roleId:{roleId}][userIds:{userIds}]", actor);
 
-            // Every returned item equals roleId, one per removed link.
-            return exists.Select(x => x.RoleId);
+            // Returns the user ids that were actually unlinked.
+            return exists.Select(x => x.UserId);
         }
 
         #region Map
@@ -363,8 +363,7 @@ namespace GALREVAN.Identity.Business
             // No zero-row check, so a list that is all duplicates returns empty without throwing.
             await _dbContext.SaveChangesAsync();
 
-            // The handlers called here are the ones registered for deletions.
-            await InterceptAfterUserMapRoleDeleted(applicationId, listToAdd.Select(x => x.UserId), $"DeleteRolesOfUser[userMapRoles:{userMapRoles}]", actor);
+            await InterceptAfterUserMapRoleSaved(applicationId, listToAdd.Select(x => x.UserId), $"AddUserMapRole[userMapRoles:{userMapRoles}]", actor);
 
             return listToAdd;
         }
@@ -420,6 +419,10 @@ namespace GALREVAN.Identity.Business
         {
             var listToRemove = await _dbContext.UserMapRole.Where(x =>
                 x.ApplicationId == applicationId && x.RoleId == roleId && x.UserId == userId).FirstOrDefaultAsync();
+            if (listToRemove == null)
+            {
+                throw new Exception("UserRolesCannotBeDeleted");
+            }
 
             _dbContext.UserMapRole.Remove(listToRemove);
 

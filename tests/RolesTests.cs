@@ -4,6 +4,7 @@ using GALREVAN.Framework.Common.Responses;
 using GALREVAN.Identity.Business.Services;
 using GALREVAN.Identity.DB.Entities;
 using GALREVAN.Identity.Models.Models;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace GALREVAN.Identity.Business.Tests;
@@ -41,6 +42,7 @@ public class RolesTests
         Assert.Equal(new[] { child.Id, leaf.Id }.Order(), (await roles.GetDescendents(app, child.Id)).Select(x => x.Id).Order());
         Assert.Equal(right.Id, Assert.Single(await roles.ListRightsInRoleAsync(app, child.Id)).Id);
         Assert.Equal(right.Id, Assert.Single((await roles.GetRoleDetailAsync(app, child.Id)).ListRights).Id);
+        Assert.Equal(RoleService.ErrorMessage_RoleNotExist, (await Assert.ThrowsAsync<ArgumentException>(() => roles.GetRoleDetailAsync(app, Guid.NewGuid()))).Message);
         Assert.Equal(2, (await roles.ListUsersInRoleAsync(app, child.Id)).Count());
         Assert.Equal(2, (await roles.ListUsersInRoleAsync(app, child.Code)).Count());
         Assert.Equal(active.Id, Assert.Single(await roles.ListActiveUsersInRoleAsync(app, child.Code)).Id);
@@ -48,11 +50,18 @@ public class RolesTests
         Assert.False(await roles.IsCodeAvailability(app, parent.Code, null));
         Assert.True(await roles.IsCodeAvailability(app, parent.Code, parent.Id));
 
-        await roles.UpdateAsync(app, new RoleUpdateModel { Id = leaf.Id, Code = leaf.Code, Name = "Renamed", ParentId = parent.Id }, Actor);
+        var heard = new Heard();
+        await ActivatorUtilities.CreateInstance<RoleService>(scope.ServiceProvider, new IRoleAfterSavedInterceptor[] { heard }, new IRoleAfterDeletedInterceptor[] { heard })
+            .UpdateAsync(app, new RoleUpdateModel { Id = leaf.Id, Code = leaf.Code, Name = "Renamed", ParentId = parent.Id }, Actor);
+        Assert.Equal(["saved ModifyRole[Renamed]"], heard);
         Assert.Equal(child.Id, Assert.Single(await roles.GetDescendents(app, child.Id)).Id);
         Assert.Equal(leaf.Id, (await roles.DeleteAsync(app, leaf.Id, Actor)).Id);
         Assert.Equal(2, (await roles.DeleteAsync(app, [parent.Id, child.Id], Actor)).Count());
         Assert.Empty(await roles.ListAllAsync(app));
+
+        // A role copied from another application gets its own id, though a right has its code.
+        var copy = Assert.Single(await roles.CreateAsync(app, [new RoleCreateModel { ApplicationId = Guid.NewGuid(), Code = right.Code, Name = "Copy", Description = "", ListAddRightId = [right.Id] }], Actor));
+        Assert.Equal(right.Id, Assert.Single(await roles.ListRightsInRoleAsync(app, copy.Id)).Id);
     }
 
     [Fact]
@@ -100,4 +109,15 @@ public class RolesTests
         Assert.Equal(200, (int)(await handler.DeleteRangeAsync([auto.Id, other.Id])).Code);
         Assert.Empty(Data<List<RoleModel>>(await handler.GetAllAsync(new RoleQueryModel { ApplicationId = app })));
     }
+}
+
+/// <summary>Records the handlers a service runs: "saved" or "deleted", then the message.</summary>
+internal sealed class Heard : List<string>, IRoleAfterSavedInterceptor, IRoleAfterDeletedInterceptor, IUserRoleAfterSavedInterceptor, IUserRoleAfterDeletedInterceptor
+{
+    public int Order => 0;
+    private Task Note(string kind, string message) { Add(kind + " " + message); return Task.CompletedTask; }
+    Task IRoleAfterSavedInterceptor.Intercept(Guid app, IEnumerable<Guid> ids, string message, RequestUser actor) => Note("saved", message);
+    Task IRoleAfterDeletedInterceptor.Intercept(Guid app, IEnumerable<Guid> ids, string message, RequestUser actor) => Note("deleted", message);
+    Task IUserRoleAfterSavedInterceptor.Intercept(Guid app, IEnumerable<Guid> ids, string message, RequestUser actor) => Note("saved", message);
+    Task IUserRoleAfterDeletedInterceptor.Intercept(Guid app, IEnumerable<Guid> ids, string message, RequestUser actor) => Note("deleted", message);
 }

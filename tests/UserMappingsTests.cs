@@ -3,6 +3,7 @@ using GALREVAN.Identity.DB;
 using GALREVAN.Identity.DB.Entities;
 using GALREVAN.Identity.Models.UserModels;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace GALREVAN.Identity.Business.Tests;
@@ -39,16 +40,25 @@ public class UserMappingsTests
         Assert.Equal(new[] { r1.Id, created.Id }.Order(), await RolesOf(u1.Id));
 
         Assert.Equal([created.Id], await service.DeleteRolesOfUserAsync(app, u1.Id, [created.Id, r2.Id], actor));
-        Assert.Equal([r2.Id], await service.DeleteUsersInRoleAsync(app, r2.Id, [u1.Id, u2.Id], actor));
+        Assert.Equal([u2.Id], await service.DeleteUsersInRoleAsync(app, r2.Id, [u1.Id, u2.Id], actor));
         Assert.Equal("UserRolesCannotBeDeleted", (await Assert.ThrowsAsync<Exception>(() => service.DeleteUsersInRoleAsync(app, r2.Id, [u2.Id], actor))).Message);
 
-        Assert.Single(await service.AddUserMapRoleAsync(app, [new IdmUserMapRole { RoleId = r1.Id, UserId = u1.Id }, new IdmUserMapRole { RoleId = r1.Id, UserId = u2.Id }], actor));
+        var heard = new Heard();
+        var heardService = ActivatorUtilities.CreateInstance<UserMapRoleService>(scope.ServiceProvider, new IUserRoleAfterSavedInterceptor[] { heard }, new IUserRoleAfterDeletedInterceptor[] { heard });
+        Assert.Single(await heardService.AddUserMapRoleAsync(app, [new IdmUserMapRole { RoleId = r1.Id, UserId = u1.Id }, new IdmUserMapRole { RoleId = r1.Id, UserId = u2.Id }], actor));
+        Assert.StartsWith("saved ", Assert.Single(heard));
         await service.UpdateUserMapRoleAsync(app, [new IdmUserMapRole { RoleId = r1.Id, UserId = u2.Id }], actor);
         Assert.Equal([u2.Id], await service.GetUserIdsByRoleAsync(app, r1.Id));
         Assert.Single(await service.DeleteUserMapRoleAsync(app, [new IdmUserMapRole { RoleId = r1.Id, UserId = u2.Id }], actor));
         await service.AddRolesToUserAsync(app, u2.Id, [r2.Id], actor);
         Assert.Equal(r2.Id, (await service.DeleteUserMapRoleAsync(app, r2.Id, u2.Id, actor)).RoleId);
+        Assert.Equal("UserRolesCannotBeDeleted", (await Assert.ThrowsAsync<Exception>(() => service.DeleteUserMapRoleAsync(app, r2.Id, u2.Id, actor))).Message);
         Assert.Empty(await service.GetAllAsync(app));
+
+        var repository = scope.Get<IUserMapRoleRepository>();
+        Assert.Equal(2, (await repository.AddUserMapRoleAsync(app, [new IdmUserMapRole { RoleId = r1.Id, UserId = u1.Id }, new IdmUserMapRole { RoleId = r1.Id, UserId = u2.Id }], actor.UserId)).Count());
+        Assert.Equal([u1.Id], await repository.DeleteUsersInRoleAsync(app, r1.Id, [u1.Id], actor));
+        Assert.Single(await repository.DeleteUserMapRoleAsync(app, [new IdmUserMapRole { RoleId = r1.Id, UserId = u2.Id }]));
     }
 
     [Fact]
@@ -69,8 +79,9 @@ public class UserMappingsTests
         Assert.Equal(200, (int)(await handler.AddUserMapRoleAsync(r1.Id, u1.Id, app, app, actorId)).Code);
         Assert.Equal(400, (int)(await handler.AddUserMapRoleAsync(r1.Id, u1.Id, app, app, actorId)).Code);
         Assert.True(await HasRight(u1.Id));
-        Assert.Equal(200, (int)(await handler.AddUserMapRoleAsync(r1.Id, [u1.Id, u2.Id], app, app, actorId)).Code);
+        Assert.Equal(200, (int)(await handler.AddUserMapRoleAsync(r1.Id, [u1.Id, u2.Id, u2.Id, Guid.NewGuid()], app, app, actorId)).Code);
         Assert.True(await HasRight(u2.Id));
+        Assert.Equal(2, await scope.Get<UsersManagementDataContext>().RightMapUser.CountAsync(x => x.RightId == right.Id));
         Assert.Equal(200, (int)(await handler.AddUserMapRoleAsync([r1.Id, r2.Id], u1.Id, app, app, actorId)).Code);
         Assert.Equal(new[] { r1.Id, r2.Id }.Order(), await RolesOf(u1.Id, app));
         Assert.True((await handler.CheckRoleMapUserAsync(u1.Id, r2.Id, app)).Data<bool>());
@@ -88,6 +99,8 @@ public class UserMappingsTests
         Assert.Equal(200, (int)(await handler.UpdateUserMapRoleAsync([r2.Id], u2.Id, app, app, actorId)).Code);
         Assert.Equal([r2.Id], await RolesOf(u2.Id, app));
         Assert.Equal(200, (int)(await handler.UpdateSystemRoleMapAppsAsync(u2.Id, [app, parent], [r2.Id])).Code);
+        Assert.Equal([r2.Id], await RolesOf(u2.Id, parent));
+        Assert.Equal(200, (int)(await handler.UpdateUserMapRoleAsync([r1.Id], u2.Id, app, app, actorId)).Code);
         Assert.Equal([r2.Id], await RolesOf(u2.Id, parent));
 
         var parentRole = await UserData.Role(scope, parent);

@@ -91,6 +91,10 @@ namespace GALREVAN.Identity.Business.Services
 		public virtual async Task<RoleDetailModel> GetRoleDetailAsync(Guid applicationId, Guid roleId)
 		{
 			var roleModel = await FindAsync(applicationId, roleId);
+			if (roleModel == null)
+			{
+				throw new ArgumentException(ErrorMessage_RoleNotExist);
+			}
 			var role = roleModel.AutoMap<RoleModel, RoleDetailModel>();
 			// Rights are loaded separately from the role and attached to the detail model.
 			var rights = await ListRightsInRoleAsync(applicationId, roleId);
@@ -396,7 +400,7 @@ namespace GALREVAN.Identity.Business.Services
 			var entity = model.AutoMap<RoleUpdateModel, IdmRole>();
 			entity.ApplicationId = applicationId;
 			var res = await _roleRepository.SaveAsync(applicationId, entity, actor.UserId);
-			await InterceptAfterUserMapRoleDeleted(applicationId, new Guid[] { res.Id }, $"ModifyRole[{res.Name}]", actor);
+			await InterceptAfterUserMapRoleSaved(applicationId, new Guid[] { res.Id }, $"ModifyRole[{res.Name}]", actor);
 			return (res).AutoMap<IdmRole, RoleModel>();
 		}
 
@@ -482,10 +486,10 @@ namespace GALREVAN.Identity.Business.Services
 			foreach (var entity in entities)
 			{
 				entity.ApplicationId = applicationId;
-				var idmRight = await _rightRepository.FindByCodeAsync(applicationId, entity.Code);
-				if (idmRight != null)
+				var idmRole = await _roleRepository.FindByCodeAsync(applicationId, entity.Code);
+				if (idmRole != null)
 				{
-					entity.Id = idmRight.Id;
+					entity.Id = idmRole.Id;
 				}
 				else
 				{
