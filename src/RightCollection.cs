@@ -25,7 +25,9 @@ namespace GALREVAN.Identity.Business
 
         public void LoadToHashSet()
         {
-            Collection = new HashSet<RightModel>();
+            // Filled aside and then swapped in whole, so lookups on other threads never see a set
+            // that is being filled.
+            var collection = new HashSet<RightModel>();
             var response = _handler.GetAll();
 
             if (response.Code == 200)
@@ -35,10 +37,11 @@ namespace GALREVAN.Identity.Business
                 {
                     foreach (var item in resposneObject.Data)
                     {
-                        Collection.Add(item);
+                        collection.Add(item);
                     }
                 }
             }
+            Collection = collection;
         }
         public string GetName(Guid id)
         {

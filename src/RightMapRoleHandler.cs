@@ -361,7 +361,7 @@ namespace GALREVAN.Identity.Business
         /// <summary>
         /// Grants several permissions to one group. It returns early only when the count of
         /// existing mappings equals the count of requested ids. If just some are already mapped, it
-        /// goes on and maps every permission found.
+        /// goes on and maps every permission found that the group does not hold yet.
         /// </summary>
         public virtual async Task<Response> AddRightsMapRoleAsync(Guid roleId, List<Guid> listRightIds, Guid applicationId, Guid? appId, Guid? actorId)
         {
@@ -369,9 +369,9 @@ namespace GALREVAN.Identity.Business
             {
                 // This compares counts, not the ids themselves. Duplicate ids in listRightIds
                 // change the requested count without changing the number of stored mappings.
-                if ((await _unitOfWork.GetRepository<IdmRightMapRole>().GetListAsync(
-                            s => s.RoleId == roleId && listRightIds.Contains(s.RightId) && s.ApplicationId == applicationId))
-                    .Count == listRightIds.Count)
+                List<IdmRightMapRole> mapped = await _unitOfWork.GetRepository<IdmRightMapRole>().GetListAsync(
+                            s => s.RoleId == roleId && listRightIds.Contains(s.RightId) && s.ApplicationId == applicationId);
+                if (mapped.Count == listRightIds.Count)
                 {
                     return new ResponseError(Code.BadRequest, "Nhóm người dùng đã có danh sách quyền");
                 }
@@ -390,6 +390,10 @@ namespace GALREVAN.Identity.Business
                 {
                     return new ResponseError(Code.BadRequest, ErrorMessage_RightsNotExist);
                 }
+                // From here on only the found permissions that the group does not hold yet are
+                // mapped and given to the members.
+                rights = rights.Where(r => mapped.All(m => m.RightId != r.Id)).ToList();
+                listRightIds = rights.Select(r => r.Id).ToList();
 
                 //add quyền cho nhóm người dùng
                 List<IdmRightMapRole> rolePermissions = new List<IdmRightMapRole>();
@@ -409,7 +413,7 @@ namespace GALREVAN.Identity.Business
                 // lây all người dùng của nhóm người dùng
                 List<Guid> childUsers = await _unitOfWork.GetRepository<IdmUserMapRole>()
                     .Get(s => s.RoleId == roleId && s.ApplicationId == applicationId).Select(s => s.UserId).ToListAsync();
-                // These are existing member rows for any of the requested permissions. Each one
+                // These are existing member rows for any of the permissions being granted. Each one
                 // gets this group's id appended and is turned on.
                 List<IdmRightMapUser> rolesMapRights = await _unitOfWork.GetRepository<IdmRightMapUser>()
                     .GetListAsync(s => childUsers.Contains(s.UserId) && listRightIds.Contains(s.RightId) && s.ApplicationId == applicationId);
@@ -427,15 +431,13 @@ namespace GALREVAN.Identity.Business
                 //Lặp lại để xác định lần này thêm vào nhóm mới hoặc đã tồn tại 
                 foreach (Guid userId in childUsers)
                 {
-                    // A member counts as already covered if they hold a row for any of the
-                    // requested permissions. Only members with none of them get new rows.
-                    if (rolesMapRights.All(s => s.UserId != userId))
+                    // Each member gets a new row for every granted permission they hold no row
+                    // for. For example, 3 granted permissions and a member holding 1 stage 2 rows.
+                    List<Guid> missing = listRightIds.Where(r => rolesMapRights.All(s => s.UserId != userId || s.RightId != r)).ToList();
+                    if (missing.Any())
                     {
                         string roleIds = IdmHelper.GenRolesInherited(roleModel.Id);
-                        // New rows are built from the requested ids, not from the permissions
-                        // found above. For example, 3 requested ids and 2 uncovered members stage
-                        // 6 rows.
-                        foreach (Guid add in listRightIds)
+                        foreach (Guid add in missing)
                         {
                             listRmuToAdd.Add(new IdmRightMapUser
                             {
@@ -471,7 +473,7 @@ namespace GALREVAN.Identity.Business
     
         /// <summary>
         /// Follows the same steps as AddRightsMapRoleAsync but without the already-mapped check, so
-        /// it stages group mappings even for permissions the group already has.
+        /// a list the group already holds in full succeeds without changes.
         /// </summary>
         public virtual async Task<Response> UpdateRightsMapRoleAsync(Guid roleId, List<Guid> listRightIds, Guid applicationId, Guid? actorId)
         {
@@ -488,6 +490,15 @@ namespace GALREVAN.Identity.Business
                 if (!rights.Any())
                 {
                     return new ResponseError(Code.BadRequest, ErrorMessage_RightsNotExist);
+                }
+                // Permissions the group already holds are left as they are. When it holds them
+                // all, nothing changes and the call succeeds.
+                List<IdmRightMapRole> mapped = await _unitOfWork.GetRepository<IdmRightMapRole>().GetListAsync(s => s.RoleId == roleId && s.ApplicationId == applicationId);
+                rights = rights.Where(r => mapped.All(m => m.RightId != r.Id)).ToList();
+                listRightIds = rights.Select(r => r.Id).ToList();
+                if (!rights.Any())
+                {
+                    return new Response(Code.OK, Message_Success);
                 }
 
                 //add quyền cho nhóm người dùng
@@ -526,10 +537,11 @@ namespace GALREVAN.Identity.Business
                 //Lặp lại để xác định lần này thêm vào nhóm mới hoặc đã tồn tại 
                 foreach (Guid userId in childUsers)
                 {
-                    if (rolesMapRights.All(s => s.UserId != userId))
+                    List<Guid> missing = listRightIds.Where(r => rolesMapRights.All(s => s.UserId != userId || s.RightId != r)).ToList();
+                    if (missing.Any())
                     {
                         string roleIds = IdmHelper.GenRolesInherited(roleModel.Id);
-                        foreach (Guid add in listRightIds)
+                        foreach (Guid add in missing)
                         {
                             listRmuToAdd.Add(new IdmRightMapUser
                             {
@@ -574,9 +586,9 @@ namespace GALREVAN.Identity.Business
             try
             {
                 //kiểm tra xem tồn tại hết hay không
-                if ((await _unitOfWork.GetRepository<IdmRightMapRole>().GetListAsync(
-                            s => s.RightId == rightId && listRoleId.Contains(s.RoleId) && s.ApplicationId == applicationId))
-                    .Count == listRoleId.Count)
+                List<IdmRightMapRole> mapped = await _unitOfWork.GetRepository<IdmRightMapRole>().GetListAsync(
+                            s => s.RightId == rightId && listRoleId.Contains(s.RoleId) && s.ApplicationId == applicationId);
+                if (mapped.Count == listRoleId.Count)
                 {
                     return new ResponseError(Code.BadRequest, "Các nhóm người dùng đều có quyền");
                 }
@@ -588,7 +600,8 @@ namespace GALREVAN.Identity.Business
                 }
 
                 //add quyền cho nhóm người dùng
-                IEnumerable<IdmRole> rolesEntities = await _roleRepository.ListAsync(applicationId,listRoleId);
+                // Groups that already hold the permission are left as they are.
+                IEnumerable<IdmRole> rolesEntities = (await _roleRepository.ListAsync(applicationId,listRoleId)).Where(r => mapped.All(m => m.RoleId != r.Id)).ToList();
                 if (!rolesEntities.Any())
                 {
                     return new ResponseError(Code.BadRequest, "Không nhóm người dùng nào tồn tại");
@@ -630,8 +643,13 @@ namespace GALREVAN.Identity.Business
                     {
                         // Rows from an earlier pass are only staged, so they are not in
                         // rolesMapRights here. A member of two listed groups who had no row gets
-                        // one new row for each group.
-                        if (rolesMapRights.All(s => s.UserId != userId))
+                        // one new row, which lists both groups.
+                        IdmRightMapUser staged = listRmuToAdd.Find(s => s.UserId == userId);
+                        if (staged != null)
+                        {
+                            staged.InheritedFromRoles = staged.InheritedFromRoles.AddRolesInherited(roleModel.Id);
+                        }
+                        else if (rolesMapRights.All(s => s.UserId != userId))
                         {
                             string roleIds = IdmHelper.GenRolesInherited(roleModel.Id);
                             listRmuToAdd.Add(new IdmRightMapUser

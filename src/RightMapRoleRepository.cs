@@ -148,8 +148,9 @@ namespace GALREVAN.Identity.Business
         public virtual async Task<IdmRightMapRole> DeleteRightMapRoleAsync(Guid applicationId, Guid roleId, Guid rightId)
         {
             // Only the first matching row in this application is removed, even if the same role
-            // and right pair appears more than once.
+            // and right pair appears more than once. A pair that is not stored gives null.
             var listToRemove = await _dbContext.RightMapRole.Where(x => x.ApplicationId == applicationId && x.RoleId == roleId && x.RightId == rightId).FirstOrDefaultAsync();
+            if (listToRemove == null) return null;
             _dbContext.RightMapRole.Remove(listToRemove);
             await _dbContext.SaveChangesAsync();
             return listToRemove;

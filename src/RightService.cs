@@ -111,9 +111,10 @@ namespace GALREVAN.Identity.Business
 		public virtual async Task<IEnumerable<RightModel>> SaveAsync(Guid applicationId,
 			IEnumerable<RightModel> rights, RequestUser actor)
 		{
-			// If any right belongs to another application, the whole batch is treated as a copy
-			// into this one: every right gets this application's ID and a new ID.
-			var createInNewApp = rights.Any(x => x.ApplicationId != applicationId);
+			// If any right belongs to another application (an empty application ID counts as this
+			// one), the whole batch is treated as a copy into this one: every right gets this
+			// application's ID and a new ID.
+			var createInNewApp = rights.Any(x => x.ApplicationId != Guid.Empty && x.ApplicationId != applicationId);
 			foreach (var right in rights)
 			{
 				if (right.ApplicationId == Guid.Empty)
@@ -215,10 +216,10 @@ namespace GALREVAN.Identity.Business
 			if (!string.IsNullOrEmpty(query.FullTextSearch))
 			{
 				// The match is case-insensitive on code, name or description. A null Code, Name or
-				// Description throws here.
-				predicate.And(s => s.Code.ToLower().Contains(query.FullTextSearch!.ToLower())
-				|| s.Name.ToLower().Contains(query.FullTextSearch!.ToLower())
-				|| s.Description.ToLower().Contains(query.FullTextSearch!.ToLower()));
+				// Description counts as empty.
+				predicate.And(s => (s.Code ?? string.Empty).ToLower().Contains(query.FullTextSearch!.ToLower())
+				|| (s.Name ?? string.Empty).ToLower().Contains(query.FullTextSearch!.ToLower())
+				|| (s.Description ?? string.Empty).ToLower().Contains(query.FullTextSearch!.ToLower()));
 			}
 			if (!string.IsNullOrEmpty(query.GroupCode))
 			{

@@ -16,14 +16,14 @@ namespace GALREVAN.Identity.Business.Services
         private readonly IRoleRepository _roleRepository;
         private readonly IRightRepository _rightRepository;
         private readonly IRightMapRoleRepository _rightMapRoleRepository;
-        private readonly IEnumerable<IRightMapRoleAfterDeletedInterceptor> _rightMapRoleAfterSavedInterceptors;
-        private readonly IEnumerable<IRightMapRoleAfterSavedInterceptor> _rightMapRoleAfterDeletedInterceptors;
+        private readonly IEnumerable<IRightMapRoleAfterSavedInterceptor> _rightMapRoleAfterSavedInterceptors;
+        private readonly IEnumerable<IRightMapRoleAfterDeletedInterceptor> _rightMapRoleAfterDeletedInterceptors;
         public RightMapRoleService(
             IRoleRepository roleRepository,
             IRightRepository rightRepository,
             IRightMapRoleRepository rightMapRoleRepository,
-            IEnumerable<IRightMapRoleAfterDeletedInterceptor> rightMapRoleAfterSavedInterceptors,
-            IEnumerable<IRightMapRoleAfterSavedInterceptor> rightMapRoleAfterDeletedInterceptors)
+            IEnumerable<IRightMapRoleAfterSavedInterceptor> rightMapRoleAfterSavedInterceptors,
+            IEnumerable<IRightMapRoleAfterDeletedInterceptor> rightMapRoleAfterDeletedInterceptors)
         {
             _roleRepository = roleRepository;
             _rightMapRoleRepository = rightMapRoleRepository;

@@ -102,13 +102,14 @@ namespace GALREVAN.Identity.Business.Services
                 IdmRight existed = null;
                 // A right with an empty id and a code gets an id derived from the type name, the
                 // application id and the code. The same code in the same application always gets
-                // the same id, and another application gets a different one. Without a code the id
-                // is random.
+                // the same id, and another application gets a different one; a code already stored
+                // updates that row. Without a code the id is random.
                 if (right.Id == Guid.Empty)
                 {
                     if (!string.IsNullOrEmpty(right.Code))
                     {
                         right.Id = GuidUtils.GenerateGuidFromString(nameof(IdmRight) + "-" + applicationId.ToString() + "-" + right.Code);
+                        existed = await FindByCodeAsync(applicationId, right.Code);
                     }
                     else
                     {
@@ -185,8 +186,9 @@ namespace GALREVAN.Identity.Business.Services
             foreach (var id in rightIds)
             {
                 var existed = await FindAsync(applicationId, id);
-                // A system right aborts the whole batch. The throw comes before SaveChangesAsync,
-                // so none of the batch is deleted.
+                // An id not in this application is skipped. A system right aborts the whole batch.
+                // The throw comes before SaveChangesAsync, so none of the batch is deleted.
+                if (existed == null) continue;
                 if (existed.IsSystem)
                 {
                     throw new Exception("Cannot delete system right.");
@@ -252,12 +254,12 @@ namespace GALREVAN.Identity.Business.Services
                 combinedQueries = combinedQueries.And(textPredicate);
             }
             // A match in any one of Code, Name or Description is enough. Both the field and the
-            // search text are lowercased before comparing.
+            // search text are lowercased before comparing, with null fields treated as empty.
             if (!string.IsNullOrEmpty(query.FullTextSearch))
             {
-                combinedQueries = combinedQueries.And(s => s.Code.ToLower().Contains(query.FullTextSearch.ToLower()) ||
-                                                           s.Name.ToLower().Contains(query.FullTextSearch.ToLower()) ||
-                                                           s.Description.ToLower().Contains(query.FullTextSearch.ToLower())
+                combinedQueries = combinedQueries.And(s => (s.Code ?? string.Empty).ToLower().Contains(query.FullTextSearch.ToLower()) ||
+                                                           (s.Name ?? string.Empty).ToLower().Contains(query.FullTextSearch.ToLower()) ||
+                                                           (s.Description ?? string.Empty).ToLower().Contains(query.FullTextSearch.ToLower())
                                                             );
             }
             return combinedQueries.Compile();

@@ -127,13 +127,12 @@ namespace GALREVAN.Identity.Business.Services
                 filterPredicate.And(s => s.ApplicationId == query.ApplicationId.Value);
             }
             // Matching is case-insensitive substring search over code, name and description; a
-            // right whose Code, Name or Description is null throws here, because ToLower is called
-            // on it.
+            // null Code, Name or Description counts as empty.
             if (!string.IsNullOrEmpty(query.FullTextSearch))
             {
-                filterPredicate.And(s => s.Code.ToLower().Contains(query.FullTextSearch.ToLower())
-                || s.Name.ToLower().Contains(query.FullTextSearch.ToLower())
-                || s.Description.ToLower().Contains(query.FullTextSearch.ToLower()));
+                filterPredicate.And(s => (s.Code ?? string.Empty).ToLower().Contains(query.FullTextSearch.ToLower())
+                || (s.Name ?? string.Empty).ToLower().Contains(query.FullTextSearch.ToLower())
+                || (s.Description ?? string.Empty).ToLower().Contains(query.FullTextSearch.ToLower()));
             }
             if (!string.IsNullOrEmpty(query.GroupCode))
             {
