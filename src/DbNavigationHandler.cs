@@ -8,6 +8,7 @@ using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Common.Responses;
 using GALREVAN.Framework.DB;
 using GALREVAN.Identity.DB;
+using GALREVAN.Identity.DB.Entities;
 using Serilog;
 
 namespace GALREVAN.Identity.Business
@@ -103,9 +104,13 @@ namespace GALREVAN.Identity.Business
         {
             var navigations = new List<NavigationModel>();
             using var unitOfWork = new UnitOfWork(new DatabaseFactory());
+            // Only items that one of the user's roles reaches; a role given to an item is also on
+            // its ancestors, so the items found still form whole branches.
+            var roleIds = unitOfWork.GetRepository<IdmUserMapRole>().Get(s => s.UserId == userId).Select(s => s.RoleId);
+            var navIds = unitOfWork.GetRepository<BsdNavigationMapRole>().Get(s => roleIds.Contains(s.RoleId)).Select(s => s.NavigationId);
             var listNav = await unitOfWork.GetRepository<BsdNavigation>()
-                .Get(s => s.ApplicationId == applicationId).OrderBy(s => s.Order).ToListAsync();
-            // An empty application yields a list response wrapping null, not an empty list.
+                .Get(s => s.ApplicationId == applicationId && navIds.Contains(s.Id)).OrderBy(s => s.Order).ToListAsync();
+            // No item that the user reaches yields a list response wrapping null, not an empty list.
             if (listNav == null || listNav.Count <= 0) return new ResponseList<NavigationModel>(null);
 
             // Input is already sorted by Order, so roots and children come out in that order.
@@ -322,9 +327,8 @@ namespace GALREVAN.Identity.Business
                 else
                 {
                     var parentNavId = request.ParentModel.Id;
-                    // Paths and level change only when the parent changes; a rename under the same
-                    // parent keeps the old Path segment for this item, though children below are
-                    // rebuilt from it.
+                    // IdPath and level change only when the parent changes; Path also takes a new
+                    // name under the same parent, and children below are rebuilt from it.
                     if (parentNavId != model.ParentId) // update parent nav
                     {
                         var parentNav = await unitOfWork.GetRepository<BsdNavigation>().FindAsync(s => s.Id == parentNavId);
@@ -336,11 +340,12 @@ namespace GALREVAN.Identity.Business
                             unitOfWork.GetRepository<BsdNavigation>().Update(parentNav);
 
                             model.ParentId = request.ParentModel.Id; 
-                            model.IdPath = request.ParentModel.IdPath + model.Id.ToString() + "/";
-                            model.Path = request.ParentModel.Path + request.Name + "/";
-                            model.Level = request.ParentModel.Level + 1;
+                            model.IdPath = parentNav.IdPath + model.Id.ToString() + "/";
+                            model.Path = parentNav.Path + request.Name + "/";
+                            model.Level = parentNav.Level + 1;
                         }
                     }
+                    else model.Path = (await unitOfWork.GetRepository<BsdNavigation>().FindAsync(s => s.Id == parentNavId))?.Path + request.Name + "/";
                 }
 
                 datas.Update(model.InitUpdate(applicationId, userId));
@@ -394,7 +399,7 @@ namespace GALREVAN.Identity.Business
                     MoveRole(model.Id);
 
                     // Direct roles are reconciled last, after inherited rows are rebuilt.
-                    if (request.RoleList != null && request.RoleList.Any())
+                    if (request.RoleList != null)
                         await UpdateRoleInNavigations(navigationId, request.RoleList.ToList());
 
                     return new ResponseUpdate(model.Id);

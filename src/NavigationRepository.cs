@@ -64,7 +64,7 @@ namespace GALREVAN.Identity.Business
 
         public virtual async Task<IEnumerable<BsdNavigation>> ListByRightCodesAsync(Guid applicationId, IEnumerable<string> rightCodes)
         {
-            return (await ListAllAsync(applicationId)).Where(x => rightCodes.Any(y => x.RightCodeObj.Contains(y))).ToList();
+            return (await ListAllAsync(applicationId)).Where(x => x.RightCodeObj != null && rightCodes.Any(y => x.RightCodeObj.Contains(y))).ToList();
         }
 
         public virtual async Task<IEnumerable<BsdNavigation>> ListAllAsync(Guid applicationId, NavigationQueryModel query)
@@ -104,8 +104,9 @@ namespace GALREVAN.Identity.Business
             var parentRole = await FindAsync(applicationId, parentNavId);
             // Nested-set test: an entry is a descendant when its left/right pair lies inside the
             // parent's pair. The bounds are inclusive, so the parent itself is returned. For a
-            // parent 2..9, an entry 3..4 is included and an entry 10..11 is not.
-            return all.Where(x => x.c_left >= parentRole.c_left && x.c_right <= parentRole.c_right);
+            // parent 2..9, an entry 3..4 is included and an entry 10..11 is not. An unknown parent
+            // has none.
+            return all.Where(x => parentRole != null && x.c_left >= parentRole.c_left && x.c_right <= parentRole.c_right);
         }
 
         public virtual async Task<BsdNavigation> SaveAsync(Guid applicationId, BsdNavigation navigation, Guid actorId)
@@ -164,7 +165,6 @@ namespace GALREVAN.Identity.Business
                 }
                 else
                 {
-                    nav.Id = Guid.NewGuid();
                     nav.ApplicationId = applicationId;
 
                     nav.CreatedByUserId = actorId;
@@ -297,7 +297,7 @@ namespace GALREVAN.Identity.Business
                 foreach (var item in query.ListTextSearch)
                 {
                     queryText = queryText.Or(x => x.Code.ToLower().Contains(item.ToLower()) || x.Name.ToLower().Contains(item.ToLower())
-                    || x.UrlRewrite.ToLower().Contains(item.ToLower()));
+                    || (x.UrlRewrite ?? "").ToLower().Contains(item.ToLower()));
                 }
                 where = where.And(queryText);
             }
@@ -305,7 +305,7 @@ namespace GALREVAN.Identity.Business
             if (!string.IsNullOrEmpty(query.FullTextSearch))
             {
                 where = where.And(x => x.Code.ToLower().Contains(query.FullTextSearch.ToLower()) || x.Name.ToLower().Contains(query.FullTextSearch.ToLower())
-                || x.UrlRewrite.ToLower().Contains(query.FullTextSearch.ToLower()));
+                || (x.UrlRewrite ?? "").ToLower().Contains(query.FullTextSearch.ToLower()));
             }
 
             // The expression is compiled to a delegate, so filtering runs in memory over the

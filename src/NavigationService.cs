@@ -144,15 +144,15 @@ public class NavigationService : INavigationService
     /// <returns></returns>
     public virtual async Task<IEnumerable<NavigationModel>> CreateAsync(Guid applicationId, IEnumerable<NavigationCreateRequestModel> request, Guid actorId)
     {
-        // Every entry is converted and checked before anything is saved. The first clash throws
-        // and nothing from the batch is written.
+        // Every entry is converted and checked, against stored entries and the rest of the batch,
+        // before anything is saved. The first clash throws and nothing from the batch is written.
         var navs = request.Select(x => ConvertFromRequestCreateModel(x)).ToList();
         foreach (var nav in navs)
         {
             if (!string.IsNullOrEmpty(nav.UrlRewrite) && nav.UrlRewrite != "#/")
             {
                 // check url rewite used
-                if (await IsUrlRewriteExist(applicationId, nav.UrlRewrite))
+                if (await IsUrlRewriteExist(applicationId, nav.UrlRewrite) || navs.Count(x => x.UrlRewrite == nav.UrlRewrite) > 1)
                 {
                     throw new ArgumentException("UrlRewriteUsed");
                 }
@@ -172,7 +172,7 @@ public class NavigationService : INavigationService
                 // existing code into its own application is accepted.
                 nav.Id = GuidUtils.GenerateGuidFromString($"{nameof(BsdNavigation)}-{applicationId}-{nav.Code}");
 
-                if (await IsCodeExist(applicationId, nav.Code, nav.Id))
+                if (await IsCodeExist(applicationId, nav.Code, nav.Id) || navs.Count(x => nav.Code.Equals(x.Code, StringComparison.OrdinalIgnoreCase)) > 1)
                 {
                     throw new ArgumentException("NavigationCodeUsed");
                 }

@@ -1,8 +1,10 @@
 using GALREVAN.Framework.Business;
+using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Common.Exceptions;
 using GALREVAN.Framework.Common.Responses;
 using GALREVAN.Framework.DB;
 using GALREVAN.Framework.Models;
+using GALREVAN.Identity.Business.Constants.NavigationsContants;
 using GALREVAN.Identity.Business.Interfaces;
 using GALREVAN.Identity.Business.Services;
 using GALREVAN.Identity.DB;
@@ -74,6 +76,10 @@ public class NavigationTests
             return true;
         });
         Assert.Equal(new[] { c[0], c[1] }.Order(), (await In<INavigationService, IEnumerable<NavigationModel>>(s => s.ListAllAsync(app))).Select(x => x.Code).Order());
+
+        Guid elsewhere = Guid.NewGuid(), given = Guid.NewGuid(); // a new entry keeps the caller's id
+        await In<INavigationRepository, BsdNavigation>(r => r.SaveAsync(elsewhere, new BsdNavigation { Id = given, Code = TestServices.Unique("n") }, Actor));
+        Assert.NotNull(await In<INavigationRepository, BsdNavigation>(r => r.FindAsync(elsewhere, given)));
     }
 
     [Fact]
@@ -82,8 +88,9 @@ public class NavigationTests
         var app = Guid.NewGuid();
         var c = Enumerable.Range(0, 4).Select(i => TestServices.Unique("nav")).ToArray();
         string a = TestServices.Unique("R"), b = TestServices.Unique("R");
+        var noUrl = Nav(c[3], null, 1, "other"); noUrl.UrlRewrite = null;
         await In<INavigationService, IEnumerable<NavigationModel>>(s => s.CreateAsync(app,
-            [Nav(c[0], null, 0, a), Nav(c[1], c[0], 2, a), Nav(c[2], c[0], 1, b), Nav(c[3], null, 1, "other")], Actor));
+            [Nav(c[0], null, 0, a), Nav(c[1], c[0], 2, a), Nav(c[2], c[0], 1, b), noUrl], Actor));
 
         using var scope = TestServices.Scope();
         var service = scope.Get<INavigationService>();
@@ -93,10 +100,23 @@ public class NavigationTests
         Assert.Equal((4, 3), (page.TotalRecords, page.Content.Count));
         Assert.Equal((c[1], c[0]), (page.Content[0].Code, Assert.Single((await service.GetAllAsync(app, new NavigationQueryModel { PageSize = 1, Sort = "Order" })).Content).Code));
         Assert.Equal(new[] { c[2], c[3] }.Order(), (await service.ListAllAsync(app, new NavigationQueryModel { ListTextSearch = [c[3], c[2]] })).Select(x => x.Code).Order());
+        Assert.Empty(await service.ListAllAsync(app, new NavigationQueryModel { FullTextSearch = "missing", ListTextSearch = ["missing"] })); // c[3] has no link
         Assert.Equal(new[] { c[0], c[1] }.Order(), (await service.ListByRightCodesAsync(app, [a])).Select(x => x.Code).Order());
 
         var root = Assert.Single(await service.ListByRightCodesAsTreeAsync(app, [a, b]));
         Assert.Equal([c[0], c[2], c[1]], root.SubChild.Select(x => x.Code).Prepend(root.Code)); // children by Order
+
+        var defaults = Guid.NewGuid(); // copies of the default menus, so the shared entries keep no id
+        var all = new[] { typeof(NavigationList.AdminManagement), typeof(NavigationList.FileMng), typeof(NavigationList.FilenetMng) }
+            .SelectMany(t => t.GetFields()).Select(f => ((BsdNavigation)f.GetValue(null)).AutoMap<BsdNavigation, BsdNavigation>()).ToList();
+        await scope.Get<INavigationRepository>().SaveAsync(defaults, all, Actor);
+        Assert.Equal(all.Count, (await service.ListAllAsync(defaults)).Select(x => x.Code).Distinct().Count()); // no two share a code
+        static string Show(NavigationModel n) => n.Code + (n.SubChild == null ? "" : "(" + string.Join(" ", n.SubChild.Select(Show)) + ")");
+        async Task<string> Tree(int right) => string.Join(" ", (await service.ListByRightCodesAsTreeAsync(defaults, [right.ToString("X")])).Select(Show));
+        Assert.Equal($"{NavigationList.AdminManagement.Root.Code}({NavigationList.AdminManagement.SysParamCategoryMng.Code})", await Tree(Consts.ADMIN_SYSPARAM_CATEGORY));
+        Assert.Equal($"{NavigationList.FilenetMng.Root.Code}({NavigationList.FilenetMng.RootCategories.Code}({NavigationList.FilenetMng.Labels.Code})) " +
+            $"{NavigationList.AdminManagement.Root.Code}({NavigationList.AdminManagement.SysParamMng.Code})", await Tree(Consts.ADMIN_SYSPARAM));
+        Assert.Equal($"{NavigationList.FileMng.Root.Code}({NavigationList.FileMng.FileFolderByRoles.Code})", await Tree(Consts.FILENET_FOLDER_ORGANIZATION));
 
         var saved = await service.CreateAsync(app, Nav(TestServices.Unique("nav")), Actor); // saved twice in one scope
         Assert.Equal("Again", (await service.UpdateAsync(app, saved.Id, Upd(saved.Code, null, "Again"), Actor)).Name);
@@ -122,7 +142,8 @@ public class NavigationTests
 
             var inactive = Nav(c[3], c[0], 3, a); inactive.IsActive = false;
             var right = Nav(c[4], null, 5, a); right.PositionObj = PositionEnum.RIGHT_SIDEBAR;
-            await scope.Get<INavigationService>().CreateAsync(app, [Nav(c[0], null, 0, a), Nav(c[1], c[0], 1, a), Nav(c[2], c[0], 2, b), inactive, right], Actor);
+            var bare = Nav(TestServices.Unique("n")); bare.RightCodeObj = null; bare.IsActive = false; // no rights at all
+            await scope.Get<INavigationService>().CreateAsync(app, [Nav(c[0], null, 0, a), Nav(c[1], c[0], 1, a), Nav(c[2], c[0], 2, b), inactive, right, bare], Actor);
         }
 
         using var next = TestServices.Scope();
@@ -175,11 +196,20 @@ public class NavigationTests
         Assert.Equal((c[1], c[2]), (tree.SubChild.Single().Code, tree.SubChild.Single().SubChild.Single().Code));
         Assert.Equal(new[] { role1, role2 }.Order(), tree.RoleList.Order()); // role2 copied up from the child
         Assert.Empty(Assert.Single(Data<List<NavigationModel>>(await handler.GetTreeAsync(app, false))).RoleList);
-        Assert.Equal(root.Id, Assert.Single(Data<List<NavigationModel>>(await handler.GetByUserIdAsync(user, app))).Id);
+        var context = scope.Get<UsersManagementDataContext>();
+        context.UserMapRole.Add(new IdmUserMapRole { Id = Guid.NewGuid(), UserId = user, RoleId = role1, ApplicationId = app });
+        await context.SaveChangesAsync();
+        var mine = Assert.Single(Data<List<NavigationModel>>(await handler.GetByUserIdAsync(user, app)));
+        Assert.Equal((root.Id, 0), (mine.Id, mine.SubChild.Count)); // role1 reaches the root, not the child
 
         r = await handler.UpdateRoleInNavigations(child.Id, [role3]); Assert.True(r is ResponseUpdate, r.Message);
         Assert.Equal(new[] { role1, role3 }.Order(), (await Get(root.Id)).RoleList.Order());
         Assert.Equal([role3], (await Get(child.Id)).RoleList);
+        var mid = Edit(c[1], "Mid", root); mid.RoleList = []; // renamed under the same parent, every role taken away
+        r = await handler.UpdateAsync(child.Id, mid, app, user); Assert.True(r is ResponseUpdate, r.Message);
+        Assert.Equal(("Top/Mid/", "Top/Mid/Moved/"), ((await Get(child.Id)).Path, (await Get(other.Id)).Path));
+        Assert.Empty((await Get(child.Id)).RoleList);
+        Assert.Equal([role1], (await Get(root.Id)).RoleList);
 
         Assert.IsType<ResponseDelete>(await handler.DeleteAsync(child.Id));
         Assert.Equal(Code.BadRequest, (await handler.DeleteAsync(child.Id)).Code);
@@ -188,7 +218,6 @@ public class NavigationTests
 
         var rightsApp = Guid.NewGuid();
         string x = TestServices.Unique("X"), y = TestServices.Unique("Y"), top = TestServices.Unique("n");
-        var context = scope.Get<UsersManagementDataContext>();
         context.BsdNavigation.AddRange(new BsdNavigation { Id = Guid.NewGuid(), ApplicationId = rightsApp, Code = top, RightCode = x, HasChild = true },
             new BsdNavigation { Id = Guid.NewGuid(), ApplicationId = rightsApp, Code = TestServices.Unique("n"), ParentCode = top, RightCode = y });
         await context.SaveChangesAsync();

@@ -37,7 +37,9 @@ public class NavigationList
                 Consts.ADMIN_USER.ToString("X"),
                 Consts.ADMIN_ROLE.ToString("X"),
                 Consts.ADMIN_RIGHT.ToString("X"),
-                Consts.ADMIN_NAV.ToString("X")
+                Consts.ADMIN_NAV.ToString("X"),
+                Consts.ADMIN_SYSPARAM_CATEGORY.ToString("X"),
+                Consts.ADMIN_SYSPARAM.ToString("X")
             }
         };
 
@@ -50,7 +52,7 @@ public class NavigationList
         {
             ParentCode = Root.Code,
             Name = "Users",
-            Code = "menu.admin-management.users",
+            Code = "menu.admin-management.base-users",
             IconClass = "fas fa-users",
             LanguageCode = "menu.admin-management.users",
             UrlRewrite = "base/users",
@@ -181,7 +183,7 @@ public class NavigationList
     {
         /// <summary>
         /// Order 9997 sorts this root after AdminManagement.Root, which has 999. Its RightCodeObj
-        /// repeats the four administration rights, so the same users qualify for both roots.
+        /// repeats the user, role, right and menu rights of AdminManagement.Root, its children's.
         /// </summary>
         public static BsdNavigation Root = new()
         {
@@ -394,11 +396,11 @@ public class NavigationList
         };
 
         /// <summary>
-        /// Has no ParentCode but has c_level 2, so its place in the tree depends on how consumers
-        /// treat a level-2 entry without a parent.
+        /// The folder view by roles, a level-2 entry under the file-management root.
         /// </summary>
         public static BsdNavigation FileFolderByRoles = new()
         {
+            ParentCode = Root.Code,
             Name = "Hồ sơ/tài liệu theo quyền hạn",
             Code = "menu.file-management.file-folder-master.folder",
             IconClass = "fas fa-folder",
@@ -480,7 +482,8 @@ public class NavigationList
                 Consts.FILENET_ARRCHIVE_TYPE.ToString("X"),
                 Consts.FILENET_ARCHIVAL_FOND.ToString("X"),
                 Consts.ARCHIVE_RECORD_COLLECTION.ToString("X"),
-                Consts.FILENET_ARCHIVE_RECORD.ToString("X")
+                Consts.FILENET_ARCHIVE_RECORD.ToString("X"),
+                Consts.ADMIN_SYSPARAM.ToString("X")
             }
         };
 
@@ -547,7 +550,8 @@ public class NavigationList
                 Consts.FILENET_ARRCHIVE_TYPE.ToString("X"),
                 Consts.FILENET_ARCHIVAL_FOND.ToString("X"),
                 Consts.ARCHIVE_RECORD_COLLECTION.ToString("X"),
-                Consts.FILENET_ARCHIVE_RECORD.ToString("X")
+                Consts.FILENET_ARCHIVE_RECORD.ToString("X"),
+                Consts.ADMIN_SYSPARAM.ToString("X")
             }
         };
         
@@ -592,8 +596,7 @@ public class NavigationList
 
         /// <summary>
         /// Keeps the admin-management Code, LanguageCode and route but sits under RootCategories
-        /// through ParentCode. It requires ADMIN_SYSPARAM, which is not in
-        /// RootCategories.RightCodeObj.
+        /// through ParentCode. It requires ADMIN_SYSPARAM, which RootCategories and Root also list.
         /// </summary>
         public static BsdNavigation Labels = new()
         {

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Http;
 using GALREVAN.Identity.Business.Services.Applications.Interceptors;
 using GALREVAN.Identity.DB.Entities;
 using GALREVAN.Framework.Business;
+using GALREVAN.Framework.Common;
 using GALREVAN.Identity.Business.Constants;
 using NavigationsContants = GALREVAN.Identity.Business.Constants.NavigationsContants;
 using GALREVAN.Identity.Constants.Models;
@@ -47,8 +48,8 @@ namespace GALREVAN.Identity.Business.Services.Applications.Interceptors
                 ]);
 
             // The entries are saved under the internal system user, not under the actor who
-            // registered the application.
-            await _navigationRepository.SaveAsync(appId, defaultNavigations, GALREVAN.Framework.Constants.Constants.UserConstants.InternalSystemUserId);
+            // registered the application. Copies are saved, so the shared entries take no id.
+            await _navigationRepository.SaveAsync(appId, defaultNavigations.AutoMap<BsdNavigation, BsdNavigation>(), GALREVAN.Framework.Constants.Constants.UserConstants.InternalSystemUserId);
         }
     }
 }
