@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using GALREVAN.Framework.Common.Responses;
+using GALREVAN.Framework.Models;
 
 namespace GALREVAN.Identity.Business
 {
@@ -28,12 +29,12 @@ namespace GALREVAN.Identity.Business
             Collection = new HashSet<UserPasswordModel>();
             var response = _handler.GetAll();
 
-            if (response.Code == 200)
+            if (response.Code == Code.OK)
             {
                 // Normal.
-                if (response is ResponseList<UserPasswordModel> resposneObject)
+                if (response is ResponseList<UserPasswordModel> responseObject)
                 {
-                    foreach (var item in resposneObject.Data)
+                    foreach (var item in responseObject.Data)
                     {
                         Collection.Add(item);
                     }
