@@ -90,7 +90,7 @@ namespace GALREVAN.Identity.Business.Services
             // Caches are cleared for every requested id, including the skipped parent id, under
             // that id and the user.
             foreach (var item in appIds) _userRepository.InvalidCache(item, userId);
-            await InterceptAfterUserMapRoleSaved(applicationId, new Guid[1] { userId }, $"AddApplicationsToUser[appIds:{string.Join(",", appIds)}][username:{user.UserName}]", actor);
+            await InterceptAfterUserAppsSaved(applicationId, new Guid[1] { userId }, $"AddApplicationsToUser[appIds:{string.Join(",", appIds)}][username:{user.UserName}]", actor);
             return userApps.Select(x => x.AppId);
         }
 
@@ -102,7 +102,7 @@ namespace GALREVAN.Identity.Business.Services
             _dbContext.UserApplications.Remove(userApp);
             await _dbContext.SaveChangesAsync();
             _userRepository.InvalidCache(appId, userId);
-            await InterceptAfterUserMapRoleDeleted(applicationId, new Guid[1] { userId }, $"RemoveApplicationFromUser[appId:{appId}][userId:{userId}]", actor);
+            await InterceptAfterUserAppsDeleted(applicationId, new Guid[1] { userId }, $"RemoveApplicationFromUser[appId:{appId}][userId:{userId}]", actor);
             return userApp.Id;
         }
 
@@ -114,7 +114,7 @@ namespace GALREVAN.Identity.Business.Services
             await _dbContext.SaveChangesAsync();
             _userRepository.InvalidCache(applicationId, userApps.Select(x => x.UserId));
 
-            await InterceptAfterUserMapRoleDeleted(applicationId, new Guid[1] { userId }, $"RemoveAllApplicationsFromUser[userId:{userId}]", actor);
+            await InterceptAfterUserAppsDeleted(applicationId, new Guid[1] { userId }, $"RemoveAllApplicationsFromUser[userId:{userId}]", actor);
             return userApps.Select(x => x.Id);
         }
 
@@ -133,7 +133,7 @@ namespace GALREVAN.Identity.Business.Services
 
             // Follow-up handlers run for the remove step, the add step and once more here, each
             // with its own message.
-            await InterceptAfterUserMapRoleSaved(applicationId, new Guid[1] { userId }, $"UpdateUserApplications[appIds:{string.Join(",", appIds)}][userId:{userId}]", actor);
+            await InterceptAfterUserAppsSaved(applicationId, new Guid[1] { userId }, $"UpdateUserApplications[appIds:{string.Join(",", appIds)}][userId:{userId}]", actor);
             return result;
         }
 
@@ -178,8 +178,8 @@ namespace GALREVAN.Identity.Business.Services
         {
             // Matches on the linked child id, so users linked to this application from any parent
             // are listed.
-            var users = await _dbContext.UserApplications.Where(x => x.AppId == applicationId).Select(x => x.UserId).ToListAsync();
-            return await _userRepository.ListUsersAsync(users);
+            var userIds = await _dbContext.UserApplications.Where(x => x.AppId == applicationId).Select(x => x.UserId).ToListAsync();
+            return await _userRepository.ListUsersAsync(userIds);
         }
 
         public virtual async Task<IEnumerable<Guid>> AddApplicationUsersAsync(Guid applicationId, Guid appId, IEnumerable<Guid> userIds, RequestUser actor)
@@ -210,7 +210,7 @@ namespace GALREVAN.Identity.Business.Services
             _dbContext.UserApplications.AddRange(userApps);
             await _dbContext.SaveChangesAsync();
             _userRepository.InvalidCache(applicationId, userIds);
-            await InterceptAfterUserMapRoleSaved(applicationId, userIds, $"AddApplicationUsers[appId:{appId}][userIds:{string.Join(",", userIds)}]", actor);
+            await InterceptAfterUserAppsSaved(applicationId, userIds, $"AddApplicationUsers[appId:{appId}][userIds:{string.Join(",", userIds)}]", actor);
             return userApps.Select(x => x.AppId);
         }
 
@@ -222,7 +222,7 @@ namespace GALREVAN.Identity.Business.Services
             _userRepository.InvalidCache(applicationId, userApps.Select(x => x.UserId));
             // Only users that actually had a link are passed on; with no links the handlers still
             // run, with an empty list.
-            await InterceptAfterUserMapRoleDeleted(applicationId, userApps.Select(x => x.UserId), $"RemoveAllUsersFromApplication[appId:{appId}]", actor);
+            await InterceptAfterUserAppsDeleted(applicationId, userApps.Select(x => x.UserId), $"RemoveAllUsersFromApplication[appId:{appId}]", actor);
             return userApps.Select(x => x.Id);
         }
 
@@ -235,7 +235,7 @@ namespace GALREVAN.Identity.Business.Services
             var result = await AddApplicationUsersAsync(applicationId, appId, userIds, actor);
             await transaction.CommitAsync();
             _userRepository.InvalidCache(applicationId, userIds);
-            await InterceptAfterUserMapRoleSaved(applicationId, userIds, $"UpdateApplicationUsers[appId:{appId}]", actor);
+            await InterceptAfterUserAppsSaved(applicationId, userIds, $"UpdateApplicationUsers[appId:{appId}]", actor);
             return result;
         }
 
@@ -248,14 +248,14 @@ namespace GALREVAN.Identity.Business.Services
             await _dbContext.SaveChangesAsync();
             _userRepository.InvalidCache(applicationId, userApps.Select(x => x.UserId));
             // Handlers get all requested user ids, including those that had no link to remove.
-            await InterceptAfterUserMapRoleDeleted(applicationId, userIds, "RemoveApplicationsUser", actor);
+            await InterceptAfterUserAppsDeleted(applicationId, userIds, "RemoveApplicationsUser", actor);
             return userApps.Select(x => x.Id);
         }
         /// <summary>
         /// Handlers run one after another in ascending Order, each awaited before the next; an
         /// exception stops the rest after the data is already saved.
         /// </summary>
-        private async Task InterceptAfterUserMapRoleSaved(Guid applicationId, IEnumerable<Guid> userIds, string message, RequestUser actor)
+        private async Task InterceptAfterUserAppsSaved(Guid applicationId, IEnumerable<Guid> userIds, string message, RequestUser actor)
         {
             foreach (IUserManageAppAfterSavedInterceptor interceptor in _userManageAppAfterSavedInterceptors.OrderBy(x => x.Order))
             {
@@ -263,7 +263,7 @@ namespace GALREVAN.Identity.Business.Services
             }
         }
 
-        private async Task InterceptAfterUserMapRoleDeleted(Guid applicationId, IEnumerable<Guid> userIds, string message, RequestUser actor)
+        private async Task InterceptAfterUserAppsDeleted(Guid applicationId, IEnumerable<Guid> userIds, string message, RequestUser actor)
         {
             foreach (IUserManageAppAfterDeletedInterceptor interceptor in _userManageAppAfterDeletedInterceptors.OrderBy(x => x.Order))
             {
