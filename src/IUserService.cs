@@ -93,7 +93,7 @@ namespace GALREVAN.Identity.Business
         Task<IdmUser> ChangePasswordAsync(Guid applicationId, IdmUser user, string password, RequestUser actor);
 
         Task<IdmUser> UpdateUserActiveAsync(Guid applicationId, Guid userId, bool isActive, RequestUser actor);
-        Task<IdmUser> UpdateUserReCallAsync(Guid applicationId, Guid userId, bool isActive, RequestUser actor);
+        Task<IdmUser> UpdateUserReCallAsync(Guid applicationId, Guid userId, bool isDeleted, RequestUser actor);
         Task<IdmUser> ForceChangePasswordAsync(Guid applicationId, Guid userId, bool forceChangePassword, RequestUser actor);
 
         Task<IdmUser> FindUserByEmailAndLoginProviderAsync(Guid applicationId, string email, string loginProvider);

@@ -32,7 +32,7 @@ namespace GALREVAN.Identity.Business.Services
     public class UserService : IUserService
     {
         private readonly IUserRepository _userRepository;
-        private readonly IUserMapRoleService _userMapRoleRepository;
+        private readonly IUserMapRoleService _userMapRoleService;
         private readonly IUserAppService _userAppService;
         private readonly IAspNetUserLoginRepository _aspNetUserLoginRepository;
         private readonly IEnumerable<IUserBeforeSaveInterceptor> _userBeforeSaveInterceptors;
@@ -44,7 +44,7 @@ namespace GALREVAN.Identity.Business.Services
         private readonly Identity.Business.IApplicationService _applicationService;
 
         public UserService(IUserRepository userRepository,
-            IUserMapRoleService userMapRoleRepository,
+            IUserMapRoleService userMapRoleService,
             IUserAppService userAppService,
             IAspNetUserLoginRepository aspNetUserLoginRepository,
             ITwoFactorAuthenticationResolver twoFactorAuthenticationResolver,
@@ -56,7 +56,7 @@ namespace GALREVAN.Identity.Business.Services
             Identity.Business.IApplicationService applicationService = null)
         {
             _userRepository = userRepository;
-            _userMapRoleRepository = userMapRoleRepository;
+            _userMapRoleService = userMapRoleService;
             _userAppService = userAppService;
             _aspNetUserLoginRepository = aspNetUserLoginRepository;
             _twoFactorAuthenticationResolver = twoFactorAuthenticationResolver;
@@ -278,7 +278,7 @@ namespace GALREVAN.Identity.Business.Services
             var res = await _userRepository.SaveAsync(applicationId, idmUser, actor.UserId);
             if (model.ListRoleIds != null && model.ListRoleIds.Any())
             {
-                await _userMapRoleRepository.AddRolesToUserAsync(applicationId, res.Id, model.ListRoleIds, actor);
+                await _userMapRoleService.AddRolesToUserAsync(applicationId, res.Id, model.ListRoleIds, actor);
             }
             if (model.UserExternalLogin != null
                && !string.IsNullOrEmpty(model.UserExternalLogin.LoginProvider)
@@ -783,12 +783,12 @@ namespace GALREVAN.Identity.Business.Services
                 await interceptor.Intercept(applicationId, idmUser, message, actor);
             }
         }
-        private async Task InterceptAfterUserSaved(Guid applicationId, IdmUser? idmUser, IdmUser updatedUser, RequestUser actor)
+        private async Task InterceptAfterUserSaved(Guid applicationId, IdmUser? oldUser, IdmUser updatedUser, RequestUser actor)
         {
             var interceptors = _userAfterSavedInterceptors.OrderBy(x => x.Order);
             foreach (var interceptor in interceptors)
             {
-                await interceptor.Intercept(applicationId, idmUser, updatedUser, actor);
+                await interceptor.Intercept(applicationId, oldUser, updatedUser, actor);
             }
         }
         private async Task InterceptAfterUserDeleted(Guid applicationId, IEnumerable<IdmUser> deletedUsers, RequestUser actor)
