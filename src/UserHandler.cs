@@ -262,31 +262,31 @@ public class UserHandler : IUserHandler
       throw new ArgumentException(ErrorMessage_EmailUsed);
     }
 
-    var resquest = AutoMapperUtils.AutoMap<UserCreateModel, IdmUser>(model);
+    var newUser = AutoMapperUtils.AutoMap<UserCreateModel, IdmUser>(model);
 
-    resquest.Id = Guid.NewGuid();
-    resquest.ApplicationId = applicationId;
-    resquest.LastActivityDate = DateTime.Now;
-    resquest.CreatedOnDate = DateTime.Now;
-    resquest.LastModifiedOnDate = DateTime.Now;
+    newUser.Id = Guid.NewGuid();
+    newUser.ApplicationId = applicationId;
+    newUser.LastActivityDate = DateTime.Now;
+    newUser.CreatedOnDate = DateTime.Now;
+    newUser.LastModifiedOnDate = DateTime.Now;
 
-    resquest.UserProfile = JsonConvert.SerializeObject(model.UserProfile);
+    newUser.UserProfile = JsonConvert.SerializeObject(model.UserProfile);
 
     // Each user gets a fresh salt. With no password supplied, a random 10-character string is
     // hashed and never returned, so nobody knows the password until it is changed.
-    resquest.PasswordSalt = Framework.Common.Utils.PasswordCreateSalt();
-    if (string.IsNullOrEmpty(resquest.Password))
+    newUser.PasswordSalt = Framework.Common.Utils.PasswordCreateSalt();
+    if (string.IsNullOrEmpty(newUser.Password))
     {
-      resquest.Password = Framework.Common.Utils.PasswordGenerateHmac(Framework.Common.Utils.PasswordRandomString(10, false), resquest.PasswordSalt);
+      newUser.Password = Framework.Common.Utils.PasswordGenerateHmac(Framework.Common.Utils.PasswordRandomString(10, false), newUser.PasswordSalt);
     }
     else
     {
-      resquest.Password = Framework.Common.Utils.PasswordGenerateHmac(resquest.Password, resquest.PasswordSalt);
+      newUser.Password = Framework.Common.Utils.PasswordGenerateHmac(newUser.Password, newUser.PasswordSalt);
     }
 
     try
     {
-      var result = await _dbHandler.CreateAsync(resquest);
+      var result = await _dbHandler.CreateAsync(newUser);
 
       if (result.Code == Code.OK)
       {
@@ -302,7 +302,7 @@ public class UserHandler : IUserHandler
 
         if (roleIds.Any())
         {
-          var userMapRoleResult = await _userMapRoleHandler.AddUserMapRoleAsync(roleIds, resquest.Id, applicationId, applicationId, resquest.Id);
+          var userMapRoleResult = await _userMapRoleHandler.AddUserMapRoleAsync(roleIds, newUser.Id, applicationId, applicationId, newUser.Id);
           if (userMapRoleResult.Code != Code.OK)
           {
             throw new( userMapRoleResult.Message);
@@ -426,7 +426,7 @@ public class UserHandler : IUserHandler
   {
     try
     {
-      var listExitUser = await _userRepository.ListUsersAsync(applicationId, listId);
+      var existingUsers = await _userRepository.ListUsersAsync(applicationId, listId);
       _unitOfWork.GetRepository<IdmUserMapRole>().DeleteRange(s => listId.Contains(s.UserId));
       _unitOfWork.GetRepository<IdmRightMapUser>().DeleteRange(s => listId.Contains(s.UserId));
       await _unitOfWork.SaveAsync();
