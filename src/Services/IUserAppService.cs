@@ -24,10 +24,10 @@ public interface IUserAppService
     /// </summary>
     /// <param name="applicationId"></param>
     /// <param name="userId"></param>
-    /// <param name="appIds">The ID of an application that is about to add to an user</param>
+    /// <param name="appId">The ID of an application that is about to add to an user</param>
     /// <param name="actor">Person who do this action</param>
     /// <returns>List of ids that will be inserted (with out existing ids)</returns>
-    Task<IEnumerable<Guid>> AddApplicationToUserAsync(Guid applicationId, Guid userId, Guid appIds, RequestUser actor);
+    Task<IEnumerable<Guid>> AddApplicationToUserAsync(Guid applicationId, Guid userId, Guid appId, RequestUser actor);
 
     /// <summary>
     /// Add one or many applications to a specified user

@@ -18,9 +18,9 @@ namespace GALREVAN.Identity.Business.Services
         /// row ids.
         /// </summary>
         Task<IEnumerable<Guid>> AddApplicationToUserAsync(Guid applicationId, Guid userId, Guid appId);
-        Task<IEnumerable<Guid>> AddApplicationsToUserAsync(Guid applicationId, Guid userId, List<Guid> appId);
+        Task<IEnumerable<Guid>> AddApplicationsToUserAsync(Guid applicationId, Guid userId, List<Guid> appIds);
         Task<Guid> RemoveApplicationFromUserAsync(Guid applicationId, Guid userId, Guid appId);
         Task<IEnumerable<Guid>> RemoveAllApplicationsFromUserAsync(Guid applicationId, Guid userId);
-        Task<List<UsersByApplicationResponseModel>> GetUserByApplicationModel(List<ApplicationModel> applicationIds);
+        Task<List<UsersByApplicationResponseModel>> GetUserByApplicationModel(List<ApplicationModel> applicationModels);
     }
 }
