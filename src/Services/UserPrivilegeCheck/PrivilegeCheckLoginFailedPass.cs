@@ -26,11 +26,11 @@ namespace GALREVAN.Identity.Business.Services.UserPrivilegeCheck
 
             // A missing or empty setting switches this check off. Convert.ToInt16 throws on a
             // non-numeric value or one outside the Int16 range.
-            var checkDisable = _configuration["Authentication:FailedPassCheck:FailedPassCountLimit"];
-            if (!string.IsNullOrEmpty(checkDisable))
+            var failedPassLimitSetting = _configuration["Authentication:FailedPassCheck:FailedPassCountLimit"];
+            if (!string.IsNullOrEmpty(failedPassLimitSetting))
             {
                 // check so lan login sai
-                var failedPassLimitConfigValue = Convert.ToInt16(checkDisable);
+                var failedPassLimitConfigValue = Convert.ToInt16(failedPassLimitSetting);
 
                 // Only a count strictly above the limit throws. With limit 5, a count of 5 still
                 // passes with 0 tries left.
