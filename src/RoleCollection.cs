@@ -4,6 +4,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Linq.Expressions;
 using GALREVAN.Framework.Common.Responses;
+using GALREVAN.Framework.Models;
 
 namespace GALREVAN.Identity.Business
 {
@@ -29,12 +30,12 @@ namespace GALREVAN.Identity.Business
             Collection = new HashSet<RoleModel>();
             var response = _handler.GetAll();
 
-            if (response.Code == 200)
+            if (response.Code == Code.OK)
             {
                 // Normal.
-                if (response is ResponseObject<List<RoleModel>> resposneObject)
+                if (response is ResponseObject<List<RoleModel>> responseObject)
                 {
-                    foreach (var item in resposneObject.Data)
+                    foreach (var item in responseObject.Data)
                     {
                         Collection.Add(item);
                     }
@@ -49,11 +50,11 @@ namespace GALREVAN.Identity.Business
         {
             return Collection.FirstOrDefault(u => u.Id == id);
         }
-        public BaseRoleModel GetModel(string userName)
+        public BaseRoleModel GetModel(string name)
         {
             // Matches on the role name with exact, case-sensitive comparison; the first match wins
             // if names repeat.
-            return Collection.FirstOrDefault(u => u.Name == userName);
+            return Collection.FirstOrDefault(u => u.Name == name);
         }
         public List<BaseRoleModel> GetModel(Expression<Func<BaseRoleModel, bool>> predicate)
         {
