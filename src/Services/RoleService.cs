@@ -23,7 +23,7 @@ namespace GALREVAN.Identity.Business.Services
 		private readonly IRightRepository _rightRepository;
 		private readonly IUserRepository _userRepository;
 		private readonly IRightMapRoleRepository _rightMapRoleRepository;
-		private readonly IUserMapRoleService _userMapRoleRepository;
+		private readonly IUserMapRoleService _userMapRoleService;
 		private readonly IEnumerable<IRoleAfterDeletedInterceptor> _roleAfterDeletedInterceptors;
 		private readonly IEnumerable<IRoleAfterSavedInterceptor> _roleAfterSavedInterceptors;
 		public RoleService(
@@ -31,7 +31,7 @@ namespace GALREVAN.Identity.Business.Services
 			IRightRepository rightRepository,
 			IUserRepository userRepository,
 			IRightMapRoleRepository rightMapRoleRepository,
-			IUserMapRoleService userMapRoleRepository,
+			IUserMapRoleService userMapRoleService,
 			IEnumerable<IRoleAfterSavedInterceptor> roleAfterSavedInterceptors,
 			IEnumerable<IRoleAfterDeletedInterceptor> roleAfterDeletedInterceptors
 			)	
@@ -40,7 +40,7 @@ namespace GALREVAN.Identity.Business.Services
 			_rightRepository = rightRepository;
 			_userRepository = userRepository;
 			_rightMapRoleRepository = rightMapRoleRepository;
-			_userMapRoleRepository = userMapRoleRepository;
+			_userMapRoleService = userMapRoleService;
 			_roleAfterDeletedInterceptors = roleAfterDeletedInterceptors;
 			_roleAfterSavedInterceptors = roleAfterSavedInterceptors;
 		}
@@ -178,7 +178,7 @@ namespace GALREVAN.Identity.Business.Services
 		/// <returns>List of Users of RoleModel</returns>
 		public virtual async Task<IEnumerable<UserBaseModel>> ListUsersInRoleAsync(Guid applicationId, Guid roleId)
 		{
-			var userIds = await _userMapRoleRepository.GetUserIdsByRoleAsync(applicationId, roleId);
+			var userIds = await _userMapRoleService.GetUserIdsByRoleAsync(applicationId, roleId);
 			// The ids are resolved first through the user-role map, then the user records are
 			// loaded for those ids.
 			return (await _userRepository.ListUsersAsync(applicationId, userIds)).ToList().AutoMap<IdmUser, UserBaseModel>();
@@ -190,7 +190,7 @@ namespace GALREVAN.Identity.Business.Services
 		/// <returns>List of Users of RoleModel</returns>
 		public virtual async Task<IEnumerable<UserBaseModel>> ListActiveUsersInRoleAsync(Guid applicationId, Guid roleId)
 		{
-			var userIds = await _userMapRoleRepository.GetUserIdsByRoleAsync(applicationId, roleId);
+			var userIds = await _userMapRoleService.GetUserIdsByRoleAsync(applicationId, roleId);
 			// This is the same lookup as above, but the user repository filters to active users.
 			return (await _userRepository.ListActiveUsersAsync(applicationId, userIds)).ToList().AutoMap<IdmUser, UserBaseModel>();
 		}
@@ -201,7 +201,7 @@ namespace GALREVAN.Identity.Business.Services
 		/// <returns>List of Users of RoleModel</returns>
 		public virtual async Task<IEnumerable<UserBaseModel>> ListUsersInRolesAsync(Guid applicationId, IEnumerable<Guid> roleIds)
 		{
-			var userIds = await _userMapRoleRepository.GetUsersByRolesAsync(applicationId, roleIds);
+			var userIds = await _userMapRoleService.GetUsersByRolesAsync(applicationId, roleIds);
 			return (await _userRepository.ListUsersAsync(applicationId, userIds)).ToList().AutoMap<IdmUser, UserBaseModel>();
 		}
 
@@ -225,7 +225,7 @@ namespace GALREVAN.Identity.Business.Services
 			{
 				allUserRoles.AddRange(autoassignmentRoles);
 			}
-			var assignedRoles = await _userMapRoleRepository.GetRolesByUserAsync(applicationId, actor.UserId);
+			var assignedRoles = await _userMapRoleService.GetRolesByUserAsync(applicationId, actor.UserId);
 			if (assignedRoles != null && assignedRoles.Any())
 			{
 				var roles = await ListRoleAsync(applicationId, assignedRoles);
@@ -377,7 +377,7 @@ namespace GALREVAN.Identity.Business.Services
 			{
 				// Saved-role handlers run once per saved role, after its rights have been added.
 				// The message carries the role name, for example "ModifyRole[Admin]".
-				await InterceptAfterUserMapRoleSaved(applicationId, new Guid[] { item.Id }, $"ModifyRole[" + item.Name + "]", actor);
+				await InterceptAfterRoleSaved(applicationId, new Guid[] { item.Id }, $"ModifyRole[" + item.Name + "]", actor);
 				result.Add(item.AutoMap<IdmRole, RoleModel>());
 			}
 			return result;
@@ -400,7 +400,7 @@ namespace GALREVAN.Identity.Business.Services
 			var entity = model.AutoMap<RoleUpdateModel, IdmRole>();
 			entity.ApplicationId = applicationId;
 			var res = await _roleRepository.SaveAsync(applicationId, entity, actor.UserId);
-			await InterceptAfterUserMapRoleSaved(applicationId, new Guid[] { res.Id }, $"ModifyRole[{res.Name}]", actor);
+			await InterceptAfterRoleSaved(applicationId, new Guid[] { res.Id }, $"ModifyRole[{res.Name}]", actor);
 			return (res).AutoMap<IdmRole, RoleModel>();
 		}
 
@@ -413,7 +413,7 @@ namespace GALREVAN.Identity.Business.Services
 			var res = await _roleRepository.DeleteAsync(applicationId, roleId);
 			// The role name is read from the repository's result, so the handlers run after the
 			// delete has completed.
-			await InterceptAfterUserMapRoleDeleted(applicationId, new Guid[] { roleId }, "ModifyRole[" + res.Name + "]", actor);
+			await InterceptAfterRoleDeleted(applicationId, new Guid[] { roleId }, "ModifyRole[" + res.Name + "]", actor);
 			return (res).AutoMap<IdmRole, RoleModel>();
 		}
 
@@ -426,7 +426,7 @@ namespace GALREVAN.Identity.Business.Services
 			var res = await _roleRepository.DeleteAsync(applicationId, roleIds);
 			// All deleted names are joined into one message, for example "ModifyRole[A,B]", and
 			// the handlers run once for the whole batch.
-			await InterceptAfterUserMapRoleDeleted(applicationId, roleIds, $"ModifyRole[" + string.Join(",", res.Select(x => x.Name)) + "]", actor);
+			await InterceptAfterRoleDeleted(applicationId, roleIds, $"ModifyRole[" + string.Join(",", res.Select(x => x.Name)) + "]", actor);
 			return (res).ToList().AutoMap<IdmRole, RoleModel>();
 		}
 
@@ -451,22 +451,22 @@ namespace GALREVAN.Identity.Business.Services
 		}
 
 		/// <summary>
-		/// Intercept after insert or update UserMapRole
+		/// Intercept after insert or update Role
 		/// </summary>
-		private async Task InterceptAfterUserMapRoleSaved(Guid applicationId, IEnumerable<Guid> roleIds, string message, RequestUser actor)
+		private async Task InterceptAfterRoleSaved(Guid applicationId, IEnumerable<Guid> roleIds, string message, RequestUser actor)
 		{
 			// Handlers run in ascending Order and one at a time. If one throws, the later ones do
 			// not run and the exception reaches the caller after the save has already happened.
 			var interceptors = _roleAfterSavedInterceptors.OrderBy(x => x.Order).ToList();
-			foreach (var itp in interceptors)
+			foreach (var interceptor in interceptors)
 			{
-				await itp.Intercept(applicationId, roleIds, message, actor);
+				await interceptor.Intercept(applicationId, roleIds, message, actor);
 			}
 		}
 		/// <summary>
-		/// Intercept after remove UserMapRole
+		/// Intercept after remove Role
 		/// </summary>
-		private async Task InterceptAfterUserMapRoleDeleted(Guid applicationId, IEnumerable<Guid> roleIds, string message, RequestUser actor)
+		private async Task InterceptAfterRoleDeleted(Guid applicationId, IEnumerable<Guid> roleIds, string message, RequestUser actor)
 		{
 			// Same ordering and failure rule as the saved handlers: ascending Order, sequential,
 			// and a throw stops the rest.
