@@ -33,14 +33,11 @@ namespace GALREVAN.Identity.Business
         {
             // All single-role lookups read the per-application cached list rather than the
             // database, so they reflect the last cache fill.
-            var entity = (await ListAllAsync(applicationId)).FirstOrDefault(x => x.Id == roleId);
-
-            return entity;
+            return (await ListAllAsync(applicationId)).FirstOrDefault(x => x.Id == roleId);
         }
         public virtual async Task<IdmRole> FindByCodeAsync(Guid applicationId, string roleCode)
         {
-            var entity = (await ListAllAsync(applicationId)).FirstOrDefault(x => x.Code == roleCode);
-            return entity;
+            return (await ListAllAsync(applicationId)).FirstOrDefault(x => x.Code == roleCode);
         }
         public virtual async Task<IEnumerable<IdmRole>> ListAsync(Guid applicationId, IEnumerable<Guid> roleIds)
         {
@@ -257,9 +254,7 @@ namespace GALREVAN.Identity.Business
         }
         public virtual void InvalidCache(Guid applicationId)
         {
-            var key2 = BuildAllCacheKey(applicationId);
-
-            _cacheService.Remove(key2);
+            _cacheService.Remove(BuildAllCacheKey(applicationId));
         }
         private string BuildAllCacheKey(Guid applicationId)
         {
@@ -316,8 +311,8 @@ namespace GALREVAN.Identity.Business
 
                 // Calls ToLower on Code, Name and Description, so a role with a null value in any
                 // of these throws during filtering.
-                foreach (var tstr in query.ListTextSearch)
-                    predicateWhere = predicateWhere.Or(s => (s.Code.ToLower().Contains(tstr.ToLower()) || s.Name.ToLower().Contains(tstr.ToLower()) || s.Description.ToLower().Contains(tstr.ToLower())));
+                foreach (var text in query.ListTextSearch)
+                    predicateWhere = predicateWhere.Or(s => (s.Code.ToLower().Contains(text.ToLower()) || s.Name.ToLower().Contains(text.ToLower()) || s.Description.ToLower().Contains(text.ToLower())));
 
                 predicate = predicate.And(predicateWhere);
             }
