@@ -33,20 +33,20 @@ public class UserMapRoleHandler : IUserMapRoleHandler
     private readonly IApplicationService _applicationService;
     private readonly IRoleService _roleService;
     private readonly IUserRepository _userRepository;
-    private readonly IUserMapRoleService _userMapRoleRepository;
+    private readonly IUserMapRoleService _userMapRoleService;
     private readonly ILegacyUnitOfWork _unitOfWork;
     private readonly UsersManagementDataContext _dbContext;
 
     public UserMapRoleHandler(IUserRepository userRepository, ILegacyUnitOfWork unitOfWork,
         IApplicationService applicationService, UsersManagementDataContext dbContext
-        , IRoleService roleService, IUserMapRoleService userMapRoleRepository) : base()
+        , IRoleService roleService, IUserMapRoleService userMapRoleService) : base()
     {
         _userRepository = userRepository;
         _unitOfWork = unitOfWork;
         _applicationService = applicationService;
         _dbContext = dbContext;
         _roleService = roleService;
-        _userMapRoleRepository = userMapRoleRepository;
+        _userMapRoleService = userMapRoleService;
     }
 
     public virtual async Task<Response> DeleteUserMapRoleAsync(Guid roleId, Guid userId, Guid applicationId)
@@ -243,7 +243,7 @@ public class UserMapRoleHandler : IUserMapRoleHandler
         }
     }
 
-    public virtual async Task<Response> AddUserMapRoleAsync(Guid roleId, Guid userId, Guid applicationId, Guid? app, Guid? actor)
+    public virtual async Task<Response> AddUserMapRoleAsync(Guid roleId, Guid userId, Guid applicationId, Guid? appId, Guid? actorId)
     {
         try
         {
@@ -254,8 +254,8 @@ public class UserMapRoleHandler : IUserMapRoleHandler
             {
                 return new ResponseError(Framework.Models.Code.BadRequest, "Người dùng đã tồn tại trong nhóm");
             }
-            var newEntity = _unitOfWork.GetRepository<IdmUserMapRole>();
-            newEntity.Add(new IdmUserMapRole { UserId = userId, RoleId = roleId, ApplicationId = applicationId });
+            var userMapRoleRepository = _unitOfWork.GetRepository<IdmUserMapRole>();
+            userMapRoleRepository.Add(new IdmUserMapRole { UserId = userId, RoleId = roleId, ApplicationId = applicationId });
 
             // These are the rights granted by the role in the same application. For example, if
             // the role grants R1, R2 and R3 and the user already has a row for R2, the R2 row gets
@@ -273,7 +273,7 @@ public class UserMapRoleHandler : IUserMapRoleHandler
                 rmu.InheritedFromRoles = IdmHelper.AddRolesInherited(rmu.InheritedFromRoles, roleId);
                 rmu.Inherited = true;
                 rmu.Enable = true;
-                _unitOfWork.GetRepository<IdmRightMapUser>().Update(rmu.InitUpdate(applicationId, actor));
+                _unitOfWork.GetRepository<IdmRightMapUser>().Update(rmu.InitUpdate(applicationId, actorId));
             }
 
             List<IdmRightMapUser> listRmuToAdd = new List<IdmRightMapUser>();
@@ -291,7 +291,7 @@ public class UserMapRoleHandler : IUserMapRoleHandler
                         RightId = rightId,
                         UserId = userId,
                         ApplicationId = applicationId
-                    }.InitCreate(applicationId, actor));
+                    }.InitCreate(applicationId, actorId));
                 }
             }
             _unitOfWork.GetRepository<IdmRightMapUser>().AddRange(listRmuToAdd);
@@ -471,11 +471,11 @@ public class UserMapRoleHandler : IUserMapRoleHandler
         {
             // The inner join drops membership rows whose role id has no IdmRole row. Only the role
             // entities are returned.
-            var listRolId = await _unitOfWork.GetRepository<IdmUserMapRole>().GetAll()
+            var roles = await _unitOfWork.GetRepository<IdmUserMapRole>().GetAll()
                               .Join(_unitOfWork.GetRepository<IdmRole>().GetAll(), rmu => rmu.RoleId, r => r.Id, (rmu, r) => new { rmu, r })
                               .Where(r => r.rmu.UserId == userId && r.rmu.ApplicationId == applicationId).Select(r => r.r)
                               .ToListAsync();
-            return new ResponseObject<List<RoleModel>>(listRolId.AutoMap<IdmRole, RoleModel>().ToList());
+            return new ResponseObject<List<RoleModel>>(roles.AutoMap<IdmRole, RoleModel>().ToList());
         }
         catch (Exception ex)
         {
@@ -502,7 +502,7 @@ public class UserMapRoleHandler : IUserMapRoleHandler
             {
                 parentAppId = app.Id;
             }
-            var listRoleId = await _userMapRoleRepository.GetRolesByUserAsync(parentAppId, userId);
+            var listRoleId = await _userMapRoleService.GetRolesByUserAsync(parentAppId, userId);
             return new ResponseObject<List<RoleModel>>((await _roleService.ListRoleAsync(parentAppId, listRoleId)).ToList());
         }
         catch (Exception ex)
@@ -591,27 +591,27 @@ public class UserMapRoleHandler : IUserMapRoleHandler
             // difference and drops duplicates. For example, current {A, B} and requested {B, C}
             // give listRoleAdd {C} and listDeleteRoleId {A}. If both lists come out empty, the
             // call returns OK without calling SaveAsync.
-            var entity = await _unitOfWork.GetRepository<IdmUserMapRole>()
+            var currentRoleIds = await _unitOfWork.GetRepository<IdmUserMapRole>()
                  .Get(s => s.UserId == userId && s.ApplicationId == applicationId).Select(s => s.RoleId).ToListAsync();
-            var listRoleAdd = listRoleId.Except(entity).ToList();
-            List<Guid> listDeleteRoleId = entity.Except(listRoleId).ToList();
+            var listRoleAdd = listRoleId.Except(currentRoleIds).ToList();
+            List<Guid> listDeleteRoleId = currentRoleIds.Except(listRoleId).ToList();
             if (listRoleAdd.Count() == 0 && listDeleteRoleId.Count() == 0)
             {
                 return new Response(Framework.Models.Code.OK, Message_Success);
             }
             else
             {
-                var list = _unitOfWork.GetRepository<IdmUserMapRole>();
+                var userMapRoleRepository = _unitOfWork.GetRepository<IdmUserMapRole>();
                 if (listDeleteRoleId.Count > 0)
                 {
-                    list.DeleteRange(x => x.UserId == userId && x.ApplicationId == applicationId && listDeleteRoleId.Contains(x.RoleId));
+                    userMapRoleRepository.DeleteRange(x => x.UserId == userId && x.ApplicationId == applicationId && listDeleteRoleId.Contains(x.RoleId));
                 }
 
                 if (listRoleAdd.Count > 0)
                 {
                     foreach (var add in listRoleAdd)
                     {
-                        list.Add(new IdmUserMapRole { RoleId = add, UserId = userId, ApplicationId = applicationId });
+                        userMapRoleRepository.Add(new IdmUserMapRole { RoleId = add, UserId = userId, ApplicationId = applicationId });
                     }
                 }
 
