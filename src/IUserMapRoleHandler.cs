@@ -13,15 +13,15 @@ namespace GALREVAN.Identity.Business
     public interface IUserMapRoleHandler
     {
         Task<Response> DeleteUserMapRoleAsync(Guid roleId, Guid userId, Guid applicationId);
-        Task<Response> DeleteUserMapRoleAsync(Guid roleId, IList<Guid> IListUserId, Guid applicationId);
-        Task<Response> DeleteUserMapRoleAsync(IList<Guid> IListRoleId, Guid userId, Guid applicationId);
+        Task<Response> DeleteUserMapRoleAsync(Guid roleId, IList<Guid> listUserId, Guid applicationId);
+        Task<Response> DeleteUserMapRoleAsync(IList<Guid> listRoleId, Guid userId, Guid applicationId);
         /// <summary>
         /// The nullable app id and actor id are passed on with each assignment beside the required
         /// application id.
         /// </summary>
         Task<Response> AddUserMapRoleAsync(Guid roleId, Guid userId, Guid applicationId, Guid? appId, Guid? actorId);
-        Task<Response> AddUserMapRoleAsync(Guid roleId, IList<Guid> IListUserId, Guid applicationId, Guid? appId, Guid? actorId);
-        Task<Response> AddUserMapRoleAsync(IList<Guid> IListRoleIds, Guid userId, Guid applicationId, Guid? appId, Guid? actorId);
+        Task<Response> AddUserMapRoleAsync(Guid roleId, IList<Guid> listUserId, Guid applicationId, Guid? appId, Guid? actorId);
+        Task<Response> AddUserMapRoleAsync(IList<Guid> listRoleId, Guid userId, Guid applicationId, Guid? appId, Guid? actorId);
         Task<IEnumerable<Guid>> GetUserMapRoleAsync(Guid roleId, Guid applicationId);
         Task<Response> GetRoleMapUserAsync(Guid userId, Guid applicationId);
         Task<Response> GetRoleMapUserIncludeParentAppAsync(Guid userId, Guid applicationId);
@@ -30,7 +30,7 @@ namespace GALREVAN.Identity.Business
         /// Takes lists of both application ids and role ids, so one call covers several
         /// applications for a single user.
         /// </summary>
-        Task<Response> UpdateSystemRoleMapAppsAsync(Guid userId, IList<Guid> IListApplicationId, IList<Guid> IListRoleId);
-        Task<Response> UpdateUserMapRoleAsync(List<Guid> IListRoleId, Guid userId, Guid applicationId, Guid? appId, Guid? actorId);
+        Task<Response> UpdateSystemRoleMapAppsAsync(Guid userId, IList<Guid> listApplicationId, IList<Guid> listRoleId);
+        Task<Response> UpdateUserMapRoleAsync(List<Guid> listRoleId, Guid userId, Guid applicationId, Guid? appId, Guid? actorId);
     }
 }
