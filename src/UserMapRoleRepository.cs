@@ -63,8 +63,8 @@ namespace GALREVAN.Identity.Business
             IEnumerable<Guid> existing = await GetUsersByRoleAsync(applicationId, roleId);
             // Except also drops duplicates in the input: {A, A, B} with B existing yields {A}. The
             // sequence is lazy and is evaluated again when the caller enumerates the return value.
-            IEnumerable<Guid> roleIdsToAdd = userIds.Except(existing);
-            IEnumerable<IdmUserMapRole> newRoleData = roleIdsToAdd.Select(x => new IdmUserMapRole 
+            IEnumerable<Guid> userIdsToAdd = userIds.Except(existing);
+            IEnumerable<IdmUserMapRole> newRoleData = userIdsToAdd.Select(x => new IdmUserMapRole 
             { 
                 UserId = x,
                 RoleId = roleId,
@@ -82,7 +82,7 @@ namespace GALREVAN.Identity.Business
             {
                 throw (new Exception("UserRolesCannotBeAdded"));
             }
-            return roleIdsToAdd;
+            return userIdsToAdd;
         }
 
         /// <summary>

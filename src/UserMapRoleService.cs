@@ -61,11 +61,11 @@ namespace GALREVAN.Identity.Business
         public virtual async Task<IEnumerable<Guid>> AddUsersToRoleAsync(Guid applicationId, Guid roleId, IEnumerable<Guid> userIds, RequestUser actor)
         {
             /// Classify Roles Need To Add
-            var currentRoleIds = await GetUserIdsByRoleAsync(applicationId, roleId);
+            var currentUserIds = await GetUserIdsByRoleAsync(applicationId, roleId);
             // Except removes duplicates, so ids {A, A, B} against a current {B} add only A.
-            var roleIdsToAdd = userIds.Except(currentRoleIds);
+            var userIdsToAdd = userIds.Except(currentUserIds);
 
-            var listToAdd = roleIdsToAdd.Select(x => new IdmUserMapRole()
+            var listToAdd = userIdsToAdd.Select(x => new IdmUserMapRole()
             {
                 UserId = x,
                 RoleId = roleId,
@@ -88,7 +88,7 @@ namespace GALREVAN.Identity.Business
             // Handlers receive every requested user id, not only the newly linked ones.
             await InterceptAfterUserMapRoleSaved(applicationId, userIds, $"AddUsersToRole[roleId:{roleId}][userIds:{userIds}]", actor);
 
-            return roleIdsToAdd;
+            return userIdsToAdd;
         }
 
         /// <summary>
@@ -387,8 +387,8 @@ namespace GALREVAN.Identity.Business
 
             // With input {(R1,U1)} and stored {(R1,U1),(R1,U2)}, the link (R1,U2) is removed and
             // nothing is added.
-            var listNotExisRemove = existMap.Where(x => !userMapRoles.Any(e => e.RoleId == x.RoleId && e.UserId == x.UserId));
-            _dbContext.UserMapRole.RemoveRange(listNotExisRemove);
+            var listToRemove = existMap.Where(x => !userMapRoles.Any(e => e.RoleId == x.RoleId && e.UserId == x.UserId));
+            _dbContext.UserMapRole.RemoveRange(listToRemove);
 
             // Add new
             existMap = existMap.Where(x => x.ApplicationId == applicationId
