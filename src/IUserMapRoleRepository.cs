@@ -52,10 +52,10 @@ namespace GALREVAN.Identity.Business {
 
 
         /// <summary>
-        /// The third parameter is named rightId and is matched against the link being deleted.
+        /// Removes the single link of this role and user; throws when there is none.
         /// </summary>
         Task<IdmUserMapRole> DeleteUserMapRoleAsync (
-            Guid applicationId, Guid roleId,Guid rightId);
+            Guid applicationId, Guid roleId,Guid userId);
 
         Task<IEnumerable<IdmUserMapRole>> DeleteUserMapRoleAsync (Guid applicationId,
             IEnumerable<IdmUserMapRole> userMapRoles);

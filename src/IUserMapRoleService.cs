@@ -47,10 +47,9 @@ namespace GALREVAN.Identity.Business
         Task<IEnumerable<IdmUserMapRole>> UpdateUserMapRoleAsync(Guid applicationId, IEnumerable<IdmUserMapRole> userMapRoles, RequestUser actor);
 
         /// <summary>
-        /// The third id is named rightId but is given beside a role id for a user-role mapping;
-        /// pass it as the signature stands.
+        /// Removes the single link of this role and user; throws when there is none.
         /// </summary>
-        Task<IdmUserMapRole> DeleteUserMapRoleAsync(Guid applicationId, Guid roleId, Guid rightId, RequestUser actor);
+        Task<IdmUserMapRole> DeleteUserMapRoleAsync(Guid applicationId, Guid roleId, Guid userId, RequestUser actor);
 
         Task<IEnumerable<IdmUserMapRole>> DeleteUserMapRoleAsync(Guid applicationId, IEnumerable<IdmUserMapRole> userMapRoles, RequestUser actor);
     }
