@@ -65,7 +65,7 @@ namespace GALREVAN.Identity.Business
 
             // Only a 200 code counts as sent; an exception thrown by the client is not caught here
             // and reaches the caller.
-            return (int)result.Code == 200;
+            return result.Code == Code.OK;
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace GALREVAN.Identity.Business
 
             var result = await _emailService.SendEmail(applicationId, email);
 
-            return (int)result.Code == 200;
+            return result.Code == Code.OK;
         }
 
         [DisableMultipleQueuedItemsFilter]
@@ -134,7 +134,7 @@ namespace GALREVAN.Identity.Business
 
             var result = await _emailService.SendEmail(applicationId, email);
 
-            return (int)result.Code == 200;
+            return result.Code == Code.OK;
         }
     }
 }

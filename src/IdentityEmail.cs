@@ -61,7 +61,7 @@ namespace GALREVAN.Identity.Business
 
             var result = await this._emailService.SendEmail(applicationId, emailRequest);
 
-            return (int)result.Code == 200;
+            return result.Code == Code.OK;
         }
 
         [DisableMultipleQueuedItemsFilter]
@@ -87,7 +87,7 @@ namespace GALREVAN.Identity.Business
 
             var result = await this._emailService.SendEmail(applicationId, emailRequest);
 
-            return (int)result.Code == 200;
+            return result.Code == Code.OK;
         }
 
         [DisableMultipleQueuedItemsFilter]
@@ -131,7 +131,7 @@ namespace GALREVAN.Identity.Business
 
             var result = await this._emailService.SendEmail(applicationId, emailRequest);
 
-            return (int)result.Code == 200;
+            return result.Code == Code.OK;
         }
 
         private string GetEmailContent(Guid applicationId, IDictionary<string, string> languages)

@@ -41,14 +41,14 @@ namespace GALREVAN.Identity.Business.Helpers
             Response responseRoleRights = await rightMapRoleHandler.GetRightMapRolesAsync(listRoleIds, applicationId);
             // Any response other than a 200 ResponseObject of BaseRightModel list leaves the role
             // code list empty.
-            if (responseRoleRights.Code == 200 && responseRoleRights is ResponseObject<List<BaseRightModel>> roleRightRsp)
+            if (responseRoleRights.Code == Code.OK && responseRoleRights is ResponseObject<List<BaseRightModel>> roleRightRsp)
             {
                 listMenuCodes = roleRightRsp.Data.Select(x => x.Code).ToList();
             }
 
             //Danh sách quyền của user
             Response responseUserRights = await rightMapUserHandler.GetRightMapUserAsync(user.Id, applicationId);
-            if (responseUserRights.Code == 200 && responseUserRights is ResponseObject<List<BaseRightModelOfUser>> userRightRsp)
+            if (responseUserRights.Code == Code.OK && responseUserRights is ResponseObject<List<BaseRightModelOfUser>> userRightRsp)
             {
 
             }
