@@ -27,10 +27,10 @@ public class DefaultUserClaimsProvider : IUserClaimsProvider
 
         var claims = new List<Claim>()
         {
-            new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier", userId.ToString()),
-            new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", currentUser.UserName ?? ""),
-            new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress", currentUser.Email ?? ""),
-            new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/mobilephone",
+            new Claim(ClaimTypes.NameIdentifier, userId.ToString()),
+            new Claim(ClaimTypes.Name, currentUser.UserName ?? ""),
+            new Claim(ClaimTypes.Email, currentUser.Email ?? ""),
+            new Claim(ClaimTypes.MobilePhone,
                 currentUser.PhoneNumber ?? ""),
             new Claim(ClaimConstants.USER_NAME, currentUser.UserName ?? ""),
             new Claim(ClaimConstants.FULL_NAME, currentUser.Name ?? ""),
@@ -82,7 +82,7 @@ public class DefaultUserClaimsProvider : IUserClaimsProvider
             {
                 // Each role is also added under the standard role claim type so framework role
                 // checks can read it.
-                claims.Add(new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role", roleName));
+                claims.Add(new Claim(ClaimTypes.Role, roleName));
             }
 
             claims.Add(new Claim(ClaimConstants.ROLES,
