@@ -174,11 +174,11 @@ namespace GALREVAN.Identity.Business
             // The configured template name is a file name under the EmailTemplate resource folder,
             // for example "reset.html" becomes GALREVAN.Identity.Business.EmailTemplate.reset.html.
             string resourceName = $"GALREVAN.Identity.Business.EmailTemplate.{defaultTemplate}";
-            string streamBytes = GetManifestResource(resourceName);
+            string template = GetManifestResource(resourceName);
 
-            if (!string.IsNullOrWhiteSpace(streamBytes))
+            if (!string.IsNullOrWhiteSpace(template))
             {
-                return streamBytes;
+                return template;
             }
 
             // In the interpolated string each quadrupled brace gives a double brace, so the
@@ -189,17 +189,17 @@ namespace GALREVAN.Identity.Business
 
         protected virtual string GetManifestResource(string resourceName)
         {
-            var templateStreamBytes = string.Empty;
+            var content = string.Empty;
             // A resource that does not exist gives a null stream, and the StreamReader constructor
             // then throws, so a missing resource raises an error rather than returning an empty
             // string.
             using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
             using (var reader = new StreamReader(stream))
             {
-                templateStreamBytes = reader.ReadToEnd();
+                content = reader.ReadToEnd();
             }
 
-            return templateStreamBytes;
+            return content;
         }
 
         protected virtual string GetEmailContent(Guid applicationId, IDictionary<string, string> languages)

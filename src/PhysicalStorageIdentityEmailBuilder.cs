@@ -37,11 +37,11 @@ namespace GALREVAN.Identity.Business
 
             // A missing file throws here; the fallback below applies only to a file that exists
             // but is empty or whitespace.
-            string streamBytes = File.ReadAllText(templatePath);
+            string template = File.ReadAllText(templatePath);
 
-            if (!string.IsNullOrWhiteSpace(streamBytes))
+            if (!string.IsNullOrWhiteSpace(template))
             {
-                return streamBytes;
+                return template;
             }
 
             return $"Hi {{{{username}}}},\r\n{{{{title}}}}\r\n{{{{content}}}}\r\n{{{{button-text}}}}\r\n{{{{callbackUrl}}}}\r\n";

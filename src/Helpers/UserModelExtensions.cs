@@ -36,14 +36,14 @@ namespace GALREVAN.Identity.Business.Helpers
         public static async Task<List<BaseRightModelOfUser>> GetRights(this UserPasswordModel user, Guid applicationId, IList<Guid> listRoleIds, IRightMapUserHandler rightMapUserHandler, IRightMapRoleHandler rightMapRoleHandler)
         {
             //Danh sách quyền của role
-            var listMenuCodes = new List<string>();
+            var roleRightCodes = new List<string>();
 
             Response responseRoleRights = await rightMapRoleHandler.GetRightMapRolesAsync(listRoleIds, applicationId);
             // Any response other than a 200 ResponseObject of BaseRightModel list leaves the role
             // code list empty.
             if (responseRoleRights.Code == Code.OK && responseRoleRights is ResponseObject<List<BaseRightModel>> roleRightRsp)
             {
-                listMenuCodes = roleRightRsp.Data.Select(x => x.Code).ToList();
+                roleRightCodes = roleRightRsp.Data.Select(x => x.Code).ToList();
             }
 
             //Danh sách quyền của user
