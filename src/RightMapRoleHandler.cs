@@ -696,10 +696,10 @@ namespace GALREVAN.Identity.Business
                 List<IdmRight> rights = await _unitOfWork.GetRepository<IdmRightMapRole>().GetAll()
                     .Join(_unitOfWork.GetRepository<IdmRight>().GetAll(), rmu => rmu.RightId, r => r.Id,
                         (rmu, r) => new { rmu, r })
-                    .Where(h__TransparentIdentifier0 =>
-                        h__TransparentIdentifier0.rmu.RoleId == roleId &&
-                        h__TransparentIdentifier0.rmu.ApplicationId == applicationId)
-                    .Select(h__TransparentIdentifier0 => h__TransparentIdentifier0.r).ToListAsync();
+                    .Where(pair =>
+                        pair.rmu.RoleId == roleId &&
+                        pair.rmu.ApplicationId == applicationId)
+                    .Select(pair => pair.r).ToListAsync();
                 response = new ResponseObject<IList<RightModel>>(AutoMapperUtils.AutoMap<IdmRight, RightModel>(rights));
             }
             catch (Exception e)
@@ -723,10 +723,10 @@ namespace GALREVAN.Identity.Business
                 var baseRights = await _unitOfWork.GetRepository<IdmRightMapRole>().GetAll()
                     .Join(_unitOfWork.GetRepository<IdmRight>().GetAll(), rmu => rmu.RightId, r => r.Id,
                         (rmu, r) => new { rmu, r })
-                    .Where(h__TransparentIdentifier0 =>
-                        listRoles.Contains(h__TransparentIdentifier0.rmu.RoleId.ToString()) &&
-                        h__TransparentIdentifier0.rmu.ApplicationId == applicationId)
-                    .Select(h__TransparentIdentifier0 => h__TransparentIdentifier0.r).ToListAsync();
+                    .Where(pair =>
+                        listRoles.Contains(pair.rmu.RoleId.ToString()) &&
+                        pair.rmu.ApplicationId == applicationId)
+                    .Select(pair => pair.r).ToListAsync();
                 response = new ResponseObject<IList<BaseRightModel>>(
                     AutoMapperUtils.AutoMap<IdmRight, BaseRightModel>(baseRights));
             }
@@ -751,8 +751,8 @@ namespace GALREVAN.Identity.Business
                 List<IdmRight> baseRights = await _unitOfWork.GetRepository<IdmRightMapRole>().GetAll()
                     .Join(_unitOfWork.GetRepository<IdmRight>().GetAll(), rmu => rmu.RightId, r => r.Id,
                         (rmu, r) => new {rmu, r})
-                    .Where(h__TransparentIdentifier0 => roleCodes.Contains(h__TransparentIdentifier0.rmu.RoleId.ToString()) &&  h__TransparentIdentifier0.rmu.ApplicationId == applicationId)
-                    .Select(h__TransparentIdentifier0 => h__TransparentIdentifier0.r).ToListAsync();
+                    .Where(pair => roleCodes.Contains(pair.rmu.RoleId.ToString()) &&  pair.rmu.ApplicationId == applicationId)
+                    .Select(pair => pair.r).ToListAsync();
                 response = new ResponseObject<IList<BaseRightModel>>(AutoMapperUtils.AutoMap<IdmRight, BaseRightModel>(baseRights));
             }
             catch (Exception e)
@@ -778,9 +778,9 @@ namespace GALREVAN.Identity.Business
                         rmu => rmu.RoleId,
                         r => r.Id,
                         (rmu, r) => new { rmu, r })
-                    .Where(h__TransparentIdentifier0 => h__TransparentIdentifier0.rmu.RightId == rightId &&
-                                                        h__TransparentIdentifier0.rmu.ApplicationId == applicationId)
-                    .Select(h__TransparentIdentifier0 => h__TransparentIdentifier0.r)
+                    .Where(pair => pair.rmu.RightId == rightId &&
+                                   pair.rmu.ApplicationId == applicationId)
+                    .Select(pair => pair.r)
                     .ToListAsync();
                 response = new ResponseObject<IList<BaseRoleModel>>(
                     AutoMapperUtils.AutoMap<IdmRole, BaseRoleModel>(roles));
