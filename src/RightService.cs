@@ -97,8 +97,8 @@ namespace GALREVAN.Identity.Business
 		public virtual async Task<IEnumerable<RoleModel>> ListRolesByRightsAsync(Guid applicationId, IEnumerable<string> rightCodes)
 		{
 			var lstRight = await _rightRepository.ListByCodesAsync(applicationId, rightCodes);
-			var rightIds = await _rightMapRoleRepository.GetRolesByRightsAsync(applicationId, lstRight.Select(x => x.Id));
-			var lstRoles = await _roleRepository.ListAsync(applicationId, rightIds);
+			var roleIds = await _rightMapRoleRepository.GetRolesByRightsAsync(applicationId, lstRight.Select(x => x.Id));
+			var lstRoles = await _roleRepository.ListAsync(applicationId, roleIds);
 			return lstRoles.ToList().AutoMap<IdmRole, RoleModel>();
 		}
 

@@ -42,7 +42,7 @@ namespace GALREVAN.Identity.Business.Services
             var res = await _rightMapRoleRepository.AddRightMapRoleAsync(applicationId, filteredRightMapRoles, actor.UserId);
             // Interceptors run only after the repository call returns. The message carries the
             // saved count, so three rows give "AddRightMapRole[3]".
-            await InterceptAfterUserMapRoleSaved(applicationId, res.Select(x => x.Id), $"AddRightMapRole[{res.Count()}]", actor);
+            await InterceptAfterRightMapRoleSaved(applicationId, res.Select(x => x.Id), $"AddRightMapRole[{res.Count()}]", actor);
             return res;
         }
 
@@ -53,14 +53,14 @@ namespace GALREVAN.Identity.Business.Services
         public virtual async Task<IEnumerable<IdmRightMapRole>> AddRightsToRoleAsync(Guid applicationId, Guid roleId, IEnumerable<Guid> listRightIds, RequestUser actor)
         {
             var res = await _rightMapRoleRepository.AddRightsToRoleAsync(applicationId, roleId, listRightIds, actor.UserId);
-            await InterceptAfterUserMapRoleSaved(applicationId, res.Select(x => x.Id), $"AddRightsToRole[{res.Count()}]", actor);
+            await InterceptAfterRightMapRoleSaved(applicationId, res.Select(x => x.Id), $"AddRightsToRole[{res.Count()}]", actor);
             return res;
         }
 
         public virtual async Task<IEnumerable<IdmRightMapRole>> AddRoleToRightAsync(Guid applicationId, IEnumerable<Guid> roleIds, Guid rightId, RequestUser actor)
         {
             var res = await _rightMapRoleRepository.AddRoleToRightAsync(applicationId, roleIds, rightId, actor.UserId);
-            await InterceptAfterUserMapRoleSaved(applicationId, res.Select(x => x.Id), $"AddRoleToRight[{res.Count()}]", actor);
+            await InterceptAfterRightMapRoleSaved(applicationId, res.Select(x => x.Id), $"AddRoleToRight[{res.Count()}]", actor);
             return res;
         }
 
@@ -143,7 +143,7 @@ namespace GALREVAN.Identity.Business.Services
         /// Interceptors run one at a time in ascending Order. An exception stops the later ones and
         /// reaches the caller after the repository call has already returned.
         /// </summary>
-        private async Task InterceptAfterUserMapRoleSaved(Guid applicationId, IEnumerable<long> ids, string message, RequestUser actor)
+        private async Task InterceptAfterRightMapRoleSaved(Guid applicationId, IEnumerable<long> ids, string message, RequestUser actor)
         {
             var interceptors = _rightMapRoleAfterSavedInterceptors.OrderBy(x => x.Order);
             foreach (var interceptor in interceptors)
@@ -152,7 +152,7 @@ namespace GALREVAN.Identity.Business.Services
             }
         }
 
-        private async Task InterceptAfterUserMapRoleDeleted(Guid applicationId, IEnumerable<long> ids, string message, RequestUser actor)
+        private async Task InterceptAfterRightMapRoleDeleted(Guid applicationId, IEnumerable<long> ids, string message, RequestUser actor)
         {
             var interceptors = _rightMapRoleAfterDeletedInterceptors.OrderBy(x => x.Order);
             foreach (var interceptor in interceptors)
