@@ -30,16 +30,16 @@ namespace GALREVAN.Identity.Business
 
                     if (result > 0)
                     {
-                        return new Response((Code)200, "Success");
+                        return new Response(Code.Success, "Success");
                     }
-                    return new ResponseError((Code)400, "The sql statement is not executed!");
+                    return new ResponseError(Code.BadRequest, "The sql statement is not executed!");
                 }
             }
             catch (Exception ex)
             {
                 // Any failure, including one thrown by the save, is caught here and returned as
                 // 500 with only the exception message.
-                return new ResponseError((Code)500, "Exception Error: " + ex.Message);
+                return new ResponseError(Code.InternalServerError, "Exception Error: " + ex.Message);
             }
         }
 
@@ -53,7 +53,7 @@ namespace GALREVAN.Identity.Business
                     // skips the check and seeds without an application.
                     if (applicationId != null && unitOfWork.GetRepository<DB.Entities.SystemApplication>().Find(applicationId) == null)
                     {
-                        return new ResponseError((Code)400, "Application not found.");
+                        return new ResponseError(Code.BadRequest, "Application not found.");
                     }
 
                     IdmSeedDataHandler idmSeedDataHandler = new IdmSeedDataHandler();
@@ -66,14 +66,14 @@ namespace GALREVAN.Identity.Business
 
                     if (result > 0)
                     {
-                        return new Response((Code)200, "Success.");
+                        return new Response(Code.Success, "Success.");
                     }
-                    return new ResponseError((Code)400, "The sql statement is not executed.");
+                    return new ResponseError(Code.BadRequest, "The sql statement is not executed.");
                 }
             }
             catch (Exception ex)
             {
-                return new ResponseError((Code)500, "Exception Error: " + ex.Message);
+                return new ResponseError(Code.InternalServerError, "Exception Error: " + ex.Message);
             }
         }
 
@@ -85,7 +85,7 @@ namespace GALREVAN.Identity.Business
                 {
                     if (applicationId != null && unitOfWork.GetRepository<DB.Entities.SystemApplication>().Find(applicationId) == null)
                     {
-                        return new ResponseError((Code)400, "Application not found.");
+                        return new ResponseError(Code.BadRequest, "Application not found.");
                     }
 
                     IdmSeedDataHandler idmSeedDataHandler = new IdmSeedDataHandler();
@@ -96,15 +96,15 @@ namespace GALREVAN.Identity.Business
 
                     if (result > 0)
                     {
-                        return new Response((Code)200, "Success.");
+                        return new Response(Code.Success, "Success.");
                     }
                     
-                    return new ResponseError((Code)400, "The sql statement is not executed.");
+                    return new ResponseError(Code.BadRequest, "The sql statement is not executed.");
                 }
             }
             catch (Exception ex)
             {
-                return new ResponseError((Code)500, "Exception Error: " + ex.Message);
+                return new ResponseError(Code.InternalServerError, "Exception Error: " + ex.Message);
             }
         }
     }
