@@ -29,12 +29,12 @@ namespace GALREVAN.Identity.Business
             var collection = new HashSet<BaseApiModel>();
             var response = _handler.GetAll();
 
-            if (response.Code == 200)
+            if (response.Code == Code.Success)
             {
                 // Normal.
-                if (response is ResponseList<ApiModel> resposneObject)
+                if (response is ResponseList<ApiModel> responseObject)
                 {
-                    foreach (var item in resposneObject.Data)
+                    foreach (var item in responseObject.Data)
                     {
                         // Name, URL and HTTP method are lower-cased on load, so callers must pass
                         // lower-case text to the string lookups; a null in any of these throws
@@ -61,12 +61,12 @@ namespace GALREVAN.Identity.Business
 
             var responseApiRole = _handler.GetAllApiRole();
 
-            if (responseApiRole.Code == 200)
+            if (responseApiRole.Code == Code.Success)
             {
                 // Normal.
-                if (responseApiRole is ResponseList<ApiRoleModel> resposneObject)
+                if (responseApiRole is ResponseList<ApiRoleModel> responseObject)
                 {
-                    foreach (var item in resposneObject.Data)
+                    foreach (var item in responseObject.Data)
                     {
                         apiRoleCollection.Add(item);
                     }
@@ -84,10 +84,10 @@ namespace GALREVAN.Identity.Business
         {
             return Collection.FirstOrDefault(u => u.Id == id);
         }
-        public BaseApiModel GetModel(string userName)
+        public BaseApiModel GetModel(string name)
         {
-            // Matches against the lower-cased endpoint name, not a user name.
-            return Collection.FirstOrDefault(u => u.Name == userName);
+            // Matches against the lower-cased endpoint name.
+            return Collection.FirstOrDefault(u => u.Name == name);
         }
         public List<BaseApiModel> GetModel(Expression<Func<BaseApiModel, bool>> predicate)
         {

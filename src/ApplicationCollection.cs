@@ -28,12 +28,12 @@ namespace GALREVAN.Identity.Business
             var collection = new HashSet<ApplicationModel>();
             var response = _handler.GetAll();
 
-            if (response.Code == 200)
+            if (response.Code == Code.Success)
             {
                 // Normal.
-                if (response is ResponseObject<List<ApplicationModel>> resposneObject)
+                if (response is ResponseObject<List<ApplicationModel>> responseObject)
                 {
-                    foreach (var item in resposneObject.Data)
+                    foreach (var item in responseObject.Data)
                     {
                         collection.Add(item);
                     }

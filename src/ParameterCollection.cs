@@ -35,12 +35,12 @@ namespace GALREVAN.Identity.Business
             var collection = new HashSet<ParameterModel>();
             var response = _handler.GetAll();
 
-            if (response.Code == 200)
+            if (response.Code == Code.Success)
             {
                 // Normal.
-                if (response is Framework.Common.Responses.ResponseList<ParameterModel> resposneObject)
+                if (response is Framework.Common.Responses.ResponseList<ParameterModel> responseObject)
                 {
-                    foreach (var item in resposneObject.Data)
+                    foreach (var item in responseObject.Data)
                     {
                         collection.Add(item);
                     }
