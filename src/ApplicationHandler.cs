@@ -98,7 +98,7 @@ namespace GALREVAN.Identity.Business
 
         public async Task<Response> CreateAsync(ApplicationCreateModel model)
         {
-            var model1 = new SystemApplication
+            var application = new SystemApplication
             {
                 Id = Guid.NewGuid(),
                 ParentId = model.ParentId,
@@ -106,50 +106,49 @@ namespace GALREVAN.Identity.Business
             };
             // When no code is supplied, it is derived from the name, so Name must not be null in
             // that case.
-            model1.Code = model.Code ?? model.Name.ToUniqueName();
+            application.Code = model.Code ?? model.Name.ToUniqueName();
 
-            model1.Description = model.Description;
-            model1.CreatedOnDate = DateTime.Now;
-            model1.LastModifiedOnDate = DateTime.Now;
+            application.Description = model.Description;
+            application.CreatedOnDate = DateTime.Now;
+            application.LastModifiedOnDate = DateTime.Now;
 
 
-            var result = await _dbHandler.CreateAsync(model1);
+            var result = await _dbHandler.CreateAsync(application);
             if (model.TemplateApp != null)
                 try
                 {
                     // Rights are read without tracking, so the copies built below are new rows and
                     // not edits of the template's rows.
-                    var bt = _unitOfWork.GetRepository<IdmRightMapRole>().GetAll().AsNoTracking()
+                    var templateRightMaps = _unitOfWork.GetRepository<IdmRightMapRole>().GetAll().AsNoTracking()
                         .Where(x => x.ApplicationId == model.TemplateApp.Value);
                     // When the template has no right mappings, nothing is copied and the create
                     // result is returned unchanged.
-                    if (bt.Count() > 0)
+                    if (templateRightMaps.Count() > 0)
                     {
-                        List<IdmRightMapRole> m = new List<IdmRightMapRole>();
-                        foreach (var i in bt)
+                        List<IdmRightMapRole> rightMaps = new List<IdmRightMapRole>();
+                        foreach (var templateRightMap in templateRightMaps)
                         {
                             IdmRightMapRole idmRightMap = new IdmRightMapRole();
-                            idmRightMap.RightId = i.RightId;
-                            idmRightMap.RoleId = i.RoleId;
-                            var e = idmRightMap.InitCreate(model1.Id);
-                            m.Add(e);
+                            idmRightMap.RightId = templateRightMap.RightId;
+                            idmRightMap.RoleId = templateRightMap.RoleId;
+                            rightMaps.Add(idmRightMap.InitCreate(application.Id));
                         }
 
-                        _unitOfWork.GetRepository<IdmRightMapRole>().AddRange(m);
+                        _unitOfWork.GetRepository<IdmRightMapRole>().AddRange(rightMaps);
 
                         // This saves the right mappings in a separate unit-of-work call after the
                         // application has been created, and answers with the new application's id.
                         if (await _unitOfWork.SaveAsync() > 0)
-                            return new ResponseUpdate(model1.Id);
+                            return new ResponseUpdate(application.Id);
                         Serilog.Log.Error("The sql statement is not executed!");
                         return new ResponseError(
                             Code.BadRequest,
                             "Câu lệnh sql không thể thực thi.");
                     }
                 }
-                catch (Exception xxx)
+                catch (Exception ex)
                 {
-                    Serilog.Log.Error(xxx, "");
+                    Serilog.Log.Error(ex, "");
                 }
 
             return result;
@@ -164,7 +163,7 @@ namespace GALREVAN.Identity.Business
             if (id == Guid.Empty)
                 return new ResponseError(Code.ServerError, "Id is not null");
 
-            var model1 = new SystemApplication
+            var application = new SystemApplication
             {
                 Id = id,
                 Name = model.Name,
@@ -172,25 +171,25 @@ namespace GALREVAN.Identity.Business
                 Description = model.Description,
                 ParentId = model.ParentId
             };
-            return await _dbHandler.CreateAsync(model1);
+            return await _dbHandler.CreateAsync(application);
         }
 
         public async Task<Response> UpdateAsync(Guid id, ApplicationUpdateModel model)
         {
-            var model1 = new SystemApplication
+            var application = new SystemApplication
             {
                 Id = id,
                 Name = model.Name,
             };
             // Update rebuilds the entity from the model, so fields missing from the model are not
             // carried over. CreatedOnDate is not set here.
-            model1.Code = model.Code ?? model.Name.ToUniqueName();
-            model1.ParentId = model.ParentId;
+            application.Code = model.Code ?? model.Name.ToUniqueName();
+            application.ParentId = model.ParentId;
 
-            model1.Description = model.Description;
-            model1.LastModifiedOnDate = DateTime.Now;
+            application.Description = model.Description;
+            application.LastModifiedOnDate = DateTime.Now;
 
-            return await _dbHandler.UpdateAsync(id, model1);
+            return await _dbHandler.UpdateAsync(id, application);
         }
 
         public async Task<Response> DeleteAsync(Guid id)
@@ -228,11 +227,11 @@ namespace GALREVAN.Identity.Business
 
                 return new ResponseObject<List<ApplicationModel>>(AutoMapperUtils.AutoMap<SystemApplication, ApplicationModel>(model).ToList());
             }
-            catch (Exception xxx)
+            catch (Exception ex)
             {
-                Serilog.Log.Error(xxx, "");
+                Serilog.Log.Error(ex, "");
                 // The exception message is included in the response returned to the caller.
-                return new ResponseError(Code.ServerError, "Có lỗi trong quá trình xử lý: " + xxx.Message);
+                return new ResponseError(Code.ServerError, "Có lỗi trong quá trình xử lý: " + ex.Message);
             }
         }
 
@@ -254,10 +253,10 @@ namespace GALREVAN.Identity.Business
                 // NotFound means the user holds neither right on any application.
                 return new ResponseError(Code.NotFound, "Không tìm thấy dữ liệu");
             }
-            catch (Exception xxx)
+            catch (Exception ex)
             {
-                Serilog.Log.Error(xxx, "");
-                return new ResponseError(Code.ServerError, "Có lỗi trong quá trình xử lý: " + xxx.Message);
+                Serilog.Log.Error(ex, "");
+                return new ResponseError(Code.ServerError, "Có lỗi trong quá trình xử lý: " + ex.Message);
             }
         }
     }
