@@ -24,8 +24,8 @@ namespace GALREVAN.Framework.Common.Extensions
             // 3 items.
             var pageCount = (double)result.TotalRecords / pageSize;
             result.TotalPages = (int)Math.Ceiling(pageCount);
-            int num = (currentPage - 1) * pageSize;
-            result.Content = source.AsQueryable().ApplySort(sort).Skip(num).Take(pageSize).ToList();
+            int skip = (currentPage - 1) * pageSize;
+            result.Content = source.AsQueryable().ApplySort(sort).Skip(skip).Take(pageSize).ToList();
             return result;
         }
 
@@ -52,13 +52,13 @@ namespace GALREVAN.Framework.Common.Extensions
             {
                 return collection.Count;
             }
-            int num = 0;
-            using IEnumerator<TSource> enumerator2 = source.GetEnumerator();
-            while (enumerator2.MoveNext())
+            int count = 0;
+            using IEnumerator<TSource> enumerator = source.GetEnumerator();
+            while (enumerator.MoveNext())
             {
-                num = checked(num + 1);
+                count = checked(count + 1);
             }
-            return num;
+            return count;
         }
     }
 }
