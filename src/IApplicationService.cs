@@ -15,7 +15,7 @@ public interface IApplicationService
 
     Task<ApplicationModel?> FindAsync(Guid id);
     Task<ApplicationModel?> FindByCodeAsync(string code);
-    Task<ApplicationModel?> FindByDomainAsync(string code);
+    Task<ApplicationModel?> FindByDomainAsync(string domain);
     Task<ApplicationModel?> FindParentByChildIdAsync(Guid childId);
     Task<List<ApplicationModel>> ListAllAsync();
     Task<List<ApplicationModel>> ListByParentAsync(Guid parentAppId);

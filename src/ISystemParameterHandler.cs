@@ -58,7 +58,7 @@ namespace GALREVAN.Identity.Business
         /// <summary>
         /// Xóa nhiều bản ghi theo key
         /// </summary>
-        /// <param name="ListId"></param>
+        /// <param name="listId"></param>
         /// <returns></returns>
         Task<Response> DeleteRangeAsync(IList<Guid> listId);
 

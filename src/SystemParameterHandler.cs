@@ -98,7 +98,7 @@ public class SystemParameterHandler : ISystemParameterHandler, IParameterHandler
         /// <summary>
         /// Xóa nhiều bản ghi theo key
         /// </summary>
-        /// <param name="ListId"></param>
+        /// <param name="listId"></param>
         /// <returns></returns>
         public async Task<Response> DeleteRangeAsync(IList<Guid> listId)
         {

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace GALREVAN.Identity.Business.Services
 {
     /// <summary>
-    /// Contract only: the shown code defines no behaviour for an unknown id, an unmatched code, or
+    /// The contract promises no particular result for an unknown id, an unmatched code, or
     /// an empty id list, so callers should not assume a null, empty or exception result. Each
     /// method returns a Task, so results are read only after awaiting; the entity type comes from
     /// the DB layer.
