@@ -34,7 +34,6 @@ namespace GALREVAN.Identity.Business.Services.Applications.Interceptors
             // user.
             if (oldApplication is not null)
             {
-                // Tao moi
                 return;
             }
             var appId = updatedApplication.Id;

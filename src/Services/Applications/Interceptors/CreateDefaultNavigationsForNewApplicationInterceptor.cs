@@ -33,7 +33,6 @@ namespace GALREVAN.Identity.Business.Services.Applications.Interceptors
             // entries.
             if (oldApplication is not null)
             {
-                // Tao moi
                 return;
             }
 

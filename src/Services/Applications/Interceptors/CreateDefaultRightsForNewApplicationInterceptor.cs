@@ -30,7 +30,6 @@ namespace GALREVAN.Identity.Business.Services.Applications.Interceptors
         {
             if (oldApplication is not null)
             {
-                // Tao moi
                 return;
             }
 

@@ -26,7 +26,6 @@ namespace GALREVAN.Identity.Business.Services.Applications.Interceptors
         {
             if (oldApplication is not null)
             {
-                // Tao moi
                 return;
             }
 
@@ -35,7 +34,7 @@ namespace GALREVAN.Identity.Business.Services.Applications.Interceptors
             // Admin gets every right present at this point. If rights were not seeded, Admin
             // starts with none.
             IEnumerable<IdmRight> rightList = await _rightRepository.ListAllAsync(appId);
-            var roleRoleAdminCreateModel = new RoleCreateModel()
+            var adminRoleCreateModel = new RoleCreateModel()
             {
                 ApplicationId = appId,
                 Code = "admin",
@@ -48,7 +47,7 @@ namespace GALREVAN.Identity.Business.Services.Applications.Interceptors
             };
 
             // Normal User is created with no rights.
-            var roleRoleNormalUserCreateModel = new RoleCreateModel()
+            var normalUserRoleCreateModel = new RoleCreateModel()
             {
                 ApplicationId = appId,
                 Code = "normalUser",
@@ -60,7 +59,7 @@ namespace GALREVAN.Identity.Business.Services.Applications.Interceptors
             };
             // Both roles are created in one call. The admin-user interceptor (Order 99) later
             // assigns all listed roles to the admin user.
-            await _roleService.CreateAsync(appId, [roleRoleNormalUserCreateModel, roleRoleAdminCreateModel], actor);
+            await _roleService.CreateAsync(appId, [normalUserRoleCreateModel, adminRoleCreateModel], actor);
         }
 
     }
