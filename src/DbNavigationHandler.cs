@@ -354,33 +354,33 @@ namespace GALREVAN.Identity.Business
                 UpdateNavChilds(model, datas); 
 
                 // update role
-                var natigationMapRoleRepo = unitOfWork.GetRepository<BsdNavigationMapRole>();
-                // trash holds the descendants whose roles were copied onto this item.
-                var trash = unitOfWork.GetRepository<BsdNavigationMapRole>().GetAll()
+                var navigationMapRoleRepo = unitOfWork.GetRepository<BsdNavigationMapRole>();
+                // sourceNavIds holds the descendants whose roles were copied onto this item.
+                var sourceNavIds = unitOfWork.GetRepository<BsdNavigationMapRole>().GetAll()
                             .Where(d => d.NavigationId == navigationId && d.FromSubNavigation != null)
                             .Select(d => d.FromSubNavigation).Distinct().ToList();
 
-                // trash2 starts with the copies this item placed on its ancestors.
-                var trash2 = unitOfWork.GetRepository<BsdNavigationMapRole>().GetAll()
+                // staleCopies starts with the copies this item placed on its ancestors.
+                var staleCopies = unitOfWork.GetRepository<BsdNavigationMapRole>().GetAll()
                                     .Where(d => d.FromSubNavigation == navigationId).ToList();
                 // Copies from this item's descendants that were pushed further up onto the old
                 // ancestors are also collected. Ancestors are read from the database, which still
                 // holds the old parent.
-                if (trash.Any())
+                if (sourceNavIds.Any())
                 {
                     var listParentNavIds = GetListParentNav(navigationId);
                     if (listParentNavIds.Count > 0)
                     {
-                        foreach (Guid? temp in trash)
+                        foreach (Guid? sourceNavId in sourceNavIds)
                         {
                             foreach (Guid parentId in listParentNavIds)
                             {
-                                var trash1 = unitOfWork.GetRepository<BsdNavigationMapRole>()
+                                var ancestorCopies = unitOfWork.GetRepository<BsdNavigationMapRole>()
                                                            .GetAll()
-                                                           .Where(d => d.FromSubNavigation == temp
+                                                           .Where(d => d.FromSubNavigation == sourceNavId
                                                                         && d.NavigationId == parentId)
                                                            .ToList();
-                                trash2 = trash2.Concat(trash1).ToList();
+                                staleCopies = staleCopies.Concat(ancestorCopies).ToList();
                             }
                         }
                     }
@@ -388,8 +388,8 @@ namespace GALREVAN.Identity.Business
 
                 // All inherited copies along the old ancestor chain are removed; MoveRole rebuilds
                 // them under the new chain after saving.
-                foreach (var item in trash2)
-                    natigationMapRoleRepo.Delete(item);
+                foreach (var item in staleCopies)
+                    navigationMapRoleRepo.Delete(item);
                 
                 // Save counts the row update of this item, so it is at least 1 whenever the item
                 // exists.
@@ -464,29 +464,29 @@ namespace GALREVAN.Identity.Business
                     return new ResponseError(Code.BadRequest, "Id không tồn tại");
                 }
 
-                var natigationMapRoleRepo = unitOfWork.GetRepository<BsdNavigationMapRole>();
+                var navigationMapRoleRepo = unitOfWork.GetRepository<BsdNavigationMapRole>();
 
                 var listRole = unitOfWork.GetRepository<BsdNavigationMapRole>().Get(o => o.NavigationId == navigationId)
                     .Select(s => s.RoleId).Distinct().ToList();
 
                 var newAddNavRole = listRoleId;
 
-                // HasRoleId holds roles present both in the database and in the request.
-                var HasRoleId = new List<Guid>();
+                // keptRoleIds holds roles present both in the database and in the request.
+                var keptRoleIds = new List<Guid>();
 
                 foreach (var item in listRole)
                 {
                     foreach (var newTemp in newAddNavRole)
                         if (item == newTemp)
                         {
-                            HasRoleId.Add(item);
+                            keptRoleIds.Add(item);
                             break;
                         }
                 }
 
                 // No change when both sets are the same size and fully overlap; duplicates in
                 // either list can make the counts differ and skip this shortcut.
-                if (HasRoleId.Count == newAddNavRole.Count && newAddNavRole.Count == listRole.Count)
+                if (keptRoleIds.Count == newAddNavRole.Count && newAddNavRole.Count == listRole.Count)
                 {
                     return new ResponseUpdate(navigationId);
                 }
@@ -494,7 +494,7 @@ namespace GALREVAN.Identity.Business
 
                 // After removal, listRole holds roles to drop and newAddNavRole roles to add.
                 // newAddNavRole is the caller's list, so the caller's list is changed too.
-                foreach (var item in HasRoleId)
+                foreach (var item in keptRoleIds)
                 {
                     listRole.Remove(item);
                     newAddNavRole.Remove(item);
@@ -507,10 +507,10 @@ namespace GALREVAN.Identity.Business
                             unitOfWork.GetRepository<BsdNavigationMapRole>().Delete(rr => (rr.FromSubNavigation == item.NavigationId && rr.RoleId == item.RoleId) 
                                                                                                 || (rr.NavigationId == item.FromSubNavigation && rr.RoleId == item.RoleId)
                                                                                                     || (rr.FromSubNavigation == item.FromSubNavigation && rr.RoleId == item.RoleId)
-                                                                                                        || rr.Id == item.Id); // xoá các natigationMapRoleRepo con nếu là parentRole
+                                                                                                        || rr.Id == item.Id); // xoá các navigationMapRoleRepo con nếu là parentRole
                         else
                             unitOfWork.GetRepository<BsdNavigationMapRole>().Delete(rr => (rr.FromSubNavigation == item.NavigationId && rr.RoleId == item.RoleId)
-                                                                                                || rr.Id == item.Id); // xoá các natigationMapRoleRepo con nếu là parentRole
+                                                                                                || rr.Id == item.Id); // xoá các navigationMapRoleRepo con nếu là parentRole
 
                 if (newAddNavRole.Count > 0)
                 {
@@ -521,7 +521,7 @@ namespace GALREVAN.Identity.Business
 
                     foreach (var item in newAddNavRole)
                     {
-                        // tuỳ chỉnh parentNav natigationMapRoleRepo
+                        // tuỳ chỉnh parentNav navigationMapRoleRepo
                         BsdNavigationMapRole model = null;
                        
 
@@ -534,7 +534,7 @@ namespace GALREVAN.Identity.Business
                                 FromSubNavigation = navigationId
                             };
 
-                            natigationMapRoleRepo.Add(model);
+                            navigationMapRoleRepo.Add(model);
                         }
 
                         model = new BsdNavigationMapRole
@@ -543,7 +543,7 @@ namespace GALREVAN.Identity.Business
                             NavigationId = navigationId
                         };
 
-                        natigationMapRoleRepo.Add(model);
+                        navigationMapRoleRepo.Add(model);
                     }
                 }
 
@@ -601,7 +601,7 @@ namespace GALREVAN.Identity.Business
             {
                 using (var unitOfWork = new UnitOfWork(new DatabaseFactory()))
                 {
-                    var natigationMapRoleRepo = unitOfWork.GetRepository<BsdNavigationMapRole>();
+                    var navigationMapRoleRepo = unitOfWork.GetRepository<BsdNavigationMapRole>();
                     var listParentNavIds = GetListParentNav(navigationId);
 
                     foreach (var navRole in unitOfWork.GetRepository<BsdNavigationMapRole>()
@@ -614,7 +614,7 @@ namespace GALREVAN.Identity.Business
                                 NavigationId = parentNav,
                                 FromSubNavigation = navRole.FromSubNavigation ?? navRole.NavigationId
                             };
-                            natigationMapRoleRepo.Add(model);
+                            navigationMapRoleRepo.Add(model);
                         }
 
                     Log.Debug(unitOfWork.Save() >= 1 ? "Move role success!" : "Move role Error!");
