@@ -54,7 +54,7 @@ public class NavigationService : INavigationService
         // Order.
         foreach (var nav in navigations.Where(x => x.ParentCode == null).OrderBy(x => x.c_left))
         {
-            results.Add(GetChilrenNav(navigations, nav));
+            results.Add(GetChildrenNav(navigations, nav));
         }
 
         return results;
@@ -80,7 +80,7 @@ public class NavigationService : INavigationService
         // Null, empty and whitespace ParentCode all count as roots, ordered by Order.
         foreach (var nav in navigations.Where(x => string.IsNullOrWhiteSpace(x.ParentCode)).OrderBy(n => n.Order))
         {
-            results.Add(GetChilrenNav(navigations, nav));
+            results.Add(GetChildrenNav(navigations, nav));
         }
 
         return results;
@@ -379,7 +379,7 @@ public class NavigationService : INavigationService
         return result;
     }
 
-    private NavigationModel GetChilrenNav(IEnumerable<BsdNavigation> navs, BsdNavigation nav)
+    private NavigationModel GetChildrenNav(IEnumerable<BsdNavigation> navs, BsdNavigation nav)
     {
         NavigationModel rNav = ConvertFromEntity(nav);
         // A child must match the parent's code and sit exactly one level deeper. An entry whose
@@ -391,7 +391,7 @@ public class NavigationService : INavigationService
             rNav.SubChild = new List<NavigationModel>();
             foreach (var child in children)
             {
-                rNav.SubChild.Add(GetChilrenNav(navs, child));
+                rNav.SubChild.Add(GetChildrenNav(navs, child));
             }
         }
 
