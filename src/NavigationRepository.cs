@@ -101,12 +101,12 @@ namespace GALREVAN.Identity.Business
         {
             var all = await ListAllAsync(applicationId);
 
-            var parentRole = await FindAsync(applicationId, parentNavId);
+            var parentNav = await FindAsync(applicationId, parentNavId);
             // Nested-set test: an entry is a descendant when its left/right pair lies inside the
             // parent's pair. The bounds are inclusive, so the parent itself is returned. For a
             // parent 2..9, an entry 3..4 is included and an entry 10..11 is not. An unknown parent
             // has none.
-            return all.Where(x => parentRole != null && x.c_left >= parentRole.c_left && x.c_right <= parentRole.c_right);
+            return all.Where(x => parentNav != null && x.c_left >= parentNav.c_left && x.c_right <= parentNav.c_right);
         }
 
         public virtual async Task<BsdNavigation> SaveAsync(Guid applicationId, BsdNavigation navigation, Guid actorId)
