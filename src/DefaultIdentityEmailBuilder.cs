@@ -129,9 +129,7 @@ namespace GALREVAN.Identity.Business
         protected virtual JsonDocument GetLanguageContent(string language)
         {
             string languageFile = $"GALREVAN.Identity.Business.langs.{language}.json";
-            JsonDocument jsonDocument = JsonDocument.Parse(GetManifestResource(languageFile));
-
-            return jsonDocument;
+            return JsonDocument.Parse(GetManifestResource(languageFile));
         }
 
         /// <summary>

@@ -177,10 +177,10 @@ namespace GALREVAN.Identity.Business
         private string ReplaceEmailContent(Guid applicationId, string htmlBody, UserBaseModel user, string token)
         {
             var recoverPassworkLink = this._appSettings.RecoverPassworkLink;
-            var recoverPassworkLinks = this._appSettings.RecoverPassworkLinks.FirstOrDefault(x => x.ApplicationId == applicationId.ToString());
-            if (recoverPassworkLinks != null)
+            var recoverLink = this._appSettings.RecoverPassworkLinks.FirstOrDefault(x => x.ApplicationId == applicationId.ToString());
+            if (recoverLink != null)
             {
-                recoverPassworkLink = recoverPassworkLinks.Link;
+                recoverPassworkLink = recoverLink.Link;
             }
 
             return htmlBody
@@ -193,10 +193,10 @@ namespace GALREVAN.Identity.Business
         private string GetEmailBodyTemplate(Guid applicationId)
         {
             var templateFileName = this._appSettings.ForgotPasswordEmailTemplate;
-            var templateFileNames = this._appSettings.ForgotPasswordEmailTemplates.FirstOrDefault(x => x.ApplicationId == applicationId.ToString());
-            if (templateFileNames != null)
+            var actualTemplate = this._appSettings.ForgotPasswordEmailTemplates.FirstOrDefault(x => x.ApplicationId == applicationId.ToString());
+            if (actualTemplate != null)
             {
-                templateFileName = templateFileNames.Template;
+                templateFileName = actualTemplate.Template;
             }
 
             string resourceName = $"GALREVAN.Identity.Business.EmailTemplate.{templateFileName}";

@@ -101,9 +101,7 @@ public class DefaultUserTokenProvider : IUserTokenProvider
         var listRight = await RightService.ListRightsOfAnUserAsync(applicationId, fakeRequestUser);
         
         //Generate token
-        var token = await this.CreateToken(currentUser, isRememberMe, listApplication, listRole, listRight, extraClaims);
-
-        return token;
+        return await this.CreateToken(currentUser, isRememberMe, listApplication, listRole, listRight, extraClaims);
     }
 
     public virtual async Task<string> CreateToken(IdmUser currentUser,

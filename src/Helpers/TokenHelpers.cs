@@ -14,16 +14,7 @@ namespace GALREVAN.Identity.Business.Helpers
         /// </summary>
         public static async Task<string> CreateInternalSystemToken(IUserTokenProvider userTokenProvider)
         {
-            UserPasswordModel internalUserModel = new UserPasswordModel()
-            {
-                IsSuperUser = true,
-                Id = UserConstants.AdministratorId,
-                UserName = "internalsystem",
-                Name = "internalsystem"
-            };
-
-            var token = await TokenUtils.CreateInternalSystemToken(userTokenProvider);
-            return token;
+            return await TokenUtils.CreateInternalSystemToken(userTokenProvider);
         }
     }
 }
