@@ -62,13 +62,13 @@ namespace GALREVAN.Identity.Business
                 // InheritedFromRoles is a string of role ids, so this filter is a substring match
                 // on the group id's text. The ids are then parsed back below and worked on as a
                 // list.
-                List<IdmRightMapUser> rolesMapRights = await _unitOfWork.GetRepository<IdmRightMapUser>()
+                List<IdmRightMapUser> rightMapUsers = await _unitOfWork.GetRepository<IdmRightMapUser>()
                     .GetAll().Where(rou => rou.RightId == rightId && rou.InheritedFromRoles.Contains(roleIdString) && rou.ApplicationId == applicationId).ToListAsync();
 
                 List<IdmRightMapUser> listItemDelete = new List<IdmRightMapUser>();
-                foreach (IdmRightMapUser rolesMapRight in rolesMapRights)
+                foreach (IdmRightMapUser rightMapUser in rightMapUsers)
                 {
-                    List<Guid> roleIds = rolesMapRight.InheritedFromRoles.LoadRolesInherited();
+                    List<Guid> roleIds = rightMapUser.InheritedFromRoles.LoadRolesInherited();
                     // If another group still grants the permission (for example, two ids in the
                     // list), the row stays and only this group's id is removed. If this group was
                     // the only source, the whole member row is deleted.
@@ -81,15 +81,15 @@ namespace GALREVAN.Identity.Business
                             // The marker id from MakeIndependentPermission in the list clears
                             // Inherited. The row then stays as the user's own permission rather
                             // than one that follows the group.
-                            rolesMapRight.Inherited = false;
+                            rightMapUser.Inherited = false;
                         }
 
-                        rolesMapRight.InheritedFromRoles = rolesMapRight.InheritedFromRoles.RemoveRolesInherited(roleId);
-                        _unitOfWork.GetRepository<IdmRightMapUser>().Update(rolesMapRight);
+                        rightMapUser.InheritedFromRoles = rightMapUser.InheritedFromRoles.RemoveRolesInherited(roleId);
+                        _unitOfWork.GetRepository<IdmRightMapUser>().Update(rightMapUser);
                     }
                     else
                     {
-                        listItemDelete.Add(rolesMapRight);
+                        listItemDelete.Add(rightMapUser);
                     }
                 }
             
@@ -141,15 +141,15 @@ namespace GALREVAN.Identity.Business
                 string roleIdString = roleId.ToString();
                 // Loads member rows for every listed permission at once. The substring rule on
                 // InheritedFromRoles applies as in the single-permission version.
-                List<IdmRightMapUser> rolesMapRights = await _unitOfWork.GetRepository<IdmRightMapUser>()
+                List<IdmRightMapUser> rightMapUsers = await _unitOfWork.GetRepository<IdmRightMapUser>()
                     .GetAll().Where(rou =>
                         listRightId.Contains(rou.RightId) && rou.InheritedFromRoles.Contains(roleIdString) &&
                         rou.ApplicationId == applicationId).ToListAsync();
 
                 List<IdmRightMapUser> listItemDelete = new List<IdmRightMapUser>();
-                foreach (IdmRightMapUser rolesMapRight in rolesMapRights)
+                foreach (IdmRightMapUser rightMapUser in rightMapUsers)
                 {
-                    List<Guid> roleIds = rolesMapRight.InheritedFromRoles.LoadRolesInherited();
+                    List<Guid> roleIds = rightMapUser.InheritedFromRoles.LoadRolesInherited();
                     // Same rule as above: remove this group's id when other sources remain, and
                     // delete the row when it was the only one.
                     if (roleIds.Count > 1)
@@ -158,15 +158,15 @@ namespace GALREVAN.Identity.Business
                         //Nếu chứa permissionId lập trình viên ngắt quyền kế thừa
                         if (roleIds.Contains(IdmHelper.MakeIndependentPermission()))
                         {
-                            rolesMapRight.Inherited = false;
+                            rightMapUser.Inherited = false;
                         }
 
-                        rolesMapRight.InheritedFromRoles = rolesMapRight.InheritedFromRoles.RemoveRolesInherited(roleId);
-                        _unitOfWork.GetRepository<IdmRightMapUser>().Update(rolesMapRight);
+                        rightMapUser.InheritedFromRoles = rightMapUser.InheritedFromRoles.RemoveRolesInherited(roleId);
+                        _unitOfWork.GetRepository<IdmRightMapUser>().Update(rightMapUser);
                     }
                     else
                     {
-                        listItemDelete.Add(rolesMapRight);
+                        listItemDelete.Add(rightMapUser);
                     }
                 }
             
@@ -215,14 +215,14 @@ namespace GALREVAN.Identity.Business
                     // Each query runs against the database, not against changes staged earlier in
                     // this loop. A row already changed for an earlier group is read again in its
                     // stored state.
-                    List<IdmRightMapUser> rolesMapRights = await _unitOfWork.GetRepository<IdmRightMapUser>()
+                    List<IdmRightMapUser> rightMapUsers = await _unitOfWork.GetRepository<IdmRightMapUser>()
                         .GetAll().Where(rou =>
                             rou.RightId == rightId && rou.InheritedFromRoles.Contains(roleIdString) &&
                             rou.ApplicationId == applicationId).ToListAsync();
 
-                    foreach (IdmRightMapUser rolesMapRight in rolesMapRights)
+                    foreach (IdmRightMapUser rightMapUser in rightMapUsers)
                     {
-                        List<Guid> roleIds = rolesMapRight.InheritedFromRoles.LoadRolesInherited();
+                        List<Guid> roleIds = rightMapUser.InheritedFromRoles.LoadRolesInherited();
                         // Same keep-or-delete rule as above, applied for the group handled in this
                         // pass.
                         if (roleIds.Count > 1)
@@ -231,16 +231,16 @@ namespace GALREVAN.Identity.Business
                             //Nếu chứa permissionId lập trình viên ngắt quyền kế thừa
                             if (roleIds.Contains(IdmHelper.MakeIndependentPermission()))
                             {
-                                rolesMapRight.Inherited = false;
+                                rightMapUser.Inherited = false;
                             }
 
-                            rolesMapRight.InheritedFromRoles =
-                                rolesMapRight.InheritedFromRoles.RemoveRolesInherited(roleId);
-                            _unitOfWork.GetRepository<IdmRightMapUser>().Update(rolesMapRight);
+                            rightMapUser.InheritedFromRoles =
+                                rightMapUser.InheritedFromRoles.RemoveRolesInherited(roleId);
+                            _unitOfWork.GetRepository<IdmRightMapUser>().Update(rightMapUser);
                         }
                         else
                         {
-                            listItemDelete.Add(rolesMapRight);
+                            listItemDelete.Add(rightMapUser);
                         }
                     }
                 }
@@ -415,11 +415,11 @@ namespace GALREVAN.Identity.Business
                     .Get(s => s.RoleId == roleId && s.ApplicationId == applicationId).Select(s => s.UserId).ToListAsync();
                 // These are existing member rows for any of the permissions being granted. Each one
                 // gets this group's id appended and is turned on.
-                List<IdmRightMapUser> rolesMapRights = await _unitOfWork.GetRepository<IdmRightMapUser>()
+                List<IdmRightMapUser> rightMapUsers = await _unitOfWork.GetRepository<IdmRightMapUser>()
                     .GetListAsync(s => childUsers.Contains(s.UserId) && listRightIds.Contains(s.RightId) && s.ApplicationId == applicationId);
 
                 List<IdmRightMapUser> listRmuToAdd = new List<IdmRightMapUser>();
-                foreach (IdmRightMapUser rmu in rolesMapRights)
+                foreach (IdmRightMapUser rmu in rightMapUsers)
                 {
                     string roleIds = rmu.InheritedFromRoles.AddRolesInherited(roleModel.Id);
                     rmu.InheritedFromRoles = roleIds;
@@ -433,7 +433,7 @@ namespace GALREVAN.Identity.Business
                 {
                     // Each member gets a new row for every granted permission they hold no row
                     // for. For example, 3 granted permissions and a member holding 1 stage 2 rows.
-                    List<Guid> missing = listRightIds.Where(r => rolesMapRights.All(s => s.UserId != userId || s.RightId != r)).ToList();
+                    List<Guid> missing = listRightIds.Where(r => rightMapUsers.All(s => s.UserId != userId || s.RightId != r)).ToList();
                     if (missing.Any())
                     {
                         string roleIds = IdmHelper.GenRolesInherited(roleModel.Id);
@@ -520,11 +520,11 @@ namespace GALREVAN.Identity.Business
                 // lây all người dùng của nhóm người dùng
                 List<Guid> childUsers = await _unitOfWork.GetRepository<IdmUserMapRole>()
                     .Get(s => s.RoleId == roleId && s.ApplicationId == applicationId).Select(s => s.UserId).ToListAsync();
-                List<IdmRightMapUser> rolesMapRights = await _unitOfWork.GetRepository<IdmRightMapUser>()
+                List<IdmRightMapUser> rightMapUsers = await _unitOfWork.GetRepository<IdmRightMapUser>()
                     .GetListAsync(s => childUsers.Contains(s.UserId) && listRightIds.Contains(s.RightId) && s.ApplicationId == applicationId);
 
                 List<IdmRightMapUser> listRmuToAdd = new List<IdmRightMapUser>();
-                foreach (IdmRightMapUser rmu in rolesMapRights)
+                foreach (IdmRightMapUser rmu in rightMapUsers)
                 {
                     string roleIds = rmu.InheritedFromRoles.AddRolesInherited(roleModel.Id);
                     rmu.InheritedFromRoles = roleIds;
@@ -537,7 +537,7 @@ namespace GALREVAN.Identity.Business
                 //Lặp lại để xác định lần này thêm vào nhóm mới hoặc đã tồn tại 
                 foreach (Guid userId in childUsers)
                 {
-                    List<Guid> missing = listRightIds.Where(r => rolesMapRights.All(s => s.UserId != userId || s.RightId != r)).ToList();
+                    List<Guid> missing = listRightIds.Where(r => rightMapUsers.All(s => s.UserId != userId || s.RightId != r)).ToList();
                     if (missing.Any())
                     {
                         string roleIds = IdmHelper.GenRolesInherited(roleModel.Id);
@@ -626,10 +626,10 @@ namespace GALREVAN.Identity.Business
                     // handled once for each group.
                     List<Guid> childUsers = await _unitOfWork.GetRepository<IdmUserMapRole>()
                         .Get(s => s.RoleId == roleModel.Id && s.ApplicationId == applicationId).Select(s => s.UserId).ToListAsync();
-                    List<IdmRightMapUser> rolesMapRights = await _unitOfWork.GetRepository<IdmRightMapUser>()
+                    List<IdmRightMapUser> rightMapUsers = await _unitOfWork.GetRepository<IdmRightMapUser>()
                         .GetListAsync(s => childUsers.Contains(s.UserId) && s.RightId == rightId && s.ApplicationId == applicationId);
 
-                    foreach (IdmRightMapUser rmu in rolesMapRights)
+                    foreach (IdmRightMapUser rmu in rightMapUsers)
                     {
                         string roleIds = rmu.InheritedFromRoles.AddRolesInherited(roleModel.Id);
                         rmu.InheritedFromRoles = roleIds;
@@ -642,14 +642,14 @@ namespace GALREVAN.Identity.Business
                     foreach (Guid userId in childUsers)
                     {
                         // Rows from an earlier pass are only staged, so they are not in
-                        // rolesMapRights here. A member of two listed groups who had no row gets
+                        // rightMapUsers here. A member of two listed groups who had no row gets
                         // one new row, which lists both groups.
                         IdmRightMapUser staged = listRmuToAdd.Find(s => s.UserId == userId);
                         if (staged != null)
                         {
                             staged.InheritedFromRoles = staged.InheritedFromRoles.AddRolesInherited(roleModel.Id);
                         }
-                        else if (rolesMapRights.All(s => s.UserId != userId))
+                        else if (rightMapUsers.All(s => s.UserId != userId))
                         {
                             string roleIds = IdmHelper.GenRolesInherited(roleModel.Id);
                             listRmuToAdd.Add(new IdmRightMapUser

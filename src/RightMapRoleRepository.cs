@@ -16,8 +16,7 @@ namespace GALREVAN.Identity.Business
         }
         public virtual async Task<IEnumerable<IdmRightMapRole>> GetAllAsync(Guid applicationId)
         {
-            var listRightMapRole = await _dbContext.RightMapRole.Where(s=>s.ApplicationId == applicationId).ToListAsync();
-            return listRightMapRole;
+            return await _dbContext.RightMapRole.Where(s=>s.ApplicationId == applicationId).ToListAsync();
         }
         public virtual async Task<IEnumerable<Guid>> GetRightsByRoleAsync(Guid applicationId, Guid roleId)
         {
@@ -149,11 +148,11 @@ namespace GALREVAN.Identity.Business
         {
             // Only the first matching row in this application is removed, even if the same role
             // and right pair appears more than once. A pair that is not stored gives null.
-            var listToRemove = await _dbContext.RightMapRole.Where(x => x.ApplicationId == applicationId && x.RoleId == roleId && x.RightId == rightId).FirstOrDefaultAsync();
-            if (listToRemove == null) return null;
-            _dbContext.RightMapRole.Remove(listToRemove);
+            var rightMapRole = await _dbContext.RightMapRole.Where(x => x.ApplicationId == applicationId && x.RoleId == roleId && x.RightId == rightId).FirstOrDefaultAsync();
+            if (rightMapRole == null) return null;
+            _dbContext.RightMapRole.Remove(rightMapRole);
             await _dbContext.SaveChangesAsync();
-            return listToRemove;
+            return rightMapRole;
         }
         public virtual async Task<IEnumerable<IdmRightMapRole>> DeleteRightMapRoleAsync(Guid applicationId, Guid roleId, IEnumerable<Guid> rightIds)
         {
