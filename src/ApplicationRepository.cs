@@ -92,9 +92,7 @@ namespace GALREVAN.Identity.Business
 
             // A null query pages with page 1 and size 20. Any other sort text is formatted and
             // passed on to the paging call.
-            var page = await queryable.GetPagedAsync(q?.CurrentPage ?? 1, q?.PageSize ?? 20, sort);
-
-            return page;
+            return await queryable.GetPagedAsync(q?.CurrentPage ?? 1, q?.PageSize ?? 20, sort);
         }
 
         public virtual async Task<IEnumerable<SystemApplication>> ListByIdsAsync(IEnumerable<Guid> applicationIds)
@@ -105,7 +103,7 @@ namespace GALREVAN.Identity.Business
 
         public virtual async Task<SystemApplication> SaveAsync(SystemApplication app, Guid actorId)
         {
-            SystemApplication app1 = null;
+            SystemApplication storedApp = null;
 
             if (app.Id == Guid.Empty)
             {
@@ -115,27 +113,27 @@ namespace GALREVAN.Identity.Business
             }
             else
             {
-                app1 = await _dbContext.Applications.FindAsync(app.Id);
+                storedApp = await _dbContext.Applications.FindAsync(app.Id);
             }
 
             // A non-empty Id with no matching row falls through to insert under the caller's id.
             // The lookup above does not filter IsDeleted, so saving the id of a soft-deleted
             // record updates and revives it.
-            if (app1 != null)
+            if (storedApp != null)
             {
-                app1.Code = app.Code;
-                app1.Name = app.Name;
-                app1.Description = app.Description;
-                app1.Demo = app.Demo;
-                app1.ParentId = app.ParentId;
-                app1.ImageUrl = app.ImageUrl;
-                app1.Metadata = app.Metadata;
-                app1.Domains = app.Domains;
+                storedApp.Code = app.Code;
+                storedApp.Name = app.Name;
+                storedApp.Description = app.Description;
+                storedApp.Demo = app.Demo;
+                storedApp.ParentId = app.ParentId;
+                storedApp.ImageUrl = app.ImageUrl;
+                storedApp.Metadata = app.Metadata;
+                storedApp.Domains = app.Domains;
 
-                app1.IsDeleted = false;
-                app1.LastModifiedByUserId = actorId;
-                app1.LastModifiedOnDate = DateTime.Now;
-                _dbContext.Applications.Update(app1);
+                storedApp.IsDeleted = false;
+                storedApp.LastModifiedByUserId = actorId;
+                storedApp.LastModifiedOnDate = DateTime.Now;
+                _dbContext.Applications.Update(storedApp);
             }
             else
             {

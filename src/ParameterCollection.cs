@@ -51,9 +51,9 @@ namespace GALREVAN.Identity.Business
           }
         public string GetValue(string name)
         {
-            var temp = Collection.FirstOrDefault(u => u.Name == name);
-            if (temp != null)
-                return temp.Value;
+            var parameter = Collection.FirstOrDefault(u => u.Name == name);
+            if (parameter != null)
+                return parameter.Value;
 
             // Falls back to the "AppSettings:" configuration section under the same name when no
             // cached parameter matches.
@@ -61,25 +61,25 @@ namespace GALREVAN.Identity.Business
         }
         public ParameterModel GetByCode(Guid applicationId, string code)
         {
-            var temp = Collection.FirstOrDefault(x => x.ApplicationId == applicationId && x.Code == code);
-            if (temp == null)
+            var parameter = Collection.FirstOrDefault(x => x.ApplicationId == applicationId && x.Code == code);
+            if (parameter == null)
             {
                 return null;
             }
-            if (temp.Value == null)
+            if (parameter.Value == null)
             {
                 // A null cached value is filled from configuration by code and written back onto
                 // the cached object, so later callers see it too.
-                temp.Value = ConfigUtils.GetConfig("AppSettings:" + code);
+                parameter.Value = ConfigUtils.GetConfig("AppSettings:" + code);
             }
-            return temp;
+            return parameter;
         }
         public string GetConfig(string name)
         {
-            var temp = Collection.FirstOrDefault(u => u.Name == name);
-            if (temp != null)
+            var parameter = Collection.FirstOrDefault(u => u.Name == name);
+            if (parameter != null)
             {
-                return temp.Value;
+                return parameter.Value;
             }
 
             return ConfigUtils.GetConfig("AppSettings:" + name);

@@ -37,16 +37,11 @@ namespace GALREVAN.Identity.Business.Services.Applications.Interceptors
             List<IdmRight> rights = new List<IdmRight>();
             // BuildRightsFromEnum returns null when reflection fails, and AddRange throws on null.
             // So one bad enum aborts the whole seeding run instead of being skipped.
-            var rightsFromRightManagementRightsEnum = this.BuildRightsFromEnum(appId, typeof(RightManagementRights));
-            rights.AddRange(rightsFromRightManagementRightsEnum);
-            var rightsFromRoleManagementRightsEnum = this.BuildRightsFromEnum(appId, typeof(RoleManagementRights));
-            rights.AddRange(rightsFromRoleManagementRightsEnum);
-            var rightsFromNavigationManagementRightsEnum = this.BuildRightsFromEnum(appId, typeof(NavigationManagementRights));
-            rights.AddRange(rightsFromNavigationManagementRightsEnum);
-            var rightsFromNormalUserRightsEnum = this.BuildRightsFromEnum(appId, typeof(NormalUserRights));
-            rights.AddRange(rightsFromNormalUserRightsEnum);
-            var rightsFromUserManagementRightsEnum = this.BuildRightsFromEnum(appId, typeof(UserManagementRights));
-            rights.AddRange(rightsFromUserManagementRightsEnum);
+            rights.AddRange(this.BuildRightsFromEnum(appId, typeof(RightManagementRights)));
+            rights.AddRange(this.BuildRightsFromEnum(appId, typeof(RoleManagementRights)));
+            rights.AddRange(this.BuildRightsFromEnum(appId, typeof(NavigationManagementRights)));
+            rights.AddRange(this.BuildRightsFromEnum(appId, typeof(NormalUserRights)));
+            rights.AddRange(this.BuildRightsFromEnum(appId, typeof(UserManagementRights)));
 
             await _rightRepository.SaveAsync(appId, rights, GALREVAN.Framework.Constants.Constants.UserConstants.InternalSystemUserId);
         }
