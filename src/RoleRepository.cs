@@ -54,10 +54,8 @@ namespace GALREVAN.Identity.Business
 
             // One cache entry holds every role of the application, including rows with IsDeleted
             // set. It is filled from the database on a miss.
-            var roles = await _cacheService.GetOrCreate(cacheKey,
+            return await _cacheService.GetOrCreate(cacheKey,
                 async () => await _dbContext.Roles.AsNoTracking().Where(x => x.ApplicationId == applicationId).ToListAsync());
-
-            return roles;
         }
 
         public virtual async Task<IList<IdmRole>> ListAutoAssignmentRolesAsync(Guid applicationId)
@@ -68,9 +66,7 @@ namespace GALREVAN.Identity.Business
                 AutoAssignment = true
             };
 
-            var rolesAutoAssignment = await ListAllAsync(applicationId, query);
-
-            return rolesAutoAssignment;
+            return await ListAllAsync(applicationId, query);
         }
 
 
@@ -81,9 +77,7 @@ namespace GALREVAN.Identity.Business
 
             // this is fast enough as role count is not too much
             var predicate = BuildQuery(applicationId, query);
-            var roles = allRoles.Where(predicate).ToList();
-
-            return roles;
+            return allRoles.Where(predicate).ToList();
         }
 
         public virtual async Task<Pagination<IdmRole>> GetAllPageAsync(Guid applicationId, RoleQueryModel query)
@@ -95,9 +89,7 @@ namespace GALREVAN.Identity.Business
             var sortInput = QueryUtils.FormatSortInput(query.Sort);
             var predicate = BuildQuery(applicationId, query);
             // Missing paging values default to page 1 and 20 per page.
-            var roles = allRoles.Where(predicate).GetPaged(query.CurrentPage ?? 1, query.PageSize ?? 20, sortInput);
-
-            return roles;
+            return allRoles.Where(predicate).GetPaged(query.CurrentPage ?? 1, query.PageSize ?? 20, sortInput);
         }
         public virtual async Task<IList<IdmRole>> GetAncestors(Guid applicationId, Guid childRoleId)
         {
@@ -106,9 +98,7 @@ namespace GALREVAN.Identity.Business
             // Nested-set test: a role matches when its c_left..c_right range encloses the child's,
             // so the child itself is included. Example: child (4,5) matches (1,10), (3,6) and
             // itself. If the id is not in the cached list, role is null and this line throws.
-            var roles = allRoles.Where(x => x.c_left <= role.c_left && x.c_right >= role.c_right).ToList();
-
-            return roles;
+            return allRoles.Where(x => x.c_left <= role.c_left && x.c_right >= role.c_right).ToList();
         }
         public virtual async Task<IList<IdmRole>> GetDescendents(Guid applicationId, Guid parentRoleId)
         {
@@ -116,9 +106,7 @@ namespace GALREVAN.Identity.Business
             var role = await FindAsync(applicationId, parentRoleId);
             // Inverse of the ancestor test: roles whose range sits inside the parent's range,
             // including the parent. Example: parent (3,8) matches (4,5), (6,7) and itself.
-            var roles = allRoles.Where(x => x.c_left >= role.c_left && x.c_right <= role.c_right).ToList();
-
-            return roles;
+            return allRoles.Where(x => x.c_left >= role.c_left && x.c_right <= role.c_right).ToList();
         }
         public virtual async Task<IdmRole> SaveAsync(Guid applicationId, IdmRole role, Guid actorId)
         {

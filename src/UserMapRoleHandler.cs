@@ -5,7 +5,6 @@ using GALREVAN.Identity.Business.Services;
 using GALREVAN.Framework.ApiUtils.Responses;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.DB.Repositories;
-using GALREVAN.Identity.Business.Services;
 using GALREVAN.Identity.Common;
 using GALREVAN.Identity.DB;
 using GALREVAN.Identity.DB.Entities;

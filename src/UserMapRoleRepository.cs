@@ -284,14 +284,14 @@ namespace GALREVAN.Identity.Business
         /// </summary>
         public virtual async Task<IdmUserMapRole> DeleteUserMapRoleAsync(Guid applicationId, Guid roleId, Guid userId)
         {
-            var listToRemove = await _dbContext.UserMapRole.Where(x => x.ApplicationId == applicationId && x.RoleId == roleId && x.UserId == userId).FirstOrDefaultAsync();
-            if (listToRemove == null)
+            var userMapRole = await _dbContext.UserMapRole.Where(x => x.ApplicationId == applicationId && x.RoleId == roleId && x.UserId == userId).FirstOrDefaultAsync();
+            if (userMapRole == null)
             {
                 throw (new Exception("UserRolesCannotBeDeleted"));
             }
-            _dbContext.UserMapRole.Remove(listToRemove);
+            _dbContext.UserMapRole.Remove(userMapRole);
             await _dbContext.SaveChangesAsync();
-            return listToRemove;
+            return userMapRole;
         }
 
         /// <summary>

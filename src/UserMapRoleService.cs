@@ -60,7 +60,7 @@ namespace GALREVAN.Identity.Business
         /// </summary>
         public virtual async Task<IEnumerable<Guid>> AddUsersToRoleAsync(Guid applicationId, Guid roleId, IEnumerable<Guid> userIds, RequestUser actor)
         {
-            /// Classify Roles Need To Add
+            // Classify Users Need To Add
             var currentUserIds = await GetUserIdsByRoleAsync(applicationId, roleId);
             // Except removes duplicates, so ids {A, A, B} against a current {B} add only A.
             var userIdsToAdd = userIds.Except(currentUserIds);
@@ -140,7 +140,7 @@ namespace GALREVAN.Identity.Business
         public virtual async Task<IEnumerable<Guid>> AddRolesToUserAsync(Guid applicationId, Guid userId, IEnumerable<Guid> roleIds,
             RequestUser actor)
         {
-            /// Classify Roles Need To Add
+            // Classify Roles Need To Add
             var currentRoleIds = await GetRolesByUserAsync(applicationId, userId);
             var roleIdsToAdd = roleIds.Except(currentRoleIds);
 
