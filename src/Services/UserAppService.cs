@@ -12,7 +12,6 @@ using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Common.Exceptions;
 using GALREVAN.Identity.Constants;
 using GALREVAN.Identity.DB;
-using GALREVAN.Identity.DB.Entities;
 
 namespace GALREVAN.Identity.Business.Services
 {
