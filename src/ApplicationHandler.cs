@@ -209,12 +209,12 @@ namespace GALREVAN.Identity.Business
                 // Applications come from two sources: enabled direct right grants to the user, and
                 // the user's role memberships. Role memberships are not filtered on any enabled
                 // flag.
-                var listIdApp = await _unitOfWork.GetRepository<IdmRightMapUser>().GetAll()
+                var appsFromRights = await _unitOfWork.GetRepository<IdmRightMapUser>().GetAll()
                     .Join(_unitOfWork.GetRepository<SystemApplication>().GetAll(), rmu => rmu.ApplicationId,
                         a => a.Id, (rmu, a) => new { rmu, a })
                     .Where(h => h.rmu.UserId == userId && h.rmu.Enable == true).Select(h => h.a).Distinct()
                     .ToListAsync();
-                var listIdApp2 = await _unitOfWork.GetRepository<IdmUserMapRole>().GetAll()
+                var appsFromRoles = await _unitOfWork.GetRepository<IdmUserMapRole>().GetAll()
                     .Join(_unitOfWork.GetRepository<SystemApplication>().GetAll(), rmu => rmu.ApplicationId,
                         a => a.Id, (rmu, a) => new { rmu, a })
                     .Where(h => h.rmu.UserId == userId).Select(h => h.a)
@@ -222,7 +222,7 @@ namespace GALREVAN.Identity.Business
                     .ToListAsync();
                 // The combined list is never null, so a user with no applications gets an empty
                 // list rather than NotFound.
-                var model = listIdApp.Concat(listIdApp2).Distinct().ToList();
+                var model = appsFromRights.Concat(appsFromRoles).Distinct().ToList();
                 if (model == null) return new ResponseError(Code.NotFound, "Không tìm thấy dữ liệu");
 
                 return new ResponseObject<List<ApplicationModel>>(AutoMapperUtils.AutoMap<SystemApplication, ApplicationModel>(model).ToList());

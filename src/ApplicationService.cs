@@ -101,7 +101,7 @@ namespace GALREVAN.Identity.Business
             if (id == Guid.Empty)
                 id = ("GALREVAN" + code).GenerateGuidFromString();
 
-            var e = new SystemApplication
+            var application = new SystemApplication
             {
                 Id = id,
                 ParentId = model.ParentId,
@@ -115,12 +115,12 @@ namespace GALREVAN.Identity.Business
                 LastModifiedOnDate = DateTime.Now,
             };
 
-            var res = await _applicationRepository.SaveAsync(e, actor.UserId);
+            var res = await _applicationRepository.SaveAsync(application, actor.UserId);
 
             //interceptors
-            foreach (var i in _applicationAfterSavedInterceptors.OrderBy(x => x.Order))
+            foreach (var interceptor in _applicationAfterSavedInterceptors.OrderBy(x => x.Order))
             {
-                await i.Intercept(null, res, actor);
+                await interceptor.Intercept(null, res, actor);
             }
 
             return res.AutoMap<SystemApplication, ApplicationModel>();
@@ -156,11 +156,11 @@ namespace GALREVAN.Identity.Business
             var res = await _applicationRepository.SaveAsync(updated, actor.UserId);
 
             //interceptors
-            foreach (var i in _applicationAfterSavedInterceptors.OrderBy(x => x.Order))
+            foreach (var interceptor in _applicationAfterSavedInterceptors.OrderBy(x => x.Order))
             {
                 // Interceptors receive the loaded state and the entity built for saving, not the
                 // repository result.
-                await i.Intercept(exist, updated, actor);
+                await interceptor.Intercept(exist, updated, actor);
             }
 
             return res.AutoMap<SystemApplication, ApplicationModel>();
