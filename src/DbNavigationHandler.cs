@@ -695,9 +695,9 @@ namespace GALREVAN.Identity.Business
                 if (parentNav != null && parentNav.ParentId != null)
                 {
                     listParentNavIds.Add((Guid)parentNav.ParentId);
-                    var temp = GetListParentNav(parentNav.ParentId);
-                    if (temp.Count > 0)
-                        foreach (var parentId in temp)
+                    var ancestorIds = GetListParentNav(parentNav.ParentId);
+                    if (ancestorIds.Count > 0)
+                        foreach (var parentId in ancestorIds)
                             listParentNavIds.Add(parentId);
                 }
 
@@ -724,10 +724,10 @@ namespace GALREVAN.Identity.Business
                     foreach (var item in childNav)
                     {
                         listChildNavIds.Add(item.Id);
-                        var temp = GetListChildNav(item.Id);
-                        if (temp.Count > 0)
-                            foreach (var parentId in temp)
-                                listChildNavIds.Add(parentId);
+                        var descendantIds = GetListChildNav(item.Id);
+                        if (descendantIds.Count > 0)
+                            foreach (var childId in descendantIds)
+                                listChildNavIds.Add(childId);
                     }
                  }
 
