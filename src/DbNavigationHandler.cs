@@ -329,9 +329,9 @@ namespace GALREVAN.Identity.Business
                     var parentNavId = request.ParentModel.Id;
                     // IdPath and level change only when the parent changes; Path also takes a new
                     // name under the same parent, and children below are rebuilt from it.
+                    var parentNav = await unitOfWork.GetRepository<BsdNavigation>().FindAsync(s => s.Id == parentNavId);
                     if (parentNavId != model.ParentId) // update parent nav
                     {
-                        var parentNav = await unitOfWork.GetRepository<BsdNavigation>().FindAsync(s => s.Id == parentNavId);
                         // If the requested parent does not exist, the item keeps its old parent
                         // and paths without any error.
                         if (parentNav != null)
@@ -345,7 +345,7 @@ namespace GALREVAN.Identity.Business
                             model.Level = parentNav.Level + 1;
                         }
                     }
-                    else model.Path = (await unitOfWork.GetRepository<BsdNavigation>().FindAsync(s => s.Id == parentNavId))?.Path + request.Name + "/";
+                    else model.Path = parentNav?.Path + request.Name + "/";
                 }
 
                 datas.Update(model.InitUpdate(applicationId, userId));
