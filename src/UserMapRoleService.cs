@@ -417,18 +417,18 @@ namespace GALREVAN.Identity.Business
         public virtual async Task<IdmUserMapRole> DeleteUserMapRoleAsync(Guid applicationId, Guid roleId, Guid userId,
             RequestUser actor)
         {
-            var listToRemove = await _dbContext.UserMapRole.Where(x =>
+            var userMapRole = await _dbContext.UserMapRole.Where(x =>
                 x.ApplicationId == applicationId && x.RoleId == roleId && x.UserId == userId).FirstOrDefaultAsync();
-            if (listToRemove == null)
+            if (userMapRole == null)
             {
                 throw new Exception("UserRolesCannotBeDeleted");
             }
 
-            _dbContext.UserMapRole.Remove(listToRemove);
+            _dbContext.UserMapRole.Remove(userMapRole);
 
             await _dbContext.SaveChangesAsync();
 
-            return listToRemove;
+            return userMapRole;
         }
 
         public virtual async Task<IEnumerable<IdmUserMapRole>> DeleteUserMapRoleAsync(Guid applicationId,
